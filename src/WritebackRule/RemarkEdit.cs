@@ -1,0 +1,112 @@
+using Kingdee.BOS.Core.DynamicForm.PlugIn;
+using Kingdee.BOS.Core.DynamicForm.PlugIn.Args;
+using Kingdee.BOS.Core.List;
+using Kingdee.BOS.Core.Metadata;
+using Kingdee.BOS.Core.SqlBuilder;
+using Kingdee.BOS.Orm.DataEntity;
+using Kingdee.BOS.ServiceHelper;
+using Kingdee.BOS.Util;
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
+using System.Runtime.CompilerServices;
+
+namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
+{
+    /// <summary>
+    /// 反写规则备注插件
+    /// </summary>
+    [Description("反写规则备注插件")]
+    public class RemarkEdit : AbstractDynamicFormPlugIn
+    {
+        /// <summary>
+        /// Remark editor opened from a writeback rule list; saving writes one remark to every
+        /// selected row.
+        /// </summary>
+        private string _firstRemark = string.Empty;
+        private bool _hasValue = false;
+        public override void OnInitialize(InitializeEventArgs e)
+        {
+            base.OnInitialize(e);
+            this._firstRemark = ObjectUtils.Object2String(this.View.OpenParameter.GetCustomParameter("FRemark"));
+            // Parsed from a string parameter; a missing or non-string value gives false, which
+            // makes the form load the remark from the first selected row.
+            this._hasValue = Convert.ToBoolean(this.View.OpenParameter.GetCustomParameter("HasValue") as string);
+        }
+
+        /// <summary>
+        /// 界面数据创建完毕后事件
+        /// </summary>
+        /// <param name="e"></param>
+        public override void AfterCreateNewData(System.EventArgs e)
+        {
+            base.AfterCreateNewData(e);
+            if (this._hasValue)
+            {
+                this.Model.SetValue("FRemark", this._firstRemark);
+            }
+            else
+            {
+                var tmpInfo = this.View.ParentFormView.BillBusinessInfo;
+                // Only the first selected row's remark is shown when the opener did not supply
+                // one.
+                var pkID = (this.View.ParentFormView as IListView).SelectedRowsInfo.Select(x => x.PrimaryKeyValue).First();
+                QueryBuilderParemeter buidler = new QueryBuilderParemeter();
+                buidler.FormId = this.View.ParentFormView.BillBusinessInfo.GetForm().Id;
+                buidler.SelectItems.Add(new SelectorItemInfo("FRemark"));
+                // Single quotes are doubled because the key is embedded in the SQL filter text.
+                buidler.FilterClauseWihtKey = string.Format(" {0} = '{1}' ", tmpInfo.GetForm().PkFieldName, (pkID ?? string.Empty).Replace("'", "''"));
+                var dyRemark = QueryServiceHelper.GetDynamicObjectCollection(this.Context, buidler, null);
+                // No matching row leaves the remark field empty.
+                if (null != dyRemark && dyRemark.Count > 0)
+                {
+                    this.Model.SetValue("FRemark", dyRemark[0]["FRemark"]);
+                }
+            }
+
+        }
+
+        public override void BarItemClick(BarItemClickEventArgs e)
+        {
+            base.BarItemClick(e);
+            // Saving only applies when opened from a list, since the selected rows come from that
+            // list.
+            if (e.BarItemKey.EqualsIgnoreCase("tbSave") && this.View.ParentFormView is IListView)
+            {
+                var tmpInfo = this.View.ParentFormView.BillBusinessInfo;
+                var tmpRemark = ObjectUtils.Object2String(this.Model.GetValue("FRemark"));
+
+                var pkIDs = (this.View.ParentFormView as Kingdee.BOS.Core.List.IListView).SelectedRowsInfo.Select(x => x.PrimaryKeyValue).ToArray();
+                var dynamics = BusinessDataServiceHelper.Load(this.Context, pkIDs, tmpInfo.GetDynamicObjectType());
+                var tmpRemarkEntry= tmpInfo.GetEntity("FCustomerSetting");
+                DynamicObjectCollection remarkDatas;
+                foreach (var item in dynamics)
+                {
+                     remarkDatas = tmpRemarkEntry.DynamicProperty.GetValue(item) as DynamicObjectCollection;
+                    // A rule with no remark entry row gets one created; otherwise only its first
+                    // row is overwritten.
+                    if (0==remarkDatas.Count)
+                    {
+                        var newRemarkData = new Orm.DataEntity.DynamicObject(tmpRemarkEntry.DynamicObjectType);
+                        // Index 0 is copied from the header into the new entry row before the
+                        // remark is set.
+                        newRemarkData[0] = item[0];
+                        newRemarkData["FRemark"] = tmpRemark;
+                        remarkDatas.Add(newRemarkData);
+                    }
+                    else
+                    {
+                        remarkDatas[0]["FRemark"] = tmpRemark;
+                    }
+                    
+                }
+                // All selected rules are saved in one call, then the list is told to refresh and
+                // the dialog closes.
+                BusinessDataServiceHelper.Save(this.Context, tmpInfo, dynamics, null, "");
+                this.View.ReturnToParentWindow(true);
+                this.View.Close();
+            }
+        }
+    }
+}
