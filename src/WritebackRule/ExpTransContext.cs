@@ -83,7 +83,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
         /// <param name="formula"></param>
         /// <param name="formulaDesc"></param>
         /// <returns></returns>
-        public static LocaleValue TranslateFormula(Context ctx, ExpTransContext expContext, string formula, LocaleValue formulaDesc)
+        public static LocaleValue TranslateFormula(Context ctx, ExpTransContext expContext, string formula, LocaleValue formulaDesc = null)
         {
             // A stored description wins; translation only runs when the description is null or
             // blank.
