@@ -64,30 +64,3 @@ namespace Kingdee.BOS.Core.List.PlugIn
 		public virtual void FormatCellValue(FormatCellValueArgs args) { }
 	}
 }
-
-namespace Kingdee.BOS.Scripting
-{
-	public delegate bool GetFieldValueHandler(string key, out object value);
-
-	public delegate bool SetFieldValueHandler(string key, object newValue);
-
-	/// <summary>The variables a formula is evaluated against.</summary>
-	public class ExpressionContext
-	{
-		public GetFieldValueHandler GetField { get; private set; }
-		public SetFieldValueHandler SetField { get; private set; }
-
-		public void BindGetField(GetFieldValueHandler handler)
-		{
-			GetField = handler;
-		}
-
-		public void BindSetField(SetFieldValueHandler handler)
-		{
-			SetField = handler;
-		}
-
-		public virtual bool TryGetValue(string key, out object value) { value = null; return false; }
-		public virtual bool TrySetValue(string key, object newValue) { return false; }
-	}
-}

@@ -1,5 +1,4 @@
 // stand-in for the host platform: Kingdee.BOS.Scripting
-using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 
 namespace Kingdee.BOS.Scripting
@@ -11,44 +10,38 @@ namespace Kingdee.BOS.Scripting
 	public delegate bool SetFieldHandler(string key, object newValue);
 
 	/// <summary>
-	/// Binding of the variable readers and writers an <see cref="ExpressionContext"/> answers with.
-	/// A context with nothing bound answers through its own <c>TryGetValue</c> / <c>TrySetValue</c>.
+	/// The variables a formula is evaluated against: through the bound reader and writer, or, with
+	/// nothing bound, through the context's own <c>TryGetValue</c> / <c>TrySetValue</c>.
 	/// </summary>
-	public static class ExpressionContextBinding
+	public class ExpressionContext
 	{
-		private class Handlers
+		private GetFieldHandler _get;
+		private SetFieldHandler _set;
+
+		public void BindGetField(GetFieldHandler handler)
 		{
-			public GetFieldHandler Get;
-			public SetFieldHandler Set;
+			_get = handler;
 		}
 
-		private static readonly ConditionalWeakTable<ExpressionContext, Handlers> _bound = new ConditionalWeakTable<ExpressionContext, Handlers>();
-
-		public static void BindGetField(this ExpressionContext context, GetFieldHandler handler)
+		public void BindSetField(SetFieldHandler handler)
 		{
-			_bound.GetOrCreateValue(context).Get = handler;
+			_set = handler;
 		}
 
-		public static void BindSetField(this ExpressionContext context, SetFieldHandler handler)
+		public bool GetField(string key, out object value)
 		{
-			_bound.GetOrCreateValue(context).Set = handler;
+			if (_get != null) return _get(key, out value);
+			return TryGetValue(key, out value);
 		}
 
-		/// <summary>The value of a variable, through the bound reader or the context itself.</summary>
-		public static bool GetField(this ExpressionContext context, string key, out object value)
+		public bool SetField(string key, object newValue)
 		{
-			Handlers handlers;
-			if (_bound.TryGetValue(context, out handlers) && handlers.Get != null) return handlers.Get(key, out value);
-			return context.TryGetValue(key, out value);
+			if (_set != null) return _set(key, newValue);
+			return TrySetValue(key, newValue);
 		}
 
-		/// <summary>Sets a variable, through the bound writer or the context itself.</summary>
-		public static bool SetField(this ExpressionContext context, string key, object newValue)
-		{
-			Handlers handlers;
-			if (_bound.TryGetValue(context, out handlers) && handlers.Set != null) return handlers.Set(key, newValue);
-			return context.TrySetValue(key, newValue);
-		}
+		public virtual bool TryGetValue(string key, out object value) { value = null; return false; }
+		public virtual bool TrySetValue(string key, object newValue) { return false; }
 	}
 
 	/// <summary>A text with variables written as {key}; parsing puts each variable's value in its place.</summary>

@@ -18,6 +18,7 @@ using Kingdee.BOS.Orm.Metadata.DataEntity;
 
 namespace Kingdee.BOS.ServiceHelper
 {
+
 	/// <summary>Loads and saves business data objects.</summary>
 	public static class BusinessDataServiceHelper
 	{
@@ -67,165 +68,6 @@ namespace Kingdee.BOS.ServiceHelper
 	{
 		public bool IsSuccess { get; set; }
 		public OperateResultCollection OperateResult { get; set; } = new OperateResultCollection();
-	}
-
-	/// <summary>Flow instances, their archives and their trackers.</summary>
-	public static class BusinessFlowDataServiceHelper
-	{
-		public static List<BusinessFlowTracker> GetInstanceEntry(Context ctx, string formId, long[] billIds)
-		{
-			throw new NotSupportedException("stand-in: BusinessFlowDataServiceHelper.GetInstanceEntry needs the host database");
-		}
-
-		public static List<TargetEntityInfo> GetTargetEntityInfo(Context ctx, string formId, string entityKey, long[] ids, string target)
-		{
-			throw new NotSupportedException("stand-in: BusinessFlowDataServiceHelper.GetTargetEntityInfo needs the host database");
-		}
-
-		public static string ComparerArchiveFile(Context ctx, long fileId1, long fileId2)
-		{
-			throw new NotSupportedException("stand-in: BusinessFlowDataServiceHelper.ComparerArchiveFile needs the host database");
-		}
-
-		public static string GetArchiveFile(Context ctx, long fileId)
-		{
-			throw new NotSupportedException("stand-in: BusinessFlowDataServiceHelper.GetArchiveFile needs the host database");
-		}
-
-		public static List<BusinessFlowTracker> GetBusinessFlowTracker(Context ctx, string[] instanceIds)
-		{
-			throw new NotSupportedException("stand-in: BusinessFlowDataServiceHelper.GetBusinessFlowTracker needs the host database");
-		}
-
-		public static void BackUpInstance(Context ctx)
-		{
-			throw new NotSupportedException("stand-in: BusinessFlowDataServiceHelper.BackUpInstance needs the host database");
-		}
-
-		public static ChangeInstancesVersionResult ChangeInstancesVersion(Context ctx, ChangeInstancesVersionArgs args)
-		{
-			throw new NotSupportedException("stand-in: BusinessFlowDataServiceHelper.ChangeInstancesVersion needs the host database");
-		}
-
-		public static JSONObject RepairBusinessFlowData(Context ctx, string masterId)
-		{
-			throw new NotSupportedException("stand-in: BusinessFlowDataServiceHelper.RepairBusinessFlowData needs the host database");
-		}
-
-		public static TableDefine GetExistTableDefinition(Context ctx, string formId, string entityKey)
-		{
-			throw new NotSupportedException("stand-in: BusinessFlowDataServiceHelper.GetExistTableDefinition needs the host database");
-		}
-
-		public static void MoveInstToCurrTable(Context ctx, string tableNumber, long[] entityIds)
-		{
-			throw new NotSupportedException("stand-in: BusinessFlowDataServiceHelper.MoveInstToCurrTable needs the host database");
-		}
-
-		/// <summary>Linked ids up or down stream of the given ids, by table number.</summary>
-		public static Dictionary<string, List<long>> GetTrackNodes(Context ctx, Dictionary<TableDefine, List<long>> ids, bool isTrackDown)
-		{
-			throw new NotSupportedException("stand-in: BusinessFlowDataServiceHelper.GetTrackNodes needs the host database");
-		}
-	}
-
-	/// <summary>Flow definitions, versions, favourites and table definitions.</summary>
-	public static class BusinessFlowServiceHelper
-	{
-		public static bool AddFavouriteBFlow(Context ctx, long[] flowIds)
-		{
-			throw new NotSupportedException("stand-in: BusinessFlowServiceHelper.AddFavouriteBFlow needs the host database");
-		}
-
-		public static bool DelFavouriteBFlow(Context ctx, long[] flowIds)
-		{
-			throw new NotSupportedException("stand-in: BusinessFlowServiceHelper.DelFavouriteBFlow needs the host database");
-		}
-
-		public static string GetFlowVersionEntryFormId(Context ctx, string flowId)
-		{
-			throw new NotSupportedException("stand-in: BusinessFlowServiceHelper.GetFlowVersionEntryFormId needs the host database");
-		}
-
-		public static BusinessflowModel GetModelById(Context ctx, string id)
-		{
-			throw new NotSupportedException("stand-in: BusinessFlowServiceHelper.GetModelById needs the host database");
-		}
-
-		public static DynamicObjectCollection GetUsedFlowIds(Context ctx, string[] ids)
-		{
-			throw new NotSupportedException("stand-in: BusinessFlowServiceHelper.GetUsedFlowIds needs the host database");
-		}
-
-		public static string GetVersionSerialNumber(Context ctx, string procDefId)
-		{
-			throw new NotSupportedException("stand-in: BusinessFlowServiceHelper.GetVersionSerialNumber needs the host database");
-		}
-
-		public static BusinessFlowVersionMetadata LoadFlowVersionMetadata(Context ctx, string flowId)
-		{
-			throw new NotSupportedException("stand-in: BusinessFlowServiceHelper.LoadFlowVersionMetadata needs the host database");
-		}
-
-		public static TableDefine LoadTableDefine(Context ctx, string tableNumber)
-		{
-			throw new NotSupportedException("stand-in: BusinessFlowServiceHelper.LoadTableDefine needs the host database");
-		}
-
-		public static TableDefine LoadTableDefine(Context ctx, string formId, string entityKey, bool create)
-		{
-			throw new NotSupportedException("stand-in: BusinessFlowServiceHelper.LoadTableDefine needs the host database");
-		}
-
-		public static void SetDefaultVersion(Context ctx, string procDefId, string versionId)
-		{
-			throw new NotSupportedException("stand-in: BusinessFlowServiceHelper.SetDefaultVersion needs the host database");
-		}
-
-		public static void SetVersionsStatus(Context ctx, string[] versionIds, int status)
-		{
-			throw new NotSupportedException("stand-in: BusinessFlowServiceHelper.SetVersionsStatus needs the host database");
-		}
-
-		/// <summary>One message per failed conversion; empty when all pass.</summary>
-		public static string[] ValidateConvert(Context ctx, BusinessflowModel model)
-		{
-			throw new NotSupportedException("stand-in: BusinessFlowServiceHelper.ValidateConvert needs the host database");
-		}
-
-		/// <summary>True when the flow has no version with this number yet.</summary>
-		public static bool ValidateVersionNo(Context ctx, string procDefId, string versionNo)
-		{
-			throw new NotSupportedException("stand-in: BusinessFlowServiceHelper.ValidateVersionNo needs the host database");
-		}
-	}
-
-	/// <summary>Upgrade of old tracker data.</summary>
-	public static class BusinessFlowTrackerServiceHelper
-	{
-		public static int GetUpgrateTotalCount(Context ctx)
-		{
-			throw new NotSupportedException("stand-in: BusinessFlowTrackerServiceHelper.GetUpgrateTotalCount needs the host database");
-		}
-
-		public static void UpgateSheet(Context ctx, int batchCount, int threadCount)
-		{
-			throw new NotSupportedException("stand-in: BusinessFlowTrackerServiceHelper.UpgateSheet needs the host database");
-		}
-	}
-
-	/// <summary>Conversion rules between bills.</summary>
-	public static class ConvertServiceHelper
-	{
-		public static List<ConvertBillElement> GetConvertBills(Context ctx, FormOperationEnum operation, string formId, bool includeSelf)
-		{
-			throw new NotSupportedException("stand-in: ConvertServiceHelper.GetConvertBills needs the host database");
-		}
-
-		public static void SplitConvertRule(Context ctx, string destFormId)
-		{
-			throw new NotSupportedException("stand-in: ConvertServiceHelper.SplitConvertRule needs the host database");
-		}
 	}
 
 	/// <summary>Reads typed values from a data reader.</summary>
@@ -318,43 +160,19 @@ namespace Kingdee.BOS.ServiceHelper
 	/// Loads and saves metadata. Load results are cast by the callers to FormMetadata,
 	/// BusinessFlowMetadata or WriteBackRuleMetadata, which share no base type here, so they are object.
 	/// </summary>
-	public static class MetaDataServiceHelper
+	public static partial class MetaDataServiceHelper
 	{
 		public static object Load(Context ctx, string id, bool loadReferences)
 		{
 			throw new NotSupportedException("stand-in: MetaDataServiceHelper.Load needs the form registry");
 		}
 
-		public static object LoadByModelTypeId(Context ctx, string id, int modelTypeId, bool loadReferences)
-		{
-			throw new NotSupportedException("stand-in: MetaDataServiceHelper.LoadByModelTypeId needs the host database");
-		}
-
-		public static void Save(Context ctx, object metadata)
-		{
-			throw new NotSupportedException("stand-in: MetaDataServiceHelper.Save needs the host database");
-		}
-
-		public static void Save(Context ctx, object metadata, OperateOption option)
-		{
-			throw new NotSupportedException("stand-in: MetaDataServiceHelper.Save needs the host database");
-		}
-
 		public static List<TopClass> GetTopClasses(Context ctx)
 		{
 			throw new NotSupportedException("stand-in: MetaDataServiceHelper.GetTopClasses needs the host database");
 		}
-
-		public static DynamicObjectCollection GetMetadataLog(Context ctx, string metadataId, int metaType)
-		{
-			throw new NotSupportedException("stand-in: MetaDataServiceHelper.GetMetadataLog needs the host database");
-		}
-
-		public static string GetMetadataLogDetail(Context ctx, int logId, int metaType)
-		{
-			throw new NotSupportedException("stand-in: MetaDataServiceHelper.GetMetadataLogDetail needs the host database");
-		}
 	}
+
 
 	public static class OrganizationServiceHelper
 	{
@@ -379,31 +197,5 @@ namespace Kingdee.BOS.ServiceHelper
 		{
 			throw new NotSupportedException("stand-in: QueryServiceHelper.GetDynamicObjectCollection needs the host database");
 		}
-	}
-}
-
-namespace Kingdee.BOS.Core.BusinessFlow.ServiceArgs
-{
-	// Named in src/Instances/InstancesList.cs (the only file using this namespace) but missing from the skeletons.
-
-	/// <summary>Which instances move from one flow version to another.</summary>
-	public class ChangeInstancesVersionArgs
-	{
-		public ChangeInstancesVersionArgs(string[] instanceIds, string oldFlowId, string newFlowId)
-		{
-			InstanceIds = instanceIds;
-			OldFlowId = oldFlowId;
-			NewFlowId = newFlowId;
-		}
-
-		public string[] InstanceIds { get; set; }
-		public string OldFlowId { get; set; }
-		public string NewFlowId { get; set; }
-	}
-
-	/// <summary>One result line per changed instance.</summary>
-	public class ChangeInstancesVersionResult
-	{
-		public Kingdee.BOS.Core.DynamicForm.OperateResultCollection OperateResult { get; set; } = new Kingdee.BOS.Core.DynamicForm.OperateResultCollection();
 	}
 }
