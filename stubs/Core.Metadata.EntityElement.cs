@@ -17,6 +17,7 @@ namespace Kingdee.BOS.Core.Metadata.EntityElement
 		private DynamicObjectType _dynamicObjectType;
 		private DynamicProperty _dynamicProperty;
 		private string _entryName;
+		private string _pkPropertyName;
 
 		/// <summary>One of the <see cref="Kingdee.BOS.Core.Metadata.EntityType"/> constants.</summary>
 		public int EntityType { get; set; } = Kingdee.BOS.Core.Metadata.EntityType.MainEntity;
@@ -25,6 +26,13 @@ namespace Kingdee.BOS.Core.Metadata.EntityElement
 
 		/// <summary>The row key column of an entry (blank for the head, whose key is the form's primary key).</summary>
 		public string EntryPkFieldName { get; set; }
+
+		/// <summary>The property of a row that holds its key (the head's key or the entry key column); "Id" unless set.</summary>
+		public string PkPropertyName
+		{
+			get { return string.IsNullOrEmpty(_pkPropertyName) ? "Id" : _pkPropertyName; }
+			set { _pkPropertyName = value; }
+		}
 
 		/// <summary>The name of the collection property holding this entity's rows; the key unless set.</summary>
 		public string EntryName

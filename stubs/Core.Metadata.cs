@@ -245,7 +245,7 @@ namespace Kingdee.BOS.Core.Metadata
 	{
 		public static FormMetadata GetCachedFormMetaData(Context ctx, string formId)
 		{
-			throw new NotSupportedException("stand-in: the form metadata registry");
+			return Kingdee.BOS.Host.FormRegistry.GetMetadata(formId);
 		}
 	}
 

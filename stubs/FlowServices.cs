@@ -22,20 +22,6 @@ namespace Kingdee.BOS.ServiceHelper
 	/// <summary>Flow definitions, versions, favourites and table definitions.</summary>
 	public static partial class BusinessFlowServiceHelper
 	{
-		public static bool AddFavouriteBFlow(Context ctx, long[] flowIds)
-		{
-			throw new NotSupportedException("stand-in: BusinessFlowServiceHelper.AddFavouriteBFlow needs the host database");
-		}
-
-		public static bool DelFavouriteBFlow(Context ctx, long[] flowIds)
-		{
-			throw new NotSupportedException("stand-in: BusinessFlowServiceHelper.DelFavouriteBFlow needs the host database");
-		}
-
-		public static string GetFlowVersionEntryFormId(Context ctx, string flowId)
-		{
-			throw new NotSupportedException("stand-in: BusinessFlowServiceHelper.GetFlowVersionEntryFormId needs the host database");
-		}
 
 		public static BusinessflowModel GetModelById(Context ctx, string id)
 		{
@@ -50,11 +36,6 @@ namespace Kingdee.BOS.ServiceHelper
 		public static string GetVersionSerialNumber(Context ctx, string procDefId)
 		{
 			throw new NotSupportedException("stand-in: BusinessFlowServiceHelper.GetVersionSerialNumber needs the host database");
-		}
-
-		public static BusinessFlowVersionMetadata LoadFlowVersionMetadata(Context ctx, string flowId)
-		{
-			throw new NotSupportedException("stand-in: BusinessFlowServiceHelper.LoadFlowVersionMetadata needs the host database");
 		}
 
 		public static void SetDefaultVersion(Context ctx, string procDefId, string versionId)
@@ -80,7 +61,6 @@ namespace Kingdee.BOS.ServiceHelper
 		}
 	}
 
-
 	/// <summary>
 	/// Loads and saves metadata. Load results are cast by the callers to FormMetadata,
 	/// BusinessFlowMetadata or WriteBackRuleMetadata, which share no base type here, so they are object.
@@ -100,26 +80,6 @@ namespace Kingdee.BOS.ServiceHelper
 		public static void Save(Context ctx, object metadata, OperateOption option)
 		{
 			throw new NotSupportedException("stand-in: MetaDataServiceHelper.Save needs the host database");
-		}
-
-		public static DynamicObjectCollection GetMetadataLog(Context ctx, string metadataId, int metaType)
-		{
-			throw new NotSupportedException("stand-in: MetaDataServiceHelper.GetMetadataLog needs the host database");
-		}
-
-		public static string GetMetadataLogDetail(Context ctx, int logId, int metaType)
-		{
-			throw new NotSupportedException("stand-in: MetaDataServiceHelper.GetMetadataLogDetail needs the host database");
-		}
-	}
-
-
-	/// <summary>Conversion rules between bills.</summary>
-	public static partial class ConvertServiceHelper
-	{
-		public static void SplitConvertRule(Context ctx, string destFormId)
-		{
-			throw new NotSupportedException("stand-in: ConvertServiceHelper.SplitConvertRule needs the host database");
 		}
 	}
 

@@ -20,7 +20,7 @@ namespace Kingdee.BOS.ServiceHelper
 {
 
 	/// <summary>Flow instances, their archives and their trackers.</summary>
-	public static class BusinessFlowDataServiceHelper
+	public static partial class BusinessFlowDataServiceHelper
 	{
 		public static List<BusinessFlowTracker> GetInstanceEntry(Context ctx, string formId, long[] billIds)
 		{
@@ -70,50 +70,6 @@ namespace Kingdee.BOS.ServiceHelper
 		public static void MoveInstToCurrTable(Context ctx, string tableNumber, long[] entityIds)
 		{
 			throw new NotSupportedException("stand-in: BusinessFlowDataServiceHelper.MoveInstToCurrTable needs the host database");
-		}
-
-		/// <summary>Linked ids up or down stream of the given ids, by table number.</summary>
-		public static Dictionary<string, List<long>> GetTrackNodes(Context ctx, Dictionary<TableDefine, List<long>> ids, bool isTrackDown)
-		{
-			throw new NotSupportedException("stand-in: BusinessFlowDataServiceHelper.GetTrackNodes needs the host database");
-		}
-	}
-
-	/// <summary>Upgrade of old tracker data.</summary>
-	public static class BusinessFlowTrackerServiceHelper
-	{
-		public static int GetUpgrateTotalCount(Context ctx)
-		{
-			throw new NotSupportedException("stand-in: BusinessFlowTrackerServiceHelper.GetUpgrateTotalCount needs the host database");
-		}
-
-		public static void UpgateSheet(Context ctx, int batchCount, int threadCount)
-		{
-			throw new NotSupportedException("stand-in: BusinessFlowTrackerServiceHelper.UpgateSheet needs the host database");
-		}
-	}
-
-	/// <summary>Flow definitions, versions, favourites and table definitions.</summary>
-	public static partial class BusinessFlowServiceHelper
-	{
-		public static TableDefine LoadTableDefine(Context ctx, string tableNumber)
-		{
-			throw new NotSupportedException("stand-in: BusinessFlowServiceHelper.LoadTableDefine needs the host database");
-		}
-
-		public static TableDefine LoadTableDefine(Context ctx, string formId, string entityKey, bool create)
-		{
-			throw new NotSupportedException("stand-in: BusinessFlowServiceHelper.LoadTableDefine needs the host database");
-		}
-	}
-
-
-	/// <summary>Conversion rules between bills.</summary>
-	public static partial class ConvertServiceHelper
-	{
-		public static List<ConvertBillElement> GetConvertBills(Context ctx, FormOperationEnum operation, string formId, bool includeSelf)
-		{
-			throw new NotSupportedException("stand-in: ConvertServiceHelper.GetConvertBills needs the host database");
 		}
 	}
 

@@ -52,7 +52,7 @@ namespace Kingdee.BOS.Util
 		/// </summary>
 		public static string GetSqlWithCardinality(int count, string paramName, int valueType, bool distinct)
 		{
-			throw new NotSupportedException("stand-in: SQL over a list parameter (comes with the host database)");
+			return Kingdee.BOS.Host.HostDatabase.GetSqlWithCardinality(count, paramName, valueType, distinct);
 		}
 
 		/// <summary>True when the text is Base64 (whitespace between the characters allowed).</summary>

@@ -67,6 +67,7 @@ namespace Kingdee.BOS.Host
                 cmd.CommandText = SchemaSql;
                 cmd.ExecuteNonQuery();
             }
+            FormRegistry.OnTablesCreated();
         }
 
         /// <summary>The text of schema.sql (embedded in the assembly, or next to it).</summary>
