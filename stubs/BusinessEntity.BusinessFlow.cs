@@ -58,6 +58,8 @@ namespace Kingdee.BOS.BusinessEntity.BusinessFlow
 			DataEntity = dataEntity ?? throw new ArgumentNullException(nameof(dataEntity));
 		}
 
+		/// <summary>The instance's row (left out of its JSON: the properties below tell it).</summary>
+		[Newtonsoft.Json.JsonIgnore]
 		public DynamicObject DataEntity { get; private set; }
 
 		public string Id

@@ -433,8 +433,10 @@ namespace Kingdee.BOS.Core.BusinessFlow
 		public string Id { get; set; }
 
 		/// <summary>The id the rule was stored under; blank for a rule never saved.</summary>
+		[XmlIgnore]
 		public string OldId { get; set; }
 
+		[XmlIgnore]
 		public string OldLayoutViewId { get; set; }
 
 		[XmlIgnore]

@@ -1,6 +1,7 @@
 // stand-in for the host platform: Kingdee.BOS.Core.DynamicForm.PlugIn.ControlModel
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Linq;
 using Kingdee.BOS.Core.BusinessFlow;
 using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Core.Metadata.BarElement;
@@ -160,6 +161,7 @@ namespace Kingdee.BOS.Core.DynamicForm.PlugIn.ControlModel
 		public void AddMenuBarItem(BarButtonItem item, string nearItemKey)
 		{
 			AddedItems.Add(new MenuBarItemAdded(item, nearItemKey));
+			Kingdee.BOS.Host.HostOutput.Write("menu item added: " + item.Key + " " + item.Caption + " (next to " + nearItemKey + ")");
 		}
 	}
 
@@ -185,11 +187,13 @@ namespace Kingdee.BOS.Core.DynamicForm.PlugIn.ControlModel
 		public void SetDesignerXml(WorkflowChartMetaData data)
 		{
 			ChartData = data;
+			Value = data == null ? null : data.DesignerXml;
 		}
 
 		public void Clear()
 		{
 			ChartData = null;
+			Value = null;
 		}
 	}
 
@@ -201,6 +205,7 @@ namespace Kingdee.BOS.Core.DynamicForm.PlugIn.ControlModel
 		public void SetPropertyData(JSONArray data)
 		{
 			PropertyData = data;
+			Value = data;
 		}
 	}
 
@@ -272,6 +277,10 @@ namespace Kingdee.BOS.Core.DynamicForm.PlugIn.ControlModel
 		{
 			Series.Clear();
 			if (series != null) Series.AddRange(series);
+			foreach (KDChartSeries item in Series)
+			{
+				Kingdee.BOS.Host.HostOutput.Write("chart " + Key + " " + LegendToolTip + ": " + item.DisplayName + " " + string.Join(", ", item.Points.Select(p => Kingdee.BOS.Host.HostView.FormatValue(p.XText ?? p.XValue) + "=" + Kingdee.BOS.Host.HostView.FormatValue(p.YValue))));
+			}
 		}
 	}
 
@@ -296,7 +305,14 @@ namespace Kingdee.BOS.Core.DynamicForm.PlugIn.ControlModel
 
 	public class TabControl : Control
 	{
-		public int SelectedIndex { get; set; }
+		private int _selectedIndex;
+
+		/// <summary>The tab page shown (a form shown in the tab adds a page and selects it); each change is printed.</summary>
+		public int SelectedIndex
+		{
+			get { return _selectedIndex; }
+			set { _selectedIndex = value; Kingdee.BOS.Host.HostOutput.Write("tab " + Key + ": page " + value); }
+		}
 	}
 
 	/// <summary>A tree: keeps the nodes, expansion, selection and checks a plug-in set.</summary>

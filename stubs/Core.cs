@@ -10,8 +10,18 @@ namespace Kingdee.BOS.Core
 	{
 		public static KDConfiguration Current { get; set; } = new KDConfiguration();
 
-		/// <summary>Whether the business-flow data upgrade entry is offered.</summary>
-		public bool IsEnabelBFDataUpgrade { get; set; }
+		/// <summary>The setting (an environment variable) that offers the data upgrade entry when "1" or "true".</summary>
+		public const string BFDataUpgradeSetting = "BF_ENABLE_DATA_UPGRADE";
+
+		/// <summary>Whether the business-flow data upgrade entry is offered: off unless the setting is on.</summary>
+		public bool IsEnabelBFDataUpgrade
+		{
+			get
+			{
+				string value = System.Environment.GetEnvironmentVariable(BFDataUpgradeSetting);
+				return value == "1" || string.Equals(value, "true", StringComparison.OrdinalIgnoreCase);
+			}
+		}
 	}
 
 	/// <summary>Resolves types by their assembly-qualified name and keeps them.</summary>

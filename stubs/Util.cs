@@ -242,13 +242,13 @@ namespace Kingdee.BOS.Util
 		/// <summary>Shows the progress form over a view; the callback runs when it closes.</summary>
 		public static void ShowProcessForm(IDynamicFormView view, Action<FormResult> callback, bool allowCancel, string caption)
 		{
-			throw new NotSupportedException("stand-in: progress form (comes with the form runtime)");
+			view.ShowProcessForm(callback, allowCancel, caption);
 		}
 
 		/// <summary>Shows the progress form over a view with the given show type; the callback runs when it closes.</summary>
 		public static void ShowProcessFormDefault(IDynamicFormView view, Action<FormResult> callback, ShowType showType, string caption, bool allowCancel)
 		{
-			throw new NotSupportedException("stand-in: progress form (comes with the form runtime)");
+			view.ShowProcessForm(callback, allowCancel, caption);
 		}
 	}
 }

@@ -516,6 +516,9 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Instances
             DynamicFormShowParameter showParameter = new DynamicFormShowParameter();
             showParameter.FormId = "BF_RelationQuery";
             showParameter.OpenStyle.ShowType = ShowType.MainNewTabPage;
+            showParameter.CustomParams.Add("BillFormId", this._billFormMetadata.Id);
+            showParameter.CustomParams.Add("BillId", Convert.ToString(this.Model.GetValue("FBillID")));
+            showParameter.CustomParams.Add("BillNo", Convert.ToString(this.Model.GetValue("FBillNO")));
             this.View.ShowForm(showParameter);
         }
 

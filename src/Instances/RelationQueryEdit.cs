@@ -71,9 +71,9 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Instances
             _listSelectedRow = new ListSelectedRow[]
             {
                
-            new ListSelectedRow("100050", "", 0, "SAL_DELIVERYNOTICE")
+            new ListSelectedRow(e.Paramter.GetCustomParameter("BillId") as string, "", 0, e.Paramter.GetCustomParameter("BillFormId") as string)
 	{
-		BillNo = "FHTZD000034"
+		BillNo = e.Paramter.GetCustomParameter("BillNo") as string
 	}
             };
 

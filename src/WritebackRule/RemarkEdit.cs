@@ -30,9 +30,9 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
         {
             base.OnInitialize(e);
             this._firstRemark = ObjectUtils.Object2String(this.View.OpenParameter.GetCustomParameter("FRemark"));
-            // Parsed from a string parameter; a missing or non-string value gives false, which
-            // makes the form load the remark from the first selected row.
-            this._hasValue = Convert.ToBoolean(this.View.OpenParameter.GetCustomParameter("HasValue") as string);
+            // The list passes a bool; a missing value gives false, which makes the form load
+            // the remark from the first selected row.
+            this._hasValue = Convert.ToBoolean(this.View.OpenParameter.GetCustomParameter("HasValue"));
         }
 
         /// <summary>

@@ -208,9 +208,9 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
 						string.Format("'{0}'", item.id.Substring(1).Replace("'", "''")))).ToList();
 			}
 			string filterSring;
-			// With zero or one usable child id, the filter is built from the clicked node's own
-			// id, minus its first character, instead of from the children.
-			if (businessTypes.Count <= 1)
+			// With no usable child id (a subsystem node), the filter is built from the clicked
+			// node's own id, minus its first character, instead of from the children.
+			if (businessTypes.Count < 1)
 			{
 				filterSring = string.Format(" FTargetFormId in (SELECT FID FROM {0} WHERE  FSubSysId = '{1}') ", "T_META_OBJECTTYPE",
 							e.NodeId.Substring(1).Replace("'", "''"));

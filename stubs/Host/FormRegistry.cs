@@ -31,6 +31,12 @@ namespace Kingdee.BOS.Host
 		public override Type ValueType { get { return typeof(int); } }
 	}
 
+	/// <summary>A 64-bit integer field (value a long).</summary>
+	public class LongField : Field
+	{
+		public override Type ValueType { get { return typeof(long); } }
+	}
+
 	/// <summary>A decimal field (value a decimal).</summary>
 	public class DecimalField : Field
 	{
@@ -257,7 +263,8 @@ namespace Kingdee.BOS.Host
 			var subs = new List<Tuple<JObject, Entity>>();
 			foreach (JObject e in Items(j, "entries"))
 			{
-				EntryEntity entry = BuildEntity(new EntryEntity(), e, head, "FEntryID");
+				// "subHead": one row per bill (a sub head entity), else many rows (an entry)
+				Entity entry = (bool?)e["subHead"] == true ? BuildEntity(new SubHeadEntity(), e, head, "FEntryID") : (Entity)BuildEntity(new EntryEntity(), e, head, "FEntryID");
 				bi.Add(entry);
 				foreach (JObject s in Items(e, "subEntries")) subs.Add(Tuple.Create(s, (Entity)entry));
 			}
@@ -323,6 +330,7 @@ namespace Kingdee.BOS.Host
 				case "text": field = new TextField(); break;
 				case "multilang": field = new MultiLangTextField(); break;
 				case "integer": field = new IntegerField(); break;
+				case "long": field = new LongField(); break;
 				case "decimal": field = new DecimalField(); break;
 				case "date": field = new DateField(); break;
 				case "checkbox": field = new CheckBoxField(); break;
@@ -440,6 +448,9 @@ namespace Kingdee.BOS.Host
 				case IntegerField _:
 					if (value == null || text != null && text.Trim() == "") return 0;
 					return System.Convert.ToInt32(value is string ? decimal.Parse(text, inv) : value, inv);
+				case LongField _:
+					if (value == null || text != null && text.Trim() == "") return 0L;
+					return System.Convert.ToInt64(value is string ? decimal.Parse(text, inv) : value, inv);
 				case DecimalField _:
 					if (value == null || text != null && text.Trim() == "") return 0m;
 					return System.Convert.ToDecimal(value, inv);
@@ -451,7 +462,7 @@ namespace Kingdee.BOS.Host
 				case BillStatusField _:
 				case TextField _:
 					if (value == null) return null;
-					if (value is Enum) return System.Convert.ToInt64(value, inv).ToString(inv);
+					if (value is Enum) return value.ToString();
 					return value is string ? value : System.Convert.ToString(value, inv);
 				default:
 					return value;

@@ -8,6 +8,7 @@ using Kingdee.BOS.Core.DynamicForm;
 using Kingdee.BOS.Core.DynamicForm.Operation;
 using Kingdee.BOS.Core.DynamicForm.PlugIn.Args;
 using Kingdee.BOS.Core.List;
+using Kingdee.BOS.Core.Validation;
 using Kingdee.BOS.Core.Metadata.FieldElement;
 using Kingdee.BOS.Core.Metadata.FormElement;
 using Kingdee.BOS.Orm.DataEntity;
@@ -45,8 +46,11 @@ namespace Kingdee.BOS.Host
 		/// <summary>The form the user acts on: the last opened that is still open.</summary>
 		public static HostView Current
 		{
-			get { return _views.LastOrDefault(v => !v.Closed); }
+			get { return _views.LastOrDefault(v => !v.Closed && !_inTabs.ContainsKey(v)); }
 		}
+
+		/// <summary>Forms shown in a tab control of their parent (by its key): the parent stays the current form.</summary>
+		private static readonly Dictionary<HostView, string> _inTabs = new Dictionary<HostView, string>();
 
 		public static IList<HostView> Views
 		{
@@ -62,6 +66,7 @@ namespace Kingdee.BOS.Host
 		public static void Reset()
 		{
 			_views.Clear();
+			_inTabs.Clear();
 			UserId = 100001;
 			Lcid = 2052;
 			ClientType = ClientType.HTML;
@@ -94,14 +99,19 @@ namespace Kingdee.BOS.Host
 			}
 			HostOutput.Write("form shown: " + parameter.FormId + " {" + string.Join(", ", shown.Select(p => p.Key + "=" + HostView.FormatValue(p.Value))) + "}");
 			if (FormRegistry.GetFormInfo(parameter.FormId) == null) return;
-			OpenView(parent, parameter, callback, parent.Context);
+			HostView view = OpenView(parent, parameter, callback, parent.Context);
+			string tab = parameter.OpenStyle.ShowType == ShowType.InContainer ? parameter.OpenStyle.TagetKey : null;
+			if (string.IsNullOrEmpty(tab)) return;
+			_inTabs[view] = tab;
+			parent.GetControl<Core.DynamicForm.PlugIn.ControlModel.TabControl>(tab).SelectedIndex = _inTabs.Count(t => t.Key.Parent == parent && t.Value == tab && !t.Key.Closed) - 1;
 		}
 
 		private static HostView OpenView(HostView parent, DynamicFormShowParameter parameter, Action<FormResult> callback, Context context)
 		{
 			FormInfo info = FormRegistry.GetFormInfo(parameter.FormId);
 			if (info == null) throw new InvalidOperationException("stand-in: no form file for " + parameter.FormId);
-			DynamicFormOpenParameter open = info.Kind == "list" ? new ListOpenParameter(parameter.FormId, parameter.PageId) { Context = context, ListFormMetaData = info.Metadata } : new DynamicFormOpenParameter(parameter.FormId, parameter.PageId);
+			// a list parameter opens the list of a bill form too
+			DynamicFormOpenParameter open = info.Kind == "list" || parameter is ListShowParameter ? new ListOpenParameter(parameter.FormId, parameter.PageId) { Context = context, ListFormMetaData = info.Metadata } : new DynamicFormOpenParameter(parameter.FormId, parameter.PageId);
 			open.ParentPageId = parent == null ? null : parent.PageId;
 			open.FormMetaData = info.Metadata;
 			open.SubSystemId = info.Metadata.SubSystemId;
@@ -116,7 +126,7 @@ namespace Kingdee.BOS.Host
 			ListShowParameter list = parameter as ListShowParameter;
 			ListOpenParameter listOpen = open as ListOpenParameter;
 			if (list != null && listOpen != null) listOpen.IsLookUp = list.IsLookUp;
-			HostView view = info.Kind == "list" ? new HostListView(info, listOpen, context, parent) : new HostView(info, open, context, parent);
+			HostView view = listOpen != null ? new HostListView(info, listOpen, context, parent) : new HostView(info, open, context, parent);
 			if (list != null && view is HostListView) ((HostListView)view).ExtraFilter = (list.ListFilterParameter as ListRegularFilterParameter)?.Filter;
 			view.SetCloseCallback(callback);
 			_views.Add(view);
@@ -167,7 +177,9 @@ namespace Kingdee.BOS.Host
 			Func<HostView, object[], FormOperationResult> service;
 			FormOperationResult result = OperationServices.TryGetValue(operation.Operation ?? key, out service) ? service(view, before.Ids ?? ids) : FormSupport.SetColumns(view, key, before.Ids ?? ids);
 			HostOutput.Write("operation: " + key + " [" + string.Join(", ", (before.Ids ?? ids).Select(HostView.FormatValue)) + "] " + (result.IsSuccess ? "done" : "failed"));
+			foreach (ValidationErrorInfo error in before.Result.ValidationErrors) HostOutput.Write("validation: " + error.Title + " " + error.Message);
 			view.Raise(p => p.AfterDoOperation(new AfterDoOperationEventArgs(operation, result, result.IsSuccess)));
+			foreach (OperateResult line in result.OperateResult) HostOutput.Write("result: " + line.Name + " " + line.Message + " (" + (line.SuccessStatus ? "success" : "failure") + ")");
 		}
 
 		private static FormOperationResult SaveService(HostView view, object[] ids)
@@ -181,10 +193,9 @@ namespace Kingdee.BOS.Host
 
 		private static FormOperationResult DeleteService(HostView view, object[] ids)
 		{
-			string table = FormSupport.HeadTable(view.BusinessInfo);
 			foreach (object id in ids)
 			{
-				HostDatabase.Execute("DELETE FROM " + table + " WHERE " + FormSupport.PkColumn(view.BusinessInfo) + " = @id", new[] { new SqlParam("@id", ServiceHelper.KDDbType.String, Convert.ToString(id, CultureInfo.InvariantCulture)) });
+				HostOrm.Delete(view.BusinessInfo, Convert.ToString(id, CultureInfo.InvariantCulture));
 			}
 			view.Refresh();
 			return new FormOperationResult();
@@ -210,6 +221,16 @@ namespace Kingdee.BOS.Host
 		public static void BarItemClick(string key)
 		{
 			HostView view = Need();
+			if (!view.GetMainBarItem(key).Visible)
+			{
+				HostOutput.Write("bar item hidden: " + key);
+				return;
+			}
+			if (!view.GetMainBarItem(key).Enabled)
+			{
+				HostOutput.Write("bar item disabled: " + key);
+				return;
+			}
 			BarItemClickEventArgs e = new BarItemClickEventArgs(key);
 			view.Raise(p => p.BarItemClick(e));
 			if (!e.Cancel)
@@ -238,6 +259,9 @@ namespace Kingdee.BOS.Host
 		public static void SetValue(string key, string text, int row = -1)
 		{
 			HostView view = Need();
+			// a combo whose items a plug-in supplied takes only one of them
+			Core.DynamicForm.PlugIn.ControlModel.PrivateComboFieldEditor combo = view.Controls.OfType<Core.DynamicForm.PlugIn.ControlModel.PrivateComboFieldEditor>().FirstOrDefault(c => string.Equals(c.Key, key, StringComparison.OrdinalIgnoreCase));
+			if (combo != null && combo.ComboItems.Count > 0 && !combo.ComboItems.Any(i => i.Value == (text ?? string.Empty))) throw new InvalidOperationException("not an item of " + key + ": " + text);
 			if (row >= 0) view.Model.SetValue(key, text, row);
 			else view.Model.SetValue(key, text);
 			AfterAction(view);
@@ -265,13 +289,15 @@ namespace Kingdee.BOS.Host
 			list.Query();
 		}
 
-		/// <summary>The user chooses a row of the lookup: the field gets it, then AfterF7Select.</summary>
+		/// <summary>The user chooses a row of the lookup (with its name): AfterF7Select, then the field gets it unless cancelled.</summary>
 		public static void Pick(string key, string id)
 		{
 			HostView view = Need();
-			view.Model.SetValue(key, id);
-			ListSelectedRowCollection rows = new ListSelectedRowCollection { new ListSelectedRow(id, null, 0, null) };
-			view.Raise(p => p.AfterF7Select(new AfterF7SelectEventArgs(key, rows)));
+			DynamicObject picked = view.BusinessInfo.GetField(key) is BaseDataField field ? HostOrm.LoadReference(field, id) : null;
+			ListSelectedRowCollection rows = new ListSelectedRowCollection { new ListSelectedRow(id, null, 0, null) { Name = picked != null && picked.Contains("Name") ? Convert.ToString(picked["Name"], CultureInfo.InvariantCulture) : null } };
+			AfterF7SelectEventArgs e = new AfterF7SelectEventArgs(key, rows);
+			view.Raise(p => p.AfterF7Select(e));
+			if (!e.Cancel) view.Model.SetValue(key, id);
 			AfterAction(view);
 		}
 
@@ -307,6 +333,7 @@ namespace Kingdee.BOS.Host
 		{
 			HostView view = Need();
 			TreeNodeArgs e = new TreeNodeArgs(nodeId);
+			view.HostModel.CurrGroupParentId = nodeId;
 			if (doubleClick) view.Raise(p => p.TreeNodeDoubleClick(e));
 			else view.Raise(p => p.TreeNodeClick(e));
 			view.Raise(p => p.GetTreeViewData(e));
@@ -387,10 +414,10 @@ namespace Kingdee.BOS.Host
 			return HostOrm.KeyColumn(info, HostOrm.Head(info));
 		}
 
-		/// <summary>The list's columns: the head fields that have a column.</summary>
+		/// <summary>The list's columns: the fields of the head and its sub heads that have a column.</summary>
 		public static List<Field> ShownFields(Core.Metadata.BusinessInfo info)
 		{
-			return HostOrm.Head(info).Fields.Where(f => !string.IsNullOrEmpty(f.FieldName)).ToList();
+			return info.Entrys.Where(e => e == HostOrm.Head(info) || e is Core.Metadata.EntityElement.SubHeadEntity).SelectMany(e => e.Fields).Where(f => !string.IsNullOrEmpty(f.FieldName)).ToList();
 		}
 
 		public static string BarItemOperation(FormInfo info, string key)

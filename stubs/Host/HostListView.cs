@@ -65,16 +65,22 @@ namespace Kingdee.BOS.Host
 			if (!string.IsNullOrWhiteSpace(ExtraFilter)) filters.Add(ExtraFilter);
 			string treeFilter = HostModel.TreeViewFilterParameter.FilterString;
 			if (!string.IsNullOrWhiteSpace(treeFilter)) filters.Add(treeFilter);
+			string userColumn = (string)Info.Json["userColumn"];
+			if (!string.IsNullOrWhiteSpace(userColumn)) filters.Add(HostOrm.Quote(userColumn) + " = @currentUser");
 			string pk = FormSupport.PkColumn(BusinessInfo);
-			string sql = "SELECT * FROM " + table
+			string sql = "SELECT * FROM " + HostOrm.ListSource(BusinessInfo, string.Join(" ", filters))
 				+ (filters.Count == 0 ? string.Empty : " WHERE " + string.Join(" AND ", filters.Select(f => "(" + f + ")")))
-				+ " ORDER BY " + (string.IsNullOrWhiteSpace(e.SortString) ? pk : e.SortString);
+				+ " ORDER BY " + (string.IsNullOrWhiteSpace(e.SortString) ? pk : RefPaths(e.SortString, table));
 			List<Field> shown = FormSupport.ShownFields(BusinessInfo);
-			foreach (Dictionary<string, object> record in HostDatabase.Query(sql))
+			// a row's type has the shown fields' own properties; blank text reads as empty, as the ORM reads it
+			Orm.Metadata.DataEntity.DynamicObjectType rowType = new Orm.Metadata.DataEntity.DynamicObjectType(FormId);
+			foreach (Field field in shown) if (!rowType.Properties.Contains(field.DynamicProperty.Name)) rowType.Properties.Add(field.DynamicProperty);
+			foreach (Dictionary<string, object> record in HostDatabase.Query(sql, new[] { new SqlParam("@currentUser", ServiceHelper.KDDbType.Int64, Context.UserId) }))
 			{
-				DynamicObject obj = new DynamicObject(null);
+				DynamicObject obj = new DynamicObject(rowType);
 				foreach (KeyValuePair<string, object> column in record) obj[column.Key] = column.Value;
-				foreach (Field field in shown) obj[field.Key] = record.ContainsKey(field.FieldName) ? record[field.FieldName] : null;
+				foreach (Field field in shown) obj[field.Key] = !record.ContainsKey(field.FieldName) ? null : record[field.FieldName] is string text && text.Trim().Length == 0 ? "" : record[field.FieldName];
+				foreach (BaseDataField field in shown.OfType<BaseDataField>().Where(f => f.Key.Contains("."))) obj[field.Key] = RefText(field, obj[field.Key]);
 				Rows.Add(new ListRow(obj, Convert.ToString(record.ContainsKey(pk) ? record[pk] : null, CultureInfo.InvariantCulture)));
 			}
 			SelectedRowsInfo = new ListSelectedRowCollection(SelectedRowsInfo.Where(s => Rows.Any(r => r.PkId == s.PrimaryKeyValue)));
@@ -92,6 +98,27 @@ namespace Kingdee.BOS.Host
 				}
 				HostOutput.Write("row " + row.PkId + ": " + string.Join("; ", cells));
 			}
+		}
+
+		/// <summary>"FKey.FProp" (a property of a base data field's referenced row) as a subquery on the lookup form's table.</summary>
+		private string RefPaths(string sql, string table)
+		{
+			return System.Text.RegularExpressions.Regex.Replace(sql, @"\b(\w+)\.(\w+)\b", m =>
+			{
+				BaseDataField field = BusinessInfo.GetField(m.Groups[1].Value) as BaseDataField;
+				Core.Metadata.FormMetadata meta = field == null || field.LookUpObject == null ? null : FormRegistry.GetMetadata(field.LookUpObject.FormId);
+				Field refField = meta == null ? null : meta.BusinessInfo.GetField(m.Groups[2].Value);
+				if (refField == null || string.IsNullOrEmpty(refField.FieldName)) return m.Value;
+				return "(SELECT r." + refField.FieldName + " FROM " + FormSupport.HeadTable(meta.BusinessInfo) + " r WHERE r." + FormSupport.PkColumn(meta.BusinessInfo) + " = " + table + "." + field.FieldName + ")";
+			});
+		}
+
+		/// <summary>The cell of a base data field keyed "FKey.FProp": that property of the referenced row, as text.</summary>
+		private static string RefText(BaseDataField field, object id)
+		{
+			DynamicObject row = HostOrm.LoadReference(field, id);
+			Field prop = row == null ? null : FormRegistry.GetMetadata(field.LookUpObject.FormId).BusinessInfo.GetField(field.Key.Substring(field.Key.IndexOf('.') + 1));
+			return prop == null ? null : Convert.ToString(row[prop.PropertyName], CultureInfo.InvariantCulture);
 		}
 
 		/// <summary>The user selects the rows with these keys (the first has the focus).</summary>
@@ -118,6 +145,12 @@ namespace Kingdee.BOS.Host
 		{
 			ListRowDoubleClickArgs e = new ListRowDoubleClickArgs();
 			foreach (AbstractListPlugIn plugIn in ListPlugIns) plugIn.ListRowDoubleClick(e);
+			// a lookup list returns the chosen rows to the form that opened it
+			if (((ListOpenParameter)OpenParameter).IsLookUp && !Closed)
+			{
+				ReturnToParentWindow(SelectedRowsInfo);
+				Close();
+			}
 		}
 
 		internal override object[] OperationIds()

@@ -139,7 +139,7 @@ namespace Kingdee.BOS.Host
 			if (_initDepth == 0 && !Filling)
 			{
 				DataChanged = true;
-				View.RaiseDataChanged(new DataChangedEventArgs(field, key, stored));
+				View.RaiseDataChanged(new DataChangedEventArgs(field, key, baseData != null ? owner[field.PropertyName + "_Id"] : stored));
 			}
 		}
 

@@ -65,6 +65,7 @@ namespace Kingdee.BOS.Host
 			foreach (Field f in entity.Fields)
 			{
 				object value = FormRegistry.ConvertValue(f, f.DefValue == null ? null : f.DefValue.Value, null);
+				if (value == null && f is BaseDataField) obj[f.PropertyName + "_Id"] = " "; // the empty key, as Save stores it
 				if (value == null) continue;
 				obj[f.PropertyName] = value;
 				if (f is BaseDataField) obj[f.PropertyName + "_Id"] = value is DynamicObject d ? d[FormRegistry.GetPkProperty(d)] : null;
@@ -267,7 +268,7 @@ namespace Kingdee.BOS.Host
 			if (selected.Count == 0) selected = head.Fields.Where(f => !string.IsNullOrWhiteSpace(f.FieldName)).Select(f => f.Key).ToList();
 			string pkCol = info.GetForm().PkFieldName;
 			var fields = selected.Select(k => info.GetField(k.Split('.')[0])).ToList();
-			List<Entity> joins = JoinsFor(info, fields.Where(f => f != null).Select(f => f.Entity), (whereSql ?? "") + " " + (orderBy ?? ""));
+			List<Entity> joins = JoinsFor(info, fields.Where(f => f != null).Select(f => f.Entity), (whereSql ?? "") + " " + (orderBy ?? "") + " " + string.Join(" ", selected));
 			HashSet<string> names;
 			string view = View(info, joins, out names);
 			var cols = new List<string> { "v." + Quote(pkCol) };
@@ -300,6 +301,19 @@ namespace Kingdee.BOS.Host
 				result.Add(obj);
 			}
 			return result;
+		}
+
+		/// <summary>
+		/// The source of a list's query over the head table: the table itself, or, when the SQL names an
+		/// entity's key as "{entity key}_{key column}", the head joined to the entries the SQL names, under
+		/// the table's name. Sub heads (one row per bill, shown in lists) are always joined.
+		/// </summary>
+		public static string ListSource(BusinessInfo info, string sql)
+		{
+			Entity head = Head(info);
+			List<Entity> subHeads = info.Entrys.Where(e => e is SubHeadEntity).ToList();
+			if (subHeads.Count == 0 && !info.Entrys.Any(e => Names(e.Key + "_" + KeyColumn(info, e), sql ?? ""))) return head.TableName;
+			return "(" + View(info, JoinsFor(info, subHeads, sql)) + ") " + head.TableName;
 		}
 
 		/// <summary>The entries to join: those given, those whose key or field keys the SQL names, and their parents.</summary>
@@ -446,6 +460,14 @@ namespace Kingdee.BOS.Host
 					SaveChildren(info, child, row, key);
 				}
 			}
+		}
+
+		/// <summary>Deletes a bill: its head row and its entries' rows (with their sub entry rows).</summary>
+		public static void Delete(BusinessInfo info, object pk)
+		{
+			Entity head = Head(info);
+			foreach (Entity child in Children(info, head).Where(c => !string.IsNullOrWhiteSpace(c.TableName))) DeleteRows(info, child, pk);
+			HostDatabase.Execute("DELETE FROM " + Quote(head.TableName) + " WHERE " + Quote(info.GetForm().PkFieldName) + " = @pk", new[] { new SqlParam("@pk", KDDbType.String, pk) });
 		}
 
 		/// <summary>Deletes an entity's rows under one parent key, with their sub entry rows.</summary>

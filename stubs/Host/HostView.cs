@@ -86,8 +86,8 @@ namespace Kingdee.BOS.Host
 		/// <summary>The open events in the host's order.</summary>
 		internal virtual void OpenEvents()
 		{
+			HostModel.Filling = true; // before the data exists, values set raise no DataChanged
 			Raise(p => p.OnInitialize(new InitializeEventArgs(OpenParameter)));
-			HostModel.Filling = true;
 			bool existing = OpenParameter.PkValue != null && !string.IsNullOrWhiteSpace(Convert.ToString(OpenParameter.PkValue, CultureInfo.InvariantCulture));
 			if (existing) HostModel.Load(OpenParameter.PkValue);
 			HostModel.Filling = false;
@@ -102,6 +102,11 @@ namespace Kingdee.BOS.Host
 			}
 			Raise(p => p.BeforeBindData(EventArgs.Empty));
 			Raise(p => p.AfterBindData(EventArgs.Empty));
+			// the shown trees ask the plug-ins for their nodes
+			foreach (FormItem tree in Info.Controls.Where(c => string.Equals(c.Type, "treeview", StringComparison.OrdinalIgnoreCase)))
+			{
+				Raise(p => { List<Kingdee.BOS.Core.Metadata.TreeNode> nodes = p.GetTreeViewData(new TreeNodeArgs()); if (nodes != null) GetControl<TreeView>(tree.Key).SetNodes(null, nodes); });
+			}
 		}
 
 		internal void RaiseDataChanged(DataChangedEventArgs e)
@@ -133,6 +138,8 @@ namespace Kingdee.BOS.Host
 			else
 			{
 				created.Text = FormSupport.ControlCaption(Info, key);
+				FormItem item = Info.Controls.Concat(Info.BarItems).FirstOrDefault(i => string.Equals(i.Key, key, StringComparison.OrdinalIgnoreCase));
+				created.Visible = item == null || item.Json["visible"] == null || (bool)item.Json["visible"];
 			}
 			_controls[key] = created;
 			return created as T;
@@ -218,7 +225,6 @@ namespace Kingdee.BOS.Host
 
 		public void SetFormTitle(LocaleValue title)
 		{
-			LayoutInfo.FormAppearance.Caption = title;
 			HostOutput.Write("title: " + title);
 		}
 
@@ -321,7 +327,9 @@ namespace Kingdee.BOS.Host
 				return Convert.ToString(obj[FormRegistry.GetPkProperty(obj)], CultureInfo.InvariantCulture) + (name == null ? string.Empty : " " + FormatValue(name));
 			}
 			DynamicObjectCollection rows = value as DynamicObjectCollection;
+			if (value is ListSelectedRow selected) return selected.PrimaryKeyValue + (string.IsNullOrEmpty(selected.BillNo) ? string.Empty : " " + selected.BillNo);
 			if (rows != null) return "[" + rows.Count + " rows]";
+			if (value is Kingdee.BOS.JSON.JSONObject) return JsonConvert.SerializeObject(value);
 			if (value is string || value is LocaleValue) return value.ToString();
 			System.Collections.IEnumerable items = value as System.Collections.IEnumerable;
 			if (items != null && !(value is System.Collections.IDictionary)) return "[" + string.Join(", ", items.Cast<object>().Select(FormatValue)) + "]";

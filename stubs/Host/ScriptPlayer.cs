@@ -57,13 +57,22 @@ namespace Kingdee.BOS.Host
 					});
 					break;
 				case "open":
+				case "child":
 					Dictionary<string, string> ps = new Dictionary<string, string>();
 					foreach (string pair in a.Skip(1))
 					{
 						int eq = pair.IndexOf('=');
 						ps[eq < 0 ? pair : pair.Substring(0, eq)] = eq < 0 ? string.Empty : pair.Substring(eq + 1);
 					}
-					FormRuntime.Open(a[0], ps);
+					if (command == "open") FormRuntime.Open(a[0], ps);
+					else if (FormRuntime.Current == null) throw new InvalidOperationException("no form is open");
+					else
+					{
+						// a child of the current form, as the main console opens a menu's form in a tab
+						DynamicFormShowParameter child = new DynamicFormShowParameter { FormId = a[0] };
+						foreach (KeyValuePair<string, string> item in ps) child.CustomParams[item.Key] = item.Value;
+						FormRuntime.Current.ShowForm(child);
+					}
 					break;
 				case "edit":
 					FormRuntime.Edit(a[0], a[1]);
@@ -145,6 +154,7 @@ namespace Kingdee.BOS.Host
 					}
 				}
 			}
+			foreach (KeyValuePair<string, object> item in view.Session) HostOutput.Write("session " + item.Key + "=" + HostView.FormatValue(item.Value));
 			foreach (Control control in view.Controls)
 			{
 				StringBuilder state = new StringBuilder("control " + control.Key + ":");
@@ -154,8 +164,11 @@ namespace Kingdee.BOS.Host
 				if (control.Value != null) state.Append(" value=" + HostView.FormatValue(control.Value));
 				ComboFieldEditor combo = control as ComboFieldEditor;
 				if (combo != null && combo.ComboItems.Count > 0) state.Append(" items=" + string.Join(",", combo.ComboItems.Select(i => i.Value + ":" + i.Caption)));
+				PrivateComboFieldEditor privateCombo = control as PrivateComboFieldEditor;
+				if (privateCombo != null && privateCombo.ComboItems.Count > 0) state.Append(" items=" + string.Join(",", privateCombo.ComboItems.Select(i => i.Value + ":" + i.Caption)));
 				TreeView tree = control as TreeView;
 				if (tree != null && tree.RootNode != null) state.Append(" tree=" + Tree(tree.RootNode));
+				if (tree != null) foreach (TreeNode node in tree.RefreshedNodes.Values) state.Append(" node " + Tree(node));
 				ChartControl chart = control as ChartControl;
 				if (chart != null) foreach (KDChartSeries series in chart.Series) state.Append(" series " + series.Name + "=" + string.Join(",", series.Points.Select(p => HostView.FormatValue(p.XValue ?? p.XText) + ":" + HostView.FormatValue(p.YValue))));
 				EntryGrid grid = control as EntryGrid;
@@ -165,6 +178,8 @@ namespace Kingdee.BOS.Host
 					foreach (GridCellColor color in grid.ForeColors) state.Append(" color " + color.Key + "[" + color.Row + "]=" + color.Color);
 				}
 				HostOutput.Write(state.ToString());
+				// the nodes a plug-in gave a tree (its data, a search result) and the selected node, on a line of their own
+				if (tree != null && (tree.Nodes.Count > 0 || tree.SelectedNodeId != null)) HostOutput.Write("tree " + control.Key + ": nodes=" + string.Join(" ", tree.Nodes.Select(Tree)) + (tree.SelectedNodeId == null ? string.Empty : " selected=" + tree.SelectedNodeId));
 			}
 		}
 
