@@ -57,21 +57,19 @@ namespace Kingdee.BOS.ServiceHelper
 		}
 
 		/// <summary>
-		/// Stores the rule under its id (a rule saved before under another id, its OldId, moves to the new
-		/// one with its setting row and log); a new rule gets an empty setting row. Appends a log entry.
+		/// Stores the rule under its id: a rule stored before (under its OldId) is updated, and moves to a new
+		/// id with its setting row and log; a new rule gets an empty setting row. An id another rule has is
+		/// refused. Appends a log entry with the option's "EditType".
 		/// </summary>
 		public static void Save(Context ctx, WriteBackRuleMetadata rule, OperateOption option = null)
 		{
-			string oldId = string.IsNullOrWhiteSpace(rule.OldId) ? rule.Id : rule.OldId;
-			bool exists = HostDatabase.ExecuteScalar("SELECT 1 FROM T_BF_WRITEBACKRULE WHERE FID = @old", new[] { new SqlParam("@old", KDDbType.String, oldId) }) != null;
-			if (oldId != rule.Id && HostDatabase.ExecuteScalar("SELECT 1 FROM T_BF_WRITEBACKRULE WHERE FID = @id", new[] { Id(rule.Id) }) != null)
-			{
-				throw new KDException(string.Format("反写规则[{0}]已存在。", rule.Id));
-			}
+			Func<string, bool> stored = id => HostDatabase.ExecuteScalar("SELECT 1 FROM T_BF_WRITEBACKRULE WHERE FID = @id", new[] { Id(id) }) != null;
+			bool exists = !string.IsNullOrWhiteSpace(rule.OldId) && stored(rule.OldId);
+			if (rule.Id != rule.OldId && stored(rule.Id)) throw new KDException(string.Format("反写规则[{0}]已存在。", rule.Id));
 			string xml = Xml.SerializeToString(rule);
 			SqlParam[] ps =
 			{
-				Id(rule.Id), new SqlParam("@old", KDDbType.String, oldId), new SqlParam("@name", KDDbType.String, (string)rule.Name),
+				Id(rule.Id), new SqlParam("@old", KDDbType.String, rule.OldId), new SqlParam("@name", KDDbType.String, (string)rule.Name),
 				new SqlParam("@target", KDDbType.String, rule.TargetFormId), new SqlParam("@source", KDDbType.String, rule.SourceFormId),
 				new SqlParam("@forbid", KDDbType.String, rule.ForbidStatus), new SqlParam("@package", KDDbType.String, rule.PackageId),
 				new SqlParam("@isv", KDDbType.String, rule.ISV == null ? null : rule.ISV.Name), new SqlParam("@xml", KDDbType.String, xml),

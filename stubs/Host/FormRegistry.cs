@@ -348,6 +348,7 @@ namespace Kingdee.BOS.Host
 			field.Name = new LocaleValue((string)j["name"] ?? key);
 			field.FieldName = j["column"] != null ? (string)j["column"] : hasTable ? key.ToUpperInvariant() : "";
 			field.PropertyName = (string)j["property"];
+			field.AllowCopy = (bool?)j["allowCopy"] ?? false;
 			if (j["default"] != null) field.DefValue = new FieldDefValue(((JValue)j["default"]).Value);
 			if (field is BaseDataField bd) bd.LookUpObject = new LookUpObject { FormId = (string)j["lookup"] };
 			int seq = 0;

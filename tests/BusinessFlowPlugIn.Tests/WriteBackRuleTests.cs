@@ -22,6 +22,7 @@ namespace BusinessFlowPlugIn.Tests
 				""entries"": [ { ""key"": ""FEntity"", ""name"": ""明细"", ""table"": ""T_WT_OSE"", ""fields"": [ { ""key"": ""FRealQty"", ""type"": ""decimal"", ""name"": ""实发数量"" }, { ""key"": ""FPrice"", ""type"": ""decimal"", ""name"": ""单价"" }, { ""key"": ""FQty"", ""type"": ""decimal"", ""name"": ""数量"" } ],
 					""subEntries"": [ { ""key"": ""FEntity_Link"", ""link"": true, ""table"": ""T_WT_OSE_LK"" } ] },
 					{ ""key"": ""FSerial"", ""name"": ""序列号"", ""table"": ""T_WT_OSS"", ""fields"": [ { ""key"": ""FSerialQty"", ""type"": ""decimal"", ""name"": ""序列号数量"" } ] } ] }",
+			@"{ ""id"": ""WT_Receivable"", ""name"": ""应收单"", ""kind"": ""bill"", ""subsystem"": ""AR"", ""table"": ""T_WT_AR"" }",
 			@"{ ""id"": ""WT_Return"", ""name"": ""退货单"", ""kind"": ""bill"", ""subsystem"": ""STK"", ""table"": ""T_WT_RT"", ""entries"": [ { ""key"": ""FEntity"", ""table"": ""T_WT_RTE"", ""fields"": [ { ""key"": ""FQty"", ""type"": ""decimal"", ""name"": ""退货数量"" } ] } ] }"
 		};
 
@@ -39,16 +40,15 @@ namespace BusinessFlowPlugIn.Tests
 			Start.Reset();
 			Start.Play("sql INSERT INTO T_META_TOPCLASS (FID, FNAME, FSEQ) VALUES ('SCM', '供应链', 1), ('FIN', '财务会计', 2), ('HR', '人力资源', 3)",
 				"sql INSERT INTO T_META_SUBSYSTEM (FID, FNAME, FTOPCLASSID, FSEQ) VALUES ('SAL', '销售管理', 'SCM', 1), ('STK', '库存管理', 'SCM', 2), ('AR', '应收款管理', 'FIN', 3)",
-				"sql INSERT INTO T_META_OBJECTTYPE (FID, FNAME, FSUBSYSID) VALUES ('AR_Receivable', '应收单', 'AR')",
 				"sql INSERT INTO T_BF_WRITEBACKRULE (FID, FNAME, FTARGETFORMID, FSOURCEFORMID, FFORBIDSTATUS, FPACKAGEID, FSYSSTATUS) VALUES ('WB01', '出库反写订单', 'WT_OutStock', 'WT_SaleOrder', 'A', NULL, '0'),"
-					+ " ('WB02', '应收反写出库', 'AR_Receivable', 'WT_OutStock', 'A', 'PKG001', '1'), ('WB03', '退货反写出库', 'WT_Return', 'WT_OutStock', 'A', NULL, '0')",
+					+ " ('WB02', '应收反写出库', 'WT_Receivable', 'WT_OutStock', 'A', 'PKG001', '1'), ('WB03', '退货反写出库', 'WT_Return', 'WT_OutStock', 'A', NULL, '0')",
 				"sql INSERT INTO T_BF_WRITEBACKRULESETTING (FID, FSEQ, FREMARK, FWBNETWORKCTRLTYPE) VALUES ('WB01', 1, '订单出库', '1'), ('WB02', 1, '标准规则', '2')");
 		}
 
-		/// <summary>The designer opened from the list on a new rule, filled in until it can be saved.</summary>
+		/// <summary>The designer opened from the list on a new rule (the user may create rules), filled in until it can be saved.</summary>
 		private static List<string> NewRule(string key)
 		{
-			return Start.Play("grant BOS_BFWriteBack " + New, "open BOS_BFWriteBack", "bar tbNew", "set FKey " + key, "set FName 出库反写订单数量", "set FTargetFormId WT_OutStock", "set FSourceFormId WT_SaleOrder",
+			return Start.Play("open BOS_BFWriteBack", "bar tbNew", "set FKey " + key, "set FName 出库反写订单数量", "set FTargetFormId WT_OutStock", "set FSourceFormId WT_SaleOrder",
 				"f7 FFormula", "event ExpressionChanged FQty*FPrice", "bar tbOK", "f7 FSourceCommitFieldKey", "event ExpressionChanged FStockOutQty", "bar tbOK");
 		}
 
@@ -109,8 +109,9 @@ namespace BusinessFlowPlugIn.Tests
 			List<string> lines = Start.Play("open BOS_BFWriteBack", "select WB02 WB03", "bar tbDelete");
 			Assert.Contains("message(Error): 规则[应收反写出库]为内置数据，不能删除。 [删除失败]", lines);
 			Assert.Contains("operation cancelled: Delete", lines);
-			Assert.Equal(new[] { "WB01", "WB02" }, Rows(Start.Play("select WB01", "bar tbDelete", "select WB03", "bar tbDelete").Skip(3).ToList()));
-			Assert.Equal("0", Scalar("SELECT count(1) FROM T_BF_WRITEBACKRULESETTING WHERE FID = 'WB01'"));
+			Assert.Contains("operation: Delete [WB01] done", Start.Play("select WB01", "bar tbDelete"));
+			Assert.Equal("WB02,WB03", Scalar("SELECT group_concat(FID) FROM T_BF_WRITEBACKRULE"));
+			Assert.Equal("WB02", Scalar("SELECT group_concat(FID) FROM T_BF_WRITEBACKRULESETTING"));
 		}
 
 		[Fact]
@@ -150,6 +151,7 @@ namespace BusinessFlowPlugIn.Tests
 		public void HistoryListsTheSavesShowsOneAndDiffsTwo()
 		{
 			Seed();
+			Start.Play("grant BOS_BFWriteBack " + New);
 			NewRule("WB10");
 			Start.Play("bar tbSave", "grant BOS_BFWriteBack " + View, "select WB10", "bar tbView", "set FWriteBackType Lessen", "bar tbSave");
 			Assert.Contains("message(Warning): 每次只能查询一条反写规则的修改记录。", Start.Play("select WB01 WB10", "bar tbHisVersion"));
@@ -237,6 +239,7 @@ namespace BusinessFlowPlugIn.Tests
 		public void FieldEditsRegenerateTheDescriptionsAndStatusLists()
 		{
 			Seed();
+			Start.Play("grant BOS_BFWriteBack " + New);
 			NewRule("WB10");
 			List<string> lines = Start.Play("set FWriteBackType Cover", "set FExcessCheckType SelectCheckTypeByCondition", "set FExcessSelectTrue Warning", "set FEntityCloseFieldKey FRowClose", "set FEntityCloseFieldSuccesStatus B", "show");
 			Assert.Contains(lines, l => l.StartsWith("value FRemarks2=[ 销售出库单 ] 在 [ 保存 ] 时，") && l.Contains("[ 覆盖 ] 到 [ 销售订单.累计出库数量 ]") && l.EndsWith("反写回退值为 [ 不处理 ]；"));
@@ -253,7 +256,7 @@ namespace BusinessFlowPlugIn.Tests
 		{
 			Seed();
 			Assert.Contains("message(Error): 反写值计算公式不能为空。", Start.Play("grant BOS_BFWriteBack " + New, "open BOS_BFWriteBack", "bar tbNew", "bar tbSave"));
-			Start.Play("close", "answer no", "grant BOS_BFWriteBack " + Manage);
+			Start.Play("grant BOS_BFWriteBack " + Manage);
 			NewRule("WB10");
 			string[][] faults =
 			{
@@ -281,8 +284,9 @@ namespace BusinessFlowPlugIn.Tests
 		public void CloseWithUnsavedChangesAsksYesNoCancel()
 		{
 			Seed();
+			Start.Play("grant BOS_BFWriteBack " + New);
 			NewRule("WB10");
-			List<string> lines = Start.Play("close", "answer cancel", "set FFormula \"\"", "close", "answer yes");
+			List<string> lines = Start.Play("close", "answer cancel", "set FExcessCheckType Forbid", "close", "answer yes");
 			Assert.Equal(2, lines.Count(l => l == "message(Notice, YesNoCancel): 内容已经修改，是否保存？"));
 			Assert.DoesNotContain(lines, l => l.StartsWith("close:"));
 			Assert.Contains("close: BOS_BFDesignWriteBack", Start.Play("close", "answer no"));
@@ -297,6 +301,7 @@ namespace BusinessFlowPlugIn.Tests
 		public void HistoryButtonShowsTheRulesLog()
 		{
 			Seed();
+			Start.Play("grant BOS_BFWriteBack " + New);
 			NewRule("WB10");
 			Assert.Contains("message(Notice): 没有修改记录", Start.Play("bar tbHisVersion", "close", "bar tbSave"));
 			List<string> lines = Start.Play("select WB10", "bar tbView", "bar tbHisVersion", "show");
