@@ -345,9 +345,13 @@ namespace Kingdee.BOS.Core.Metadata
 		{
 			QueryBuilderParemeter para = new QueryBuilderParemeter();
 			List<long> idList = ids == null ? new List<long>() : ids.ToList();
+			for (int i = 0; i < idList.Count; i++)
+			{
+				para.SqlParams.Add(new SqlParam("@pk" + i, Kingdee.BOS.ServiceHelper.KDDbType.Int64, idList[i]));
+			}
 			para.FilterClauseWihtKey = idList.Count == 0
 				? " 1 = 0 "
-				: string.Format(" {0} IN ({1}) ", pkFieldName, string.Join(",", idList));
+				: string.Format(" {0} IN ({1}) ", pkFieldName, string.Join(",", para.SqlParams.Select(p => p.Name)));
 			if (columns != null)
 			{
 				foreach (string column in columns)

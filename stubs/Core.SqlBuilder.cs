@@ -11,5 +11,8 @@ namespace Kingdee.BOS.Core.SqlBuilder
 		public BusinessInfo BusinessInfo { get; set; }
 		public List<SelectorItemInfo> SelectItems { get; set; } = new List<SelectorItemInfo>();
 		public string FilterClauseWihtKey { get; set; }
+
+		/// <summary>The values the filter names as parameters.</summary>
+		internal List<SqlParam> SqlParams { get; } = new List<SqlParam>();
 	}
 }

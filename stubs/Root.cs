@@ -12,12 +12,12 @@ namespace Kingdee.BOS
 	public class Context
 	{
 		public long UserId { get; set; } = 100001;
-		public string UserName { get; set; } = "demo";
+		public string UserName { get; set; }
 		public string UserToken { get; set; } = Guid.NewGuid().ToString("N");
 		public CultureInfo UserLocale { get; set; } = new CultureInfo(2052);
 		public ClientType ClientType { get; set; } = ClientType.HTML;
 		public DatabaseType DatabaseType { get; set; } = DatabaseType.MsSqlServer;
-		public string ServerUrl { get; set; } = "http://localhost/k3cloud/";
+		public string ServerUrl { get; set; }
 		public bool StandardEdition { get; set; }
 
 		public bool IsStandardEdition()

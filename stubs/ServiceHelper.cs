@@ -42,7 +42,7 @@ namespace Kingdee.BOS.ServiceHelper
 			BusinessInfo info = queryParameter.BusinessInfo ?? FormRegistry.FindBusinessInfo(type)
 				?? (string.IsNullOrEmpty(queryParameter.FormId) ? null : Metadata(queryParameter.FormId).BusinessInfo);
 			if (info == null) throw new InvalidOperationException("stand-in: no form metadata for data type " + type.Name);
-			return HostOrm.Load(info, queryParameter.FilterClauseWihtKey);
+			return HostOrm.Load(info, queryParameter.FilterClauseWihtKey, queryParameter.SqlParams);
 		}
 
 		/// <summary>Objects by key: a form's bills (the type of a registered form's head, or named after a form), or rows of a business-flow table type.</summary>
@@ -298,7 +298,7 @@ namespace Kingdee.BOS.ServiceHelper
 		public static DynamicObjectCollection GetDynamicObjectCollection(Context ctx, QueryBuilderParemeter queryParameter, List<SqlParam> paramList = null)
 		{
 			BusinessInfo info = queryParameter.BusinessInfo ?? BusinessDataServiceHelper.Metadata(queryParameter.FormId).BusinessInfo;
-			return HostOrm.Query(info, queryParameter.SelectItems == null ? null : queryParameter.SelectItems.Select(s => s.Key), queryParameter.FilterClauseWihtKey, paramList);
+			return HostOrm.Query(info, queryParameter.SelectItems == null ? null : queryParameter.SelectItems.Select(s => s.Key), queryParameter.FilterClauseWihtKey, (paramList ?? new List<SqlParam>()).Concat(queryParameter.SqlParams).ToList());
 		}
 	}
 }

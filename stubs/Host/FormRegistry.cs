@@ -91,7 +91,7 @@ namespace Kingdee.BOS.Host
 	}
 
 	/// <summary>
-	/// Reads the form files (FORMS.md) of every <c>Forms</c> folder next to a loaded assembly and of the
+	/// Reads the form files (their format: README, "Forms") of every <c>Forms</c> folder next to a loaded assembly and of the
 	/// folders given to <see cref="AddFolder"/>, builds their metadata and lists each form in
 	/// T_META_OBJECTTYPE (again whenever the database's tables are created). A later file with the
 	/// same id replaces the earlier one.

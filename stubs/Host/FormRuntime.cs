@@ -213,6 +213,7 @@ namespace Kingdee.BOS.Host
 		public static void ButtonClick(string key)
 		{
 			HostView view = Need();
+			if (view.Blocked(key)) return;
 			ButtonClickEventArgs e = new ButtonClickEventArgs(key);
 			view.Raise(p => p.ButtonClick(e));
 			AfterAction(view);
@@ -245,6 +246,7 @@ namespace Kingdee.BOS.Host
 		public static void EntryBarItemClick(string key)
 		{
 			HostView view = Need();
+			if (view.Blocked(key)) return;
 			view.Raise(p => p.EntryBarItemClick(new BarItemClickEventArgs(key)));
 			AfterAction(view);
 		}
@@ -259,9 +261,12 @@ namespace Kingdee.BOS.Host
 		public static void SetValue(string key, string text, int row = -1)
 		{
 			HostView view = Need();
+			if (view.Blocked(key)) return;
 			// a combo whose items a plug-in supplied takes only one of them
 			Core.DynamicForm.PlugIn.ControlModel.PrivateComboFieldEditor combo = view.Controls.OfType<Core.DynamicForm.PlugIn.ControlModel.PrivateComboFieldEditor>().FirstOrDefault(c => string.Equals(c.Key, key, StringComparison.OrdinalIgnoreCase));
 			if (combo != null && combo.ComboItems.Count > 0 && !combo.ComboItems.Any(i => i.Value == (text ?? string.Empty))) throw new InvalidOperationException("not an item of " + key + ": " + text);
+			Core.DynamicForm.PlugIn.ControlModel.ComboFieldEditor items = view.Controls.OfType<Core.DynamicForm.PlugIn.ControlModel.ComboFieldEditor>().FirstOrDefault(c => string.Equals(c.Key, key, StringComparison.OrdinalIgnoreCase));
+			if (items != null && items.ComboItems.Count > 0 && !items.ComboItems.Any(i => i.Value == (text ?? string.Empty))) throw new InvalidOperationException("not an item of " + key + ": " + text);
 			if (row >= 0) view.Model.SetValue(key, text, row);
 			else view.Model.SetValue(key, text);
 			AfterAction(view);
@@ -271,10 +276,12 @@ namespace Kingdee.BOS.Host
 		public static void F7(string key)
 		{
 			HostView view = Need();
+			if (view.Blocked(key)) return;
 			BeforeF7SelectEventArgs e = new BeforeF7SelectEventArgs(key);
 			view.Raise(p => p.BeforeF7Select(e));
 			if (e.Cancel)
 			{
+				view.LookupRows[key] = null;
 				HostOutput.Write("f7 cancelled: " + key);
 				return;
 			}
@@ -287,12 +294,16 @@ namespace Kingdee.BOS.Host
 			HostListView list = new HostListView(info, new ListOpenParameter(lookup, Guid.NewGuid().ToString()) { IsLookUp = true, FormMetaData = info.Metadata }, view.Context, view);
 			list.ExtraFilter = filter;
 			list.Query();
+			view.LookupRows[key] = list.Rows.Select(r => r.PkId).ToList();
 		}
 
 		/// <summary>The user chooses a row of the lookup (with its name): AfterF7Select, then the field gets it unless cancelled.</summary>
 		public static void Pick(string key, string id)
 		{
 			HostView view = Need();
+			List<string> listed;
+			if (view.Blocked(key)) return;
+			if (view.LookupRows.TryGetValue(key, out listed) && (listed == null || !listed.Contains(id))) throw new InvalidOperationException("not a row of the lookup of " + key + ": " + id);
 			DynamicObject picked = view.BusinessInfo.GetField(key) is BaseDataField field ? HostOrm.LoadReference(field, id) : null;
 			ListSelectedRowCollection rows = new ListSelectedRowCollection { new ListSelectedRow(id, null, 0, null) { Name = picked != null && picked.Contains("Name") ? Convert.ToString(picked["Name"], CultureInfo.InvariantCulture) : null } };
 			AfterF7SelectEventArgs e = new AfterF7SelectEventArgs(key, rows);

@@ -455,14 +455,13 @@ namespace Kingdee.BOS.Host
 
 		private static readonly RegexOptions Ri = RegexOptions.IgnoreCase | RegexOptions.CultureInvariant;
 		private static readonly Regex SelectInto = new Regex(@"\bselect\s+\*\s+into\s+([\w\.\[\]""#]+)\s+from\b", Ri);
-		private static readonly Regex SelectTop = new Regex(@"\bselect(\s+distinct)?\s+top\s*(?:\(\s*(\d+)\s*\)|(\d+))\s", Ri);
-		private static readonly Regex GetDate = new Regex(@"\bgetdate\s*\(\s*\)", Ri);
+		private static readonly Regex SelectTop = new Regex(@"\bselect\s+top\s+(\d+)\s", Ri);
+		private static readonly Regex GetDate = new Regex(@"^getdate\s*\(\s*\)$", Ri);
 
 		/// <summary>
-		/// Rewrites the dialect pieces SQLite lacks, and nothing else: <c>SELECT [DISTINCT] TOP n</c>
-		/// -> <c>... LIMIT n</c>; <c>to_char(x,'yyyy-mm-dd')</c> -> <c>strftime('%Y-%m-%d', x)</c>;
-		/// <c>datediff(dd,a,b)</c> -> whole days from a to b; <c>GETDATE()</c> -> the local time as
-		/// text; <c>SELECT * INTO t FROM ...</c> -> <c>CREATE TABLE t AS SELECT * FROM ...</c>.
+		/// Rewrites the dialect pieces SQLite lacks, and nothing else: <c>SELECT TOP n</c> -> <c>... LIMIT n</c>;
+		/// <c>to_char(x,'yyyy-mm-dd')</c> -> <c>strftime('%Y-%m-%d', x)</c>; <c>datediff(dd,a,GETDATE())</c>
+		/// -> whole days from a to today; <c>SELECT * INTO t FROM ...</c> -> <c>CREATE TABLE t AS SELECT * FROM ...</c>.
 		/// </summary>
 		public static string RewriteSql(string sql)
 		{
@@ -473,56 +472,11 @@ namespace Kingdee.BOS.Host
 			sql = SelectInto.Replace(sql, m => $"CREATE TABLE {m.Groups[1].Value} AS SELECT * FROM");
 			sql = RewriteTop(sql);
 			sql = RewriteCalls(sql, "to_char", args =>
-				args.Count == 2 ? $"strftime({ToStrftimeFormat(args[1])}, {args[0]})" : null);
+				args.Count == 2 && args[1].Trim().ToLowerInvariant() == "'yyyy-mm-dd'" ? $"strftime('%Y-%m-%d', {args[0]})" : null);
 			sql = RewriteCalls(sql, "datediff", args =>
-			{
-				if (args.Count != 3)
-				{
-					return null;
-				}
-				string unit = args[0].Trim().ToLowerInvariant();
-				if (unit != "dd" && unit != "d" && unit != "day")
-				{
-					return null;
-				}
-				string to = GetDate.IsMatch(args[2].Trim()) && GetDate.Match(args[2].Trim()).Length == args[2].Trim().Length
-					? "date('now','localtime')" : $"date({args[2].Trim()})";
-				return $"CAST(julianday({to}) - julianday(date({args[1].Trim()})) AS INTEGER)";
-			});
-			sql = ReplaceOutsideLiterals(sql, GetDate, "datetime('now','localtime')");
+				args.Count == 3 && args[0].Trim().ToLowerInvariant() == "dd" && GetDate.IsMatch(args[2].Trim())
+					? $"CAST(julianday(date('now','localtime')) - julianday(date({args[1].Trim()})) AS INTEGER)" : null);
 			return sql;
-		}
-
-		private static string ToStrftimeFormat(string literal)
-		{
-			string f = literal.Trim();
-			if (f.Length < 2 || f[0] != '\'' || f[f.Length - 1] != '\'')
-			{
-				return literal;
-			}
-			f = f.Substring(1, f.Length - 2);
-			var sb = new StringBuilder();
-			int i = 0;
-			string[][] map =
-			{
-				new[] { "yyyy", "%Y" }, new[] { "hh24", "%H" }, new[] { "mm", "%m" }, new[] { "dd", "%d" },
-				new[] { "hh", "%H" }, new[] { "mi", "%M" }, new[] { "ss", "%S" }
-			};
-			while (i < f.Length)
-			{
-				string[] hit = map.FirstOrDefault(p => string.Compare(f, i, p[0], 0, p[0].Length, StringComparison.OrdinalIgnoreCase) == 0);
-				if (hit != null)
-				{
-					sb.Append(hit[1]);
-					i += hit[0].Length;
-				}
-				else
-				{
-					sb.Append(f[i]);
-					i++;
-				}
-			}
-			return "'" + sb + "'";
 		}
 
 		/// <summary>Marks the characters inside '...' string literals.</summary>
@@ -546,12 +500,6 @@ namespace Kingdee.BOS.Host
 				mask[i] = inside;
 			}
 			return mask;
-		}
-
-		private static string ReplaceOutsideLiterals(string sql, Regex regex, string replacement)
-		{
-			bool[] mask = LiteralMask(sql);
-			return regex.Replace(sql, m => mask[m.Index] ? m.Value : replacement);
 		}
 
 		/// <summary>
@@ -601,10 +549,9 @@ namespace Kingdee.BOS.Host
 			foreach (Match m in matches)
 			{
 				mask = LiteralMask(sql);
-				string n = m.Groups[2].Success ? m.Groups[2].Value : m.Groups[3].Value;
+				string n = m.Groups[1].Value;
 				int end = StatementEnd(sql, m.Index + m.Length, mask);
-				string replacedHead = "select" + m.Groups[1].Value + " ";
-				sql = sql.Substring(0, m.Index) + replacedHead
+				sql = sql.Substring(0, m.Index) + "select "
 					+ sql.Substring(m.Index + m.Length, end - (m.Index + m.Length)).TrimEnd()
 					+ " LIMIT " + n + sql.Substring(end);
 			}

@@ -128,6 +128,7 @@ namespace Kingdee.BOS.Host
 			foreach (string pk in pks)
 			{
 				int index = Rows.FindIndex(r => r.PkId == pk);
+				if (index < 0) throw new InvalidOperationException("not a shown row: " + pk);
 				ListSelectedRow row = new ListSelectedRow(pk, null, index, FormId);
 				if (index >= 0)
 				{

@@ -56,6 +56,18 @@ namespace Kingdee.BOS.Host
 		public IList<AbstractDynamicFormPlugIn> PlugIns { get { return _plugIns; } }
 		public IEnumerable<Control> Controls { get { return _controls.Values; } }
 
+		/// <summary>The rows the last F7 of each field listed (null: the plug-ins cancelled it).</summary>
+		public Dictionary<string, List<string>> LookupRows { get; } = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
+
+		/// <summary>Whether a plug-in hid or disabled the control, so the user cannot use it.</summary>
+		internal bool Blocked(string key)
+		{
+			Control control;
+			if (!_controls.TryGetValue(key, out control) || control.Visible && control.Enabled) return false;
+			HostOutput.Write((control.Visible ? "disabled: " : "hidden: ") + key);
+			return true;
+		}
+
 		internal void AttachPlugIns()
 		{
 			foreach (string className in Info.PlugIns)

@@ -82,7 +82,8 @@ namespace BusinessFlowPlugIn.Tests
 		[Fact]
 		public void ChangeVersionRefusesWhatItChecks()
 		{
-			List<string> lines = Fresh(Versions, "open BF_Instance", "bar tbChangeVersion", "select I7", "bar tbChangeVersion", "select I3", "bar tbChangeVersion",
+			List<string> lines = Fresh(Versions, "open BF_Instance", "bar tbChangeVersion", "select I2", "sql DELETE FROM T_BF_INSTANCE WHERE FINSTANCEID = 'I2'", "bar tbChangeVersion",
+				"select I1", "sql UPDATE T_BF_INSTANCE SET FFLOWID = ' ' WHERE FINSTANCEID = 'I1'", "bar tbChangeVersion",
 				"select I5", "bar tbChangeVersion", "select I4", "bar tbChangeVersion");
 			Assert.Equal(new[] { "请选择要切换新版本的业务流程实例！", "流程实例数据已经不存在！", "自由流程，不支持切换版本！", "流程实例已切换版本！", "历史流程图，已经不存在了，不能判断其是否有新版本！" },
 				lines.Where(l => l.StartsWith("message(Notice): ")).Select(l => l.Substring(17)));
@@ -108,11 +109,12 @@ namespace BusinessFlowPlugIn.Tests
 		[Fact]
 		public void ViewFlowChartPassesTheFlowsOfTheChosenInstances()
 		{
-			List<string> lines = Fresh(Versions, "open BF_Instance", "bar tbViewFlowChat", "select I9", "bar tbViewFlowChat", "select I3", "bar tbViewFlowChat", "select I1 I2 I3", "bar tbViewFlowChat", "show");
+			List<string> lines = Fresh(Versions, "open BF_Instance", "bar tbViewFlowChat", "select I4", "sql DELETE FROM T_BF_INSTANCE WHERE FINSTANCEID = 'I4'", "bar tbViewFlowChat",
+				"select I5", "sql UPDATE T_BF_INSTANCE SET FFLOWID = ' ' WHERE FINSTANCEID = 'I5'", "bar tbViewFlowChat", "select I1 I2 I5", "bar tbViewFlowChat", "show");
 			Assert.Equal(new[] { "请选择要查看流程图的业务流程实例！", "流程实例数据已经不存在！", "您选择的是自由流程的实例，没有对应业务流程图！" },
 				lines.Where(l => l.StartsWith("message(Notice): ")).Select(l => l.Substring(17)));
 			Assert.Contains("form shown: BOS_TrackResultForm {}", lines);
-			Assert.Contains(lines, l => l.StartsWith("session ViewBusinessFlowParameter={\"FlowIds\":[\"V1\"],\"Instances\":[{\"Id\":\"I1\"") && l.Contains("{\"Id\":\"I2\"") && !l.Contains("I3"));
+			Assert.Contains(lines, l => l.StartsWith("session ViewBusinessFlowParameter={\"FlowIds\":[\"V1\"],\"Instances\":[{\"Id\":\"I1\"") && l.Contains("{\"Id\":\"I2\"") && !l.Contains("I5"));
 		}
 
 		[Fact]

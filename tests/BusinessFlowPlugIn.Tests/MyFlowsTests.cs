@@ -59,7 +59,8 @@ namespace BusinessFlowPlugIn.Tests
 		public void AddFavouriteKeepsPublishedFlowsOnceForTheCurrentUser()
 		{
 			Seed();
-			List<string> lines = Play("open BOS_BFMyFlow", "select 9", "bar tbAddFavourite", "select 1 2", "bar tbAddFavourite", "bar tbAddFavourite");
+			Play("sql INSERT INTO T_BF_PUBLISHENTRY (FENTRYID, FID, FNAME, FENTRYFORMID, FBFVERSIONID, FBILLTYPEID) VALUES (9, 'PB9', '旧流程', 'MF_SaleOrder', 'V1', ' ')");
+			List<string> lines = Play("open BOS_BFMyFlow", "select 9", "sql DELETE FROM T_BF_PUBLISHENTRY WHERE FENTRYID = 9", "bar tbAddFavourite", "select 1 2", "bar tbAddFavourite", "bar tbAddFavourite");
 			Assert.Equal(new[] { "message(Notice): 添加收藏失败！", "message(Notice): 添加收藏成功！", "message(Notice): 添加收藏成功！" }, lines.Where(l => l.StartsWith("message")));
 			Assert.Contains("rows: 2", Play("open BOS_BFMyFavourite"));
 			Assert.Contains("rows: 0", Play("user 100002", "open BOS_BFMyFavourite"));
@@ -69,8 +70,8 @@ namespace BusinessFlowPlugIn.Tests
 		public void DelFavouriteRemovesOnlyTheUsersOwnAndRefreshesTheList()
 		{
 			Seed();
-			Play("sql INSERT INTO T_BF_FAVOURITE (FID, FUSERID, FFLOWID, FNAME, FENTRYFORMID, FBFVERSIONID) VALUES (7, 100001, 1, '销售流程', 'MF_SaleOrder', 'V1'), (8, 100002, 2, '采购流程', 'MF_PurOrder', 'V2')");
-			List<string> lines = Play("open BOS_BFMyFavourite", "select 8", "bar tbDelFavourite");
+			Play("sql INSERT INTO T_BF_FAVOURITE (FID, FUSERID, FFLOWID, FNAME, FENTRYFORMID, FBFVERSIONID) VALUES (7, 100001, 1, '销售流程', 'MF_SaleOrder', 'V1'), (8, 100002, 2, '采购流程', 'MF_PurOrder', 'V2'), (9, 100001, 2, '采购流程', 'MF_PurOrder', 'V2')");
+			List<string> lines = Play("open BOS_BFMyFavourite", "select 9", "sql DELETE FROM T_BF_FAVOURITE WHERE FID = 9", "bar tbDelFavourite");
 			Assert.Contains("message(Notice): 删除收藏失败！", lines);
 			lines = Play("select 7", "bar tbDelFavourite");
 			Assert.Equal(new[] { "rows: 0", "message(Notice): 删除收藏成功！" }, lines.Where(l => l.StartsWith("rows") || l.StartsWith("message")));
@@ -133,9 +134,12 @@ namespace BusinessFlowPlugIn.Tests
 		{
 			Seed();
 			var node = new NodeExtend { IsEntryNode = true, Node = new BillNodeElement { Id = "N1", FormId = "MF_SaleOrder", DisplayName = new LocaleValue("订单") } };
-			List<string> lines = Play("open BOS_BFDesignNode " + Input(node), "show", "set FFormId \"\"", "bar tbSave");
+			List<string> lines = Play("open BOS_BFDesignNode " + Input(node), "show", "set FFormId \"\"", "close");
 			Assert.Contains("control FFormId: disabled", lines);
 			Assert.Contains("control FBusinessFlowId: hidden", lines);
+			Assert.Contains("disabled: FFormId", lines);
+			node.IsEntryNode = false;
+			lines = Play("open BOS_BFDesignNode " + Input(node), "set FFormId \"\"", "bar tbSave");
 			Assert.Contains("message(Notice): 请选择节点单据。", lines);
 			Assert.DoesNotContain(lines, l => l.StartsWith("return"));
 			var saved = (BillNodeElement)Returned<NodeExtend>(Play("set FFormId MF_PurOrder", "set FIsTerminateBusiness true", "bar tbSave")).Node;

@@ -126,8 +126,8 @@ namespace BusinessFlowPlugIn.Tests
 		public void CancelThenUpgradeWithNothingToDoSaysSo()
 		{
 			Start.Reset();
-			List<string> lines = Start.Play("open kd_BusinessFlow_DataUpgrade", "click FbtnCancel", "show", "click FbtnUpgrade", "show");
-			Assert.Contains("control FUpgradeInfo: value=  已完成{0}%的数据升级，如需继续，可再次按升级按钮。", lines);
+			List<string> lines = Start.Play("open kd_BusinessFlow_DataUpgrade", "click FbtnCancel", "click FbtnUpgrade", "show");
+			Assert.Contains("disabled: FbtnCancel", lines);
 			Assert.Contains("control FUpgradeInfo: value=没有需要升级的数据！", lines);
 			Assert.Contains("control FUpgradeProgress: hidden value=0", lines);
 			Assert.Contains("control FbtnCancel: disabled text=取消", lines);

@@ -42,7 +42,8 @@ namespace BusinessFlowPlugIn.Tests
 				"sql INSERT INTO T_META_SUBSYSTEM (FID, FNAME, FTOPCLASSID, FSEQ) VALUES ('SAL', '销售管理', 'SCM', 1), ('STK', '库存管理', 'SCM', 2), ('AR', '应收款管理', 'FIN', 3)",
 				"sql INSERT INTO T_BF_WRITEBACKRULE (FID, FNAME, FTARGETFORMID, FSOURCEFORMID, FFORBIDSTATUS, FPACKAGEID, FSYSSTATUS) VALUES ('WB01', '出库反写订单', 'WT_OutStock', 'WT_SaleOrder', 'A', NULL, '0'),"
 					+ " ('WB02', '应收反写出库', 'WT_Receivable', 'WT_OutStock', 'A', 'PKG001', '1'), ('WB03', '退货反写出库', 'WT_Return', 'WT_OutStock', 'A', NULL, '0')",
-				"sql INSERT INTO T_BF_WRITEBACKRULESETTING (FID, FSEQ, FREMARK, FWBNETWORKCTRLTYPE) VALUES ('WB01', 1, '订单出库', '1'), ('WB02', 1, '标准规则', '2')");
+				"sql INSERT INTO T_BF_WRITEBACKRULESETTING (FID, FSEQ, FREMARK, FWBNETWORKCTRLTYPE) VALUES ('WB01', 1, '订单出库', '1'), ('WB02', 1, '标准规则', '2')",
+				"sql INSERT INTO T_SEC_USER (FUSERID, FNUMBER, FNAME) VALUES (100001, 'demo', 'demo')");
 		}
 
 		/// <summary>The designer opened from the list on a new rule (the user may create rules), filled in until it can be saved.</summary>
