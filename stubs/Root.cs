@@ -75,11 +75,6 @@ namespace Kingdee.BOS
 			}
 		}
 
-		public void Merger(string other, string separator, bool ignoreEmpty = false)
-		{
-			Merger(new LocaleValue(other), separator, ignoreEmpty);
-		}
-
 		public override string ToString()
 		{
 			return this[DefaultLCID] ?? string.Empty;

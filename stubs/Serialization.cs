@@ -25,7 +25,6 @@ namespace Kingdee.BOS.Serialization
 		public DcxmlSerializer(Type rootType, params Type[] knownTypes)
 		{
 			if (rootType == null) throw new ArgumentNullException("rootType");
-			RootType = rootType;
 			_knownTypes.Add(rootType);
 			if (knownTypes != null)
 			{
@@ -34,14 +33,6 @@ namespace Kingdee.BOS.Serialization
 					if (type != null && !_knownTypes.Contains(type)) _knownTypes.Add(type);
 				}
 			}
-		}
-
-		public Type RootType { get; private set; }
-
-		/// <summary>The root type and every other type the serializer knows.</summary>
-		public IList<Type> KnownTypes
-		{
-			get { return _knownTypes.AsReadOnly(); }
 		}
 
 		/// <summary>

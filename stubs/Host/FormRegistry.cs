@@ -105,15 +105,6 @@ namespace Kingdee.BOS.Host
 		private static readonly ConditionalWeakTable<DynamicObjectType, Entity> Types = new ConditionalWeakTable<DynamicObjectType, Entity>();
 		private static bool _started;
 
-		public static IEnumerable<string> FormIds
-		{
-			get
-			{
-				Scan();
-				lock (Sync) return Forms.Keys.ToList();
-			}
-		}
-
 		/// <summary>The metadata of a form, or null when no form file has this id.</summary>
 		public static FormMetadata GetMetadata(string formId)
 		{

@@ -136,10 +136,6 @@ namespace Kingdee.BOS.Host
 			return view;
 		}
 
-		internal static void Closed(HostView view)
-		{
-		}
-
 		public static HostView FindView(string pageId)
 		{
 			return _views.FirstOrDefault(v => v.PageId == pageId);

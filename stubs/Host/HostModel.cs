@@ -198,11 +198,6 @@ namespace Kingdee.BOS.Host
 			rows.Insert(Math.Max(0, Math.Min(row, rows.Count)), HostOrm.NewObject(BusinessInfo, entity));
 		}
 
-		public void DeleteEntryData(string entryKey)
-		{
-			GetEntityDataObject(BusinessInfo.GetEntity(entryKey)).Clear();
-		}
-
 		public void ClearNoDataRow()
 		{
 			foreach (Entity entity in BusinessInfo.Entrys.OfType<EntryEntity>())

@@ -260,7 +260,6 @@ namespace Kingdee.BOS.Host
 			if (e.Cancel) return;
 			Closed = true;
 			HostOutput.Write("close: " + FormId);
-			FormRuntime.Closed(this);
 			if (_closeCallback != null) _closeCallback(new FormResult(_returnData));
 		}
 
