@@ -77,10 +77,11 @@ namespace Kingdee.BOS.ServiceHelper
 				new SqlParam("@username", KDDbType.String, ctx.UserName), new SqlParam("@type", KDDbType.Int32, LogType),
 				new SqlParam("@edit", KDDbType.String, option != null && option.Variables.ContainsKey("EditType") ? option.Variables["EditType"] : null)
 			};
-			string set = "FNAME = @name, FTARGETFORMID = @target, FSOURCEFORMID = @source, FFORBIDSTATUS = @forbid, FPACKAGEID = @package, FISV = @isv, FRULEXML = @xml, FMODIFIERID = @user, FMODIFYDATE = @time";
+			// The forbid status is chosen only when a rule is created; an existing rule's is set by the list's operations.
+			string set = "FNAME = @name, FTARGETFORMID = @target, FSOURCEFORMID = @source, FPACKAGEID = @package, FISV = @isv, FRULEXML = @xml, FMODIFIERID = @user, FMODIFYDATE = @time";
 			HostDatabase.Execute(exists
 				? "UPDATE T_BF_WRITEBACKRULE SET FID = @id, " + set + " WHERE FID = @old; UPDATE T_BF_WRITEBACKRULESETTING SET FID = @id WHERE FID = @old; UPDATE T_META_METADATALOG SET FMETAID = @id WHERE FMETAID = @old AND FMETATYPE = @type"
-				: "INSERT INTO T_BF_WRITEBACKRULE (FID, FCREATORID, FCREATEDATE) VALUES (@id, @user, @time); UPDATE T_BF_WRITEBACKRULE SET " + set + " WHERE FID = @id;"
+				: "INSERT INTO T_BF_WRITEBACKRULE (FID, FCREATORID, FCREATEDATE, FFORBIDSTATUS) VALUES (@id, @user, @time, @forbid); UPDATE T_BF_WRITEBACKRULE SET " + set + " WHERE FID = @id;"
 					+ " INSERT INTO T_BF_WRITEBACKRULESETTING (FID, FSEQ) SELECT @id, 1 WHERE NOT EXISTS (SELECT 1 FROM T_BF_WRITEBACKRULESETTING WHERE FID = @id)", ps);
 			HostDatabase.Execute("INSERT INTO T_META_METADATALOG (FMETAID, FMETATYPE, FCREATETIME, FUSERID, FUSERNAME, FEDITTYPE, FMETAXML)"
 				+ " VALUES (@id, @type, @time, @user, coalesce((SELECT FNAME FROM T_SEC_USER WHERE FUSERID = @user), @username), @edit, @xml)", ps);

@@ -218,6 +218,12 @@ namespace Kingdee.BOS.Host
 		public static void BarItemClick(string key)
 		{
 			HostView view = Need();
+			if (!view.Info.BarItems.Concat(view.Info.EntryBarItems).Any(i => string.Equals(i.Key, key, StringComparison.OrdinalIgnoreCase))
+				&& !view.GetMainMenu().AddedItems.Any(i => string.Equals(i.Item.Key, key, StringComparison.OrdinalIgnoreCase)))
+			{
+				HostOutput.Write("no bar item: " + key);
+				return;
+			}
 			if (!view.GetMainBarItem(key).Visible)
 			{
 				HostOutput.Write("bar item hidden: " + key);
