@@ -388,8 +388,9 @@ namespace Kingdee.BOS.Host
 				if (bar == null) return;
 				QueryProgressValueEventArgs e = new QueryProgressValueEventArgs();
 				view.Raise(p => p.OnQueryProgressValue(e));
-				HostOutput.Write("progress: " + e.Value + (string.IsNullOrEmpty(e.Caption) ? string.Empty : " " + e.Caption));
-				if (e.Value >= 100 || e.Value == last || !bar.Visible || !bar.Enabled) bar.Started = false;
+				if (e.Value != last) HostOutput.Write("progress: " + e.Value + (string.IsNullOrEmpty(e.Caption) ? string.Empty : " " + e.Caption));
+				if (e.Value >= 100 || !bar.Visible || !bar.Enabled) bar.Started = false;
+				else if (e.Value == last) return;
 				last = e.Value;
 			}
 		}

@@ -123,13 +123,17 @@ namespace BusinessFlowPlugIn.Tests
 		}
 
 		[Fact]
-		public void CancelThenUpgradeWithNothingToDoSaysSo()
+		public void CancelAfterAFailedRunThenUpgradeWithNothingToDoSaysSo()
 		{
 			Start.Reset();
-			List<string> lines = Start.Play("open kd_BusinessFlow_DataUpgrade", "click FbtnCancel", "click FbtnUpgrade", "show");
+			List<string> lines = Start.Play("open kd_BusinessFlow_DataUpgrade", "click FbtnCancel", "click FbtnUpgrade", "show", "close");
 			Assert.Contains("disabled: FbtnCancel", lines);
 			Assert.Contains("control FUpgradeInfo: value=没有需要升级的数据！", lines);
 			Assert.Contains("control FUpgradeProgress: hidden value=0", lines);
+			lines = Start.Play("sql INSERT INTO T_BF_INSTANCESNAP (FID, FUPGRADED) VALUES ('a', 0)", "sql ALTER TABLE T_BF_SNAP_BILLINFO RENAME TO T_OFF",
+				"open kd_BusinessFlow_DataUpgrade", "click FbtnUpgrade", "click FbtnCancel", "show");
+			Assert.Contains("message(Error): SQLite Error 1: 'no such table: T_BF_SNAP_BILLINFO'.", lines);
+			Assert.Contains("control FUpgradeInfo: value=  已完成0%的数据升级，如需继续，可再次按升级按钮。", lines);
 			Assert.Contains("control FbtnCancel: disabled text=取消", lines);
 		}
 	}
