@@ -345,13 +345,9 @@ namespace Kingdee.BOS.Core.Metadata
 		{
 			QueryBuilderParemeter para = new QueryBuilderParemeter();
 			List<long> idList = ids == null ? new List<long>() : ids.ToList();
-			for (int i = 0; i < idList.Count; i++)
-			{
-				para.SqlParams.Add(new SqlParam("@pk" + i, Kingdee.BOS.ServiceHelper.KDDbType.Int64, idList[i]));
-			}
 			para.FilterClauseWihtKey = idList.Count == 0
 				? " 1 = 0 "
-				: string.Format(" {0} IN ({1}) ", pkFieldName, string.Join(",", para.SqlParams.Select(p => p.Name)));
+				: string.Format(" {0} IN {1} ", pkFieldName, Kingdee.BOS.Host.HostDatabase.InList(para.SqlParams, idList));
 			if (columns != null)
 			{
 				foreach (string column in columns)

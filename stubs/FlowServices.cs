@@ -31,11 +31,10 @@ namespace Kingdee.BOS.ServiceHelper
 		/// <summary>The versions of these definitions that flow instances use (FPROCDEFID, FNUMBER, FID).</summary>
 		public static DynamicObjectCollection GetUsedFlowIds(Context ctx, string[] ids)
 		{
-			SqlParam[] ps = (ids ?? new string[0]).Select((id, i) => new SqlParam("@p" + i, KDDbType.String, id)).ToArray();
-			if (ps.Length == 0) ps = new[] { new SqlParam("@p0", KDDbType.String, null) };
+			List<SqlParam> ps = new List<SqlParam>();
 			return DBServiceHelper.ExecuteDynamicObject(ctx, "SELECT v.FPROCDEFID, coalesce(p.FNUMBER, ' ') AS FNUMBER, v.FID FROM T_BF_DEFVERSION v"
-				+ " INNER JOIN T_BF_PROCDEF p ON p.FID = v.FPROCDEFID WHERE v.FPROCDEFID IN (" + string.Join(", ", ps.Select(p => p.Name)) + ")"
-				+ " AND EXISTS (SELECT 1 FROM T_BF_INSTANCE i WHERE i.FFLOWID = v.FID) ORDER BY v.FPROCDEFID, v.FNVERSION", null, null, CommandType.Text, ps);
+				+ " INNER JOIN T_BF_PROCDEF p ON p.FID = v.FPROCDEFID WHERE v.FPROCDEFID IN " + HostDatabase.InList(ps, ids)
+				+ " AND EXISTS (SELECT 1 FROM T_BF_INSTANCE i WHERE i.FFLOWID = v.FID) ORDER BY v.FPROCDEFID, v.FNVERSION", null, null, CommandType.Text, ps.ToArray());
 		}
 
 		/// <summary>The next version number of a definition: the highest numeric version + 1 ("1" for the first).</summary>

@@ -37,7 +37,7 @@ namespace Kingdee.BOS.ServiceHelper
 		public static List<BusinessFlowTracker> GetInstanceEntry(Context ctx, string formId, long[] billIds)
 		{
 			List<SqlParam> ps = FormParams(formId, null);
-			string ids = InList(ps, billIds);
+			string ids = HostDatabase.InList(ps, billIds);
 			return Trackers("(FSTABLENAME IN " + FormTables + " AND FSID IN " + ids + ") OR (FTTABLENAME IN " + FormTables + " AND FTID IN " + ids + ")", ps);
 		}
 
@@ -45,7 +45,7 @@ namespace Kingdee.BOS.ServiceHelper
 		public static List<TargetEntityInfo> GetTargetEntityInfo(Context ctx, string formId, string entityKey, long[] ids, string target)
 		{
 			List<SqlParam> ps = FormParams(formId, entityKey);
-			string where = "e.FSTABLENAME IN " + FormTables + " AND e.FSID IN " + InList(ps, ids);
+			string where = "e.FSTABLENAME IN " + FormTables + " AND e.FSID IN " + HostDatabase.InList(ps, ids);
 			if (!string.IsNullOrWhiteSpace(target))
 			{
 				where += " AND d.FFORMID = @target";
@@ -83,7 +83,7 @@ namespace Kingdee.BOS.ServiceHelper
 		public static List<BusinessFlowTracker> GetBusinessFlowTracker(Context ctx, string[] instanceIds)
 		{
 			List<SqlParam> ps = new List<SqlParam>();
-			return Trackers("FINSTANCEID IN " + InList(ps, instanceIds), ps);
+			return Trackers("FINSTANCEID IN " + HostDatabase.InList(ps, instanceIds), ps);
 		}
 
 		/// <summary>Moves the ended instances (a completion time set) with their routes and amounts to the history tables, stamped with the backup time.</summary>
@@ -151,7 +151,7 @@ namespace Kingdee.BOS.ServiceHelper
 			foreach (string[] set in Sets.Skip(1))
 			{
 				List<SqlParam> ps = new List<SqlParam> { new SqlParam("@number", KDDbType.String, tableNumber) };
-				string ids = InList(ps, entityIds);
+				string ids = HostDatabase.InList(ps, entityIds);
 				List<string> instances = HostDatabase.Query("SELECT DISTINCT FINSTANCEID FROM " + set[1] + " WHERE (FSTABLEID = @number AND FSID IN " + ids + ") OR (FTTABLEID = @number AND FTID IN " + ids + ")", ps)
 					.Select(r => Convert.ToString(r["FINSTANCEID"])).ToList();
 				MoveInstances(instances, set, Sets[0], null);
@@ -163,18 +163,6 @@ namespace Kingdee.BOS.ServiceHelper
 		private static List<SqlParam> FormParams(string formId, string entityKey)
 		{
 			return new List<SqlParam> { new SqlParam("@form", KDDbType.String, formId), new SqlParam("@entity", KDDbType.String, string.IsNullOrWhiteSpace(entityKey) ? "FBillHead" : entityKey) };
-		}
-
-		/// <summary>"(@i0, @i1, ...)" with a parameter a value added to the list; "(NULL)" for no values.</summary>
-		private static string InList<T>(List<SqlParam> ps, IEnumerable<T> values)
-		{
-			List<string> names = new List<string>();
-			foreach (T value in values ?? Enumerable.Empty<T>())
-			{
-				names.Add("@i" + names.Count);
-				ps.Add(new SqlParam(names[names.Count - 1], value is long ? KDDbType.Int64 : KDDbType.String, value));
-			}
-			return "(" + (names.Count == 0 ? "NULL" : string.Join(", ", names)) + ")";
 		}
 
 		private static List<BusinessFlowTracker> Trackers(string where, List<SqlParam> ps)
@@ -197,7 +185,7 @@ namespace Kingdee.BOS.ServiceHelper
 		{
 			if (ids.Count == 0) return;
 			List<SqlParam> ps = new List<SqlParam>();
-			string list = InList(ps, ids);
+			string list = HostDatabase.InList(ps, ids);
 			MoveRows(from[2], to[2], "FROUTEID IN (SELECT FROUTEID FROM " + from[1] + " WHERE FINSTANCEID IN " + list + ")", ps, stamp);
 			MoveRows(from[1], to[1], "FINSTANCEID IN " + list, ps, stamp);
 			MoveRows(from[0], to[0], "FINSTANCEID IN " + list, ps, stamp);

@@ -265,10 +265,10 @@ namespace Kingdee.BOS.Host
 			HostView view = Need();
 			if (view.Blocked(key)) return;
 			// a combo whose items a plug-in supplied takes only one of them
-			Core.DynamicForm.PlugIn.ControlModel.PrivateComboFieldEditor combo = view.Controls.OfType<Core.DynamicForm.PlugIn.ControlModel.PrivateComboFieldEditor>().FirstOrDefault(c => string.Equals(c.Key, key, StringComparison.OrdinalIgnoreCase));
-			if (combo != null && combo.ComboItems.Count > 0 && !combo.ComboItems.Any(i => i.Value == (text ?? string.Empty))) throw new InvalidOperationException("not an item of " + key + ": " + text);
-			Core.DynamicForm.PlugIn.ControlModel.ComboFieldEditor items = view.Controls.OfType<Core.DynamicForm.PlugIn.ControlModel.ComboFieldEditor>().FirstOrDefault(c => string.Equals(c.Key, key, StringComparison.OrdinalIgnoreCase));
-			if (items != null && items.ComboItems.Count > 0 && !items.ComboItems.Any(i => i.Value == (text ?? string.Empty))) throw new InvalidOperationException("not an item of " + key + ": " + text);
+			Core.DynamicForm.PlugIn.ControlModel.Control control = view.Controls.FirstOrDefault(c => string.Equals(c.Key, key, StringComparison.OrdinalIgnoreCase));
+			IEnumerable<string> items = control is Core.DynamicForm.PlugIn.ControlModel.ComboFieldEditor combo ? combo.ComboItems.Select(i => i.Value)
+				: control is Core.DynamicForm.PlugIn.ControlModel.PrivateComboFieldEditor privateCombo ? privateCombo.ComboItems.Select(i => i.Value) : Enumerable.Empty<string>();
+			if (items.Any() && !items.Contains(text ?? string.Empty)) throw new InvalidOperationException("not an item of " + key + ": " + text);
 			if (row >= 0) view.Model.SetValue(key, text, row);
 			else view.Model.SetValue(key, text);
 			AfterAction(view);

@@ -436,6 +436,19 @@ namespace Kingdee.BOS.Host
 			return Newtonsoft.Json.JsonConvert.SerializeObject(list);
 		}
 
+		/// <summary>"(@i0, @i1, ...)" with a parameter a value added to the list ("(NULL)" for no values); the type from the value unless given.</summary>
+		public static string InList<T>(List<SqlParam> ps, IEnumerable<T> values, KDDbType? type = null)
+		{
+			List<string> names = new List<string>();
+			foreach (T value in values ?? Enumerable.Empty<T>())
+			{
+				string name = "@i" + ps.Count;
+				ps.Add(new SqlParam(name, type ?? (value is long ? KDDbType.Int64 : KDDbType.String), value));
+				names.Add(name);
+			}
+			return "(" + (names.Count == 0 ? "NULL" : string.Join(", ", names)) + ")";
+		}
+
 		// ------------------------------------------------------------------ Udt list parameters
 
 		/// <summary>

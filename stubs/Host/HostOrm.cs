@@ -92,9 +92,8 @@ namespace Kingdee.BOS.Host
 		{
 			List<object> keys = (pks ?? new object[0]).Where(k => !IsBlank(k)).ToList();
 			if (keys.Count == 0) return new DynamicObject[0];
-			var ps = keys.Select((k, i) => new SqlParam("@pk" + i, KDDbType.String, k)).ToList();
-			string pkCol = info.GetForm().PkFieldName;
-			string where = Quote(pkCol) + " IN (" + string.Join(", ", ps.Select(p => p.Name)) + ")";
+			var ps = new List<SqlParam>();
+			string where = Quote(info.GetForm().PkFieldName) + " IN " + HostDatabase.InList(ps, keys, KDDbType.String);
 			DynamicObject[] rows = Load(info, where, ps, null);
 			string pkProp = Head(info).PkPropertyName;
 			return keys.Select(k => rows.FirstOrDefault(r => SameKey(r[pkProp], k))).Where(r => r != null).ToArray();
@@ -212,8 +211,8 @@ namespace Kingdee.BOS.Host
 		{
 			List<object> keys = (pks ?? new object[0]).Where(k => !IsBlank(k)).ToList();
 			if (keys.Count == 0 || !HostDatabase.TableExists(type.TableName)) return new DynamicObject[0];
-			var ps = keys.Select((k, i) => new SqlParam("@pk" + i, KDDbType.String, k)).ToList();
-			string sql = "SELECT * FROM " + Quote(type.TableName) + " WHERE " + Quote(type.PkColumnName) + " IN (" + string.Join(", ", ps.Select(p => p.Name)) + ")";
+			var ps = new List<SqlParam>();
+			string sql = "SELECT * FROM " + Quote(type.TableName) + " WHERE " + Quote(type.PkColumnName) + " IN " + HostDatabase.InList(ps, keys, KDDbType.String);
 			List<DynamicObject> rows = HostDatabase.Query(sql, ps).Select(r => ReadTableRow(type, r)).ToList();
 			return keys.Select(k => rows.FirstOrDefault(r => SameKey(r[type.PrimaryKey], k))).Where(r => r != null).ToArray();
 		}
