@@ -337,6 +337,9 @@ namespace Kingdee.BOS.Core.DynamicForm.PlugIn.ControlModel
 
 		public string SelectedNodeId { get; set; }
 
+		/// <summary>A node a plug-in selected, that the client reports back as clicked once the action ends.</summary>
+		public string ClickToReport { get; set; }
+
 		public List<string> CheckedNodeIds { get; } = new List<string>();
 
 		public void SetRootNode(TreeNode root)
@@ -400,6 +403,7 @@ namespace Kingdee.BOS.Core.DynamicForm.PlugIn.ControlModel
 		public void Select(string nodeId)
 		{
 			SelectedNodeId = nodeId;
+			ClickToReport = nodeId;
 		}
 
 		public void SetNodesChecked(string nodeId)

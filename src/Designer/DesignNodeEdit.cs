@@ -22,18 +22,18 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Designer
             NodeElement node = BFElement.Node;
             // The node is either a bill node or a partner-flow node; only the fields for its kind
             // are filled.
-            View.Model.SetValue("FDisplayName", node.DisplayName);
             if (node is BillNodeElement)
             {
                 BillNodeElement billNode = (BillNodeElement)node;
                 View.Model.SetValue("FFormId", billNode.FormId);
                 View.Model.SetValue("FIsTerminateBusiness", billNode.IsTerminateBusiness);
-                return;
             }
             if (node is PartnerFlowNodeElement)
             {
                 View.Model.SetValue("FBusinessFlowId", ((PartnerFlowNodeElement)node).BusinessFlowId);
             }
+            // Set last: choosing the form or flow above renames the node to that record's name.
+            View.Model.SetValue("FDisplayName", node.DisplayName);
         }
 
         public override void AfterBindData(EventArgs e)

@@ -9,6 +9,7 @@ using Kingdee.BOS.Core.DynamicForm.Operation;
 using Kingdee.BOS.Core.DynamicForm.PlugIn.Args;
 using Kingdee.BOS.Core.List;
 using Kingdee.BOS.Core.Validation;
+using Kingdee.BOS.Core.Metadata.EntityElement;
 using Kingdee.BOS.Core.Metadata.FieldElement;
 using Kingdee.BOS.Core.Metadata.FormElement;
 using Kingdee.BOS.Orm.DataEntity;
@@ -248,6 +249,7 @@ namespace Kingdee.BOS.Host
 		public static void EntryBarItemClick(string key)
 		{
 			HostView view = Need();
+			if (!view.Info.EntryBarItems.Any(i => string.Equals(i.Key, key, StringComparison.OrdinalIgnoreCase))) throw new InvalidOperationException("no entry bar item: " + key);
 			if (view.Blocked(key)) return;
 			view.Raise(p => p.EntryBarItemClick(new BarItemClickEventArgs(key)));
 			AfterAction(view);
@@ -269,6 +271,8 @@ namespace Kingdee.BOS.Host
 			IEnumerable<string> items = control is Core.DynamicForm.PlugIn.ControlModel.ComboFieldEditor combo ? combo.ComboItems.Select(i => i.Value)
 				: control is Core.DynamicForm.PlugIn.ControlModel.PrivateComboFieldEditor privateCombo ? privateCombo.ComboItems.Select(i => i.Value) : Enumerable.Empty<string>();
 			if (items.Any() && !items.Contains(text ?? string.Empty)) throw new InvalidOperationException("not an item of " + key + ": " + text);
+			Entity entity = view.BusinessInfo.GetField(key)?.Entity;
+			if (row >= 0 && entity is EntryEntity && row >= view.Model.GetEntityDataObject(entity).Count) throw new InvalidOperationException("not a shown row: " + row);
 			if (row >= 0) view.Model.SetValue(key, text, row);
 			else view.Model.SetValue(key, text);
 			AfterAction(view);
@@ -295,7 +299,8 @@ namespace Kingdee.BOS.Host
 			HostOutput.Write("lookup: " + lookup + (string.IsNullOrWhiteSpace(filter) ? string.Empty : " {filter=" + filter.Trim() + "}"));
 			HostListView list = new HostListView(info, new ListOpenParameter(lookup, Guid.NewGuid().ToString()) { IsLookUp = true, FormMetaData = info.Metadata }, view.Context, view);
 			list.ExtraFilter = filter;
-			list.Query();
+			list.AttachPlugIns();
+			list.OpenEvents();
 			view.LookupRows[key] = list.Rows.Select(r => r.PkId).ToList();
 		}
 
@@ -333,6 +338,10 @@ namespace Kingdee.BOS.Host
 		public static void EntryRows(string entryKey, IList<int> rows)
 		{
 			HostView view = Need();
+			Entity entity = view.BusinessInfo.GetEntity(entryKey) as EntryEntity;
+			if (entity == null) throw new InvalidOperationException("no entry: " + entryKey);
+			foreach (int row in rows.Where(r => r < 0 || r >= view.Model.GetEntityDataObject(entity).Count)) throw new InvalidOperationException("not a shown row: " + row);
+			view.UserEntryKey = entity.Key;
 			view.HostModel.SetCurrentRow(entryKey, rows.Count == 0 ? -1 : rows[0]);
 			Core.DynamicForm.PlugIn.ControlModel.EntryGrid grid = view.GetControl<Core.DynamicForm.PlugIn.ControlModel.EntryGrid>(entryKey);
 			if (grid != null)
@@ -349,7 +358,6 @@ namespace Kingdee.BOS.Host
 			view.HostModel.CurrGroupParentId = nodeId;
 			if (doubleClick) view.Raise(p => p.TreeNodeDoubleClick(e));
 			else view.Raise(p => p.TreeNodeClick(e));
-			view.Raise(p => p.GetTreeViewData(e));
 			HostListView list = view as HostListView;
 			if (list != null && !doubleClick && !view.Closed) list.Query();
 			AfterAction(view);
@@ -381,6 +389,12 @@ namespace Kingdee.BOS.Host
 		private static void AfterAction(HostView view)
 		{
 			if (view.Closed) return;
+			foreach (Core.DynamicForm.PlugIn.ControlModel.TreeView tree in view.Controls.OfType<Core.DynamicForm.PlugIn.ControlModel.TreeView>().Where(t => t.ClickToReport != null).ToList())
+			{
+				string nodeId = tree.ClickToReport;
+				tree.ClickToReport = null;
+				view.Raise(p => p.TreeNodeClick(new TreeNodeArgs(nodeId)));
+			}
 			int last = -1;
 			for (int poll = 0; poll < 100; poll++)
 			{

@@ -133,7 +133,7 @@ namespace Kingdee.BOS.Host
 			if (baseData != null)
 			{
 				DynamicObject reference = stored as DynamicObject;
-				owner[field.PropertyName + "_Id"] = reference == null ? null : reference[FormRegistry.GetPkProperty(reference)];
+				owner[field.PropertyName + "_Id"] = reference == null ? " " : reference[FormRegistry.GetPkProperty(reference)];
 			}
 			owner[field.PropertyName] = stored;
 			if (_initDepth == 0 && !Filling)

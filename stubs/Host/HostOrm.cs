@@ -161,7 +161,7 @@ namespace Kingdee.BOS.Host
 				if (f is BaseDataField bd)
 				{
 					object id = IsBlank(raw) ? null : raw;
-					obj[f.PropertyName + "_Id"] = id;
+					obj[f.PropertyName + "_Id"] = id ?? " ";
 					obj[f.PropertyName] = depth < 2 && id != null ? LoadReference(bd, id, depth + 1, refs) : null;
 				}
 				else

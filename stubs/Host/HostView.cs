@@ -59,6 +59,9 @@ namespace Kingdee.BOS.Host
 		/// <summary>The rows the last F7 of each field listed (null: the plug-ins cancelled it).</summary>
 		public Dictionary<string, List<string>> LookupRows { get; } = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
 
+		/// <summary>The entry the user put the focus on last (null until then): a new row goes there.</summary>
+		public string UserEntryKey { get; set; }
+
 		/// <summary>Whether a plug-in hid or disabled the control, so the user cannot use it.</summary>
 		internal bool Blocked(string key)
 		{

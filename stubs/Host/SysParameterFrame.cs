@@ -27,7 +27,7 @@ namespace Kingdee.BOS.Host
 		}
 	}
 
-	/// <summary>The operation NewEntry: adds a row to the entry its form file names ("entity"; else the first entry) unless BeforeCreateNewEntryRow refuses.</summary>
+	/// <summary>The operation NewEntry: adds a row to the entry the user is on (else the one its form file names, "entity"; else the first entry) unless BeforeCreateNewEntryRow refuses.</summary>
 	public static class NewEntryOperation
 	{
 		[System.Runtime.CompilerServices.ModuleInitializer]
@@ -36,7 +36,8 @@ namespace Kingdee.BOS.Host
 			FormRuntime.OperationServices["NewEntry"] = (view, ids) =>
 			{
 				JObject op = (view.Info.Json["operations"] as JArray ?? new JArray()).OfType<JObject>().FirstOrDefault(o => "NewEntry".Equals((string)o["key"], StringComparison.OrdinalIgnoreCase));
-				Entity entity = op != null && op["entity"] != null ? view.BusinessInfo.GetEntity((string)op["entity"]) : view.BusinessInfo.Entrys.FirstOrDefault(x => x is EntryEntity);
+				Entity entity = view.UserEntryKey != null ? view.BusinessInfo.GetEntity(view.UserEntryKey)
+					: op != null && op["entity"] != null ? view.BusinessInfo.GetEntity((string)op["entity"]) : view.BusinessInfo.Entrys.FirstOrDefault(x => x is EntryEntity);
 				BeforeCreateNewEntryEventArgs e = new BeforeCreateNewEntryEventArgs(entity, 1);
 				try
 				{

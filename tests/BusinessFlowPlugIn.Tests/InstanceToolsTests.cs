@@ -22,7 +22,7 @@ namespace BusinessFlowPlugIn.Tests
 		private static readonly string[] Versions =
 		{
 			"sql INSERT INTO T_BF_PROCDEF (FID, FNUMBER, FNAME, FENABLESTATUS) VALUES ('P1', 'BF001', '销售流程', '0'), ('P2', 'BF002', '采购流程', '0')",
-			"sql INSERT INTO T_BF_DEFVERSION (FID, FPROCDEFID, FNAME, FNVERSION, FSTATUS) VALUES ('V1', 'P1', '销售流程', '1', '0'), ('V2', 'P1', '销售流程', '2', '0'), ('V9', 'P2', '采购流程', '1', '0')",
+			"sql INSERT INTO T_BF_DEFVERSION (FID, FPROCDEFID, FNAME, FNVERSION, FSTATUS) VALUES ('V1', 'P1', '销售流程', '1', '0'), ('V2', 'P1', '销售流程', '2', '0'), ('V3', 'P1', '销售流程', '3', '1'), ('V9', 'P2', '采购流程', '1', '0')",
 			"sql INSERT INTO T_BF_INSTANCE (FINSTANCEID, FFLOWID, FMASTERID, FSTATUS, FSTARTTIME, FCOMPLETETIME) VALUES ('I1', 'V1', 'I1', 'A', '2024-05-01', '2024-05-09'), ('I2', 'V1', 'I2', 'A', '2024-05-03', NULL), ('I3', ' ', 'I3', 'A', '2024-05-04', NULL), ('I4', 'VGONE', 'I4', 'A', '2024-05-02', NULL), ('I5', 'V1', 'I5', 'C', '2024-05-05', NULL)",
 			"sql INSERT INTO T_BF_INSTANCEENTRY (FROUTEID, FINSTANCEID) VALUES ('R1', 'I1'), ('R2', 'I2'); INSERT INTO T_BF_INSTANCEAMOUNT (FDETAILID, FROUTEID) VALUES ('A1', 'R1')"
 		};

@@ -19,11 +19,12 @@ namespace BusinessFlowPlugIn.Tests
 			Start.Reset();
 			FormRegistry.Register(@"{ ""id"": ""MF_SaleOrder"", ""name"": ""销售订单"", ""kind"": ""bill"", ""subsystem"": ""SAL"", ""supportPermissionControl"": 1, ""table"": ""T_MF_ORDER"",
 				""fields"": [ { ""key"": ""FBillNo"", ""type"": ""text"", ""name"": ""单据编号"" }, { ""key"": ""FSalerId"", ""type"": ""basedata"", ""lookup"": ""SEC_User"", ""name"": ""销售员"" },
-					{ ""key"": ""FPicture"", ""type"": ""image"", ""name"": ""图片"" } ] }");
+					{ ""key"": ""FPicture"", ""type"": ""image"", ""name"": ""图片"" }, { ""key"": ""FBillTypeID"", ""type"": ""billtype"", ""lookup"": ""BOS_BillType"", ""name"": ""单据类型"" } ] }");
 			FormRegistry.Register(@"{ ""id"": ""MF_PurOrder"", ""name"": ""采购订单"", ""kind"": ""bill"", ""subsystem"": ""PUR"" }");
 			Play("sql INSERT INTO T_BF_DEFVERSION (FID, FPROCDEFID, FNAME, FNVERSION, FOBJECTTYPEID, FDESIGNERXML) VALUES ('V1', 'P1', '销售流程', '1', 'MF_SaleOrder', '<C BusinessFlowElementTypeId=\"B\">' || char(10) || '<L RefBusinessFlowElementId=\"N1\" BusinessFlowElementClass=\"X\"/></C>'), ('V2', 'P2', '采购流程', '1', 'MF_PurOrder', ' ')",
 				"sql INSERT INTO T_BAS_BILLTYPE (FBILLTYPEID, FNAME, FBILLFORMID) VALUES ('BT1', '标准销售订单', 'MF_SaleOrder')",
-				"sql INSERT INTO T_BF_PUBLISHENTRY (FENTRYID, FID, FNAME, FENTRYFORMID, FBFVERSIONID, FBILLTYPEID) VALUES (1, 'PB1', '销售流程', 'MF_SaleOrder', 'V1', 'BT1'), (2, 'PB2', '采购流程', 'MF_PurOrder', 'V2', ' ')");
+				"open BOS_BFPublishEdit", "set FEntryFormId MF_SaleOrder", "op NewEntry", "set FName 销售流程 0", "set FBFVersionId V1 0", "set FBillTypeId BT1 0", "bar tbSave",
+				"set FEntryFormId MF_PurOrder", "op NewEntry", "set FName 采购流程 0", "set FBFVersionId V2 0", "bar tbSave", "close");
 		}
 
 		private static List<string> Play(params string[] lines)
@@ -59,7 +60,7 @@ namespace BusinessFlowPlugIn.Tests
 		public void AddFavouriteKeepsPublishedFlowsOnceForTheCurrentUser()
 		{
 			Seed();
-			Play("sql INSERT INTO T_BF_PUBLISHENTRY (FENTRYID, FID, FNAME, FENTRYFORMID, FBFVERSIONID, FBILLTYPEID) VALUES (9, 'PB9', '旧流程', 'MF_SaleOrder', 'V1', ' ')");
+			Play("sql INSERT INTO T_BF_PUBLISHENTRY (FENTRYID, FID, FNAME, FBFVERSIONID, FBILLTYPEID) SELECT 9, FID, '旧流程', 'V1', ' ' FROM T_BF_PUBLISH WHERE FENTRYFORMID = 'MF_SaleOrder'");
 			List<string> lines = Play("open BOS_BFMyFlow", "select 9", "sql DELETE FROM T_BF_PUBLISHENTRY WHERE FENTRYID = 9", "bar tbAddFavourite", "select 1 2", "bar tbAddFavourite", "bar tbAddFavourite");
 			Assert.Equal(new[] { "message(Notice): 添加收藏失败！", "message(Notice): 添加收藏成功！", "message(Notice): 添加收藏成功！" }, lines.Where(l => l.StartsWith("message")));
 			Assert.Contains("rows: 2", Play("open BOS_BFMyFavourite"));
@@ -135,6 +136,7 @@ namespace BusinessFlowPlugIn.Tests
 			Seed();
 			var node = new NodeExtend { IsEntryNode = true, Node = new BillNodeElement { Id = "N1", FormId = "MF_SaleOrder", DisplayName = new LocaleValue("订单") } };
 			List<string> lines = Play("open BOS_BFDesignNode " + Input(node), "show", "set FFormId \"\"", "close");
+			Assert.Contains("value FDisplayName=订单", lines);
 			Assert.Contains("control FFormId: disabled", lines);
 			Assert.Contains("control FBusinessFlowId: hidden", lines);
 			Assert.Contains("disabled: FFormId", lines);
@@ -163,11 +165,11 @@ namespace BusinessFlowPlugIn.Tests
 			Assert.Contains("control FTreeParticipantType: node FUsers(用户(1)) node FRoles(角色(1))", lines);
 			Assert.Contains("lookup: BF_WBRuleLookup {filter=(FForbidStatus = 'A') AND (FId NOT IN ('R1'))}", lines);
 			Assert.Equal(new[] { "row R2" }, lines.Where(l => l.StartsWith("row ")).Select(l => l.Substring(0, 6)));
-			lines = Play("set FContent \"销售员{销售员}，图片{图片}\"", "set FWritebackRule R2 0", "set FBaseUser 100002 0", "set FIsJump true", "bar tbSave");
+			lines = Play("set FContent \"销售员{销售员}，图片{图片}\"", "set FWritebackRule R2 0", "node FUsers", "row FUsers 0", "op NewEntry", "set FBaseUser 100002 1", "set FIsJump true", "bar tbSave");
 			LineElement saved = Returned<LineExtend>(lines).Line;
 			Assert.Equal(new object[] { "R2", true, "单据{FBillNo}已下推", "销售员{FSalerId}，图片" }, new object[] { saved.WriteBackRuleIdString, saved.IsJumpLine,
 				((ConstExpression)saved.Message.Title.Expression).ConstStorage.GetValue(), ((ConstExpression)saved.Message.Content.Expression).ConstStorage.GetValue() });
-			Assert.Equal(new[] { "U:100002", "R:5" }, saved.Message.Receivers.Select(m => m is UserMember u ? "U:" + u.UserId : "R:" + ((RoleMember)m).RoleId));
+			Assert.Equal(new[] { "U:100001", "U:100002", "R:5" }, saved.Message.Receivers.Select(m => m is UserMember u ? "U:" + u.UserId : "R:" + ((RoleMember)m).RoleId));
 			Assert.DoesNotContain(Play("open BOS_BFDesignLine " + Input(line), "bar tbCancel"), l => l.StartsWith("return"));
 		}
 	}

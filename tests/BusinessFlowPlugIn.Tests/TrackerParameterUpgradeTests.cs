@@ -91,7 +91,7 @@ namespace BusinessFlowPlugIn.Tests
 			Start.Reset();
 			List<string> lines = Start.Play(Rules,
 				"sql INSERT INTO T_BF_SYSPARAMETER VALUES ('P0', 0, 0, -2, 5, 0)",
-				"sql WITH RECURSIVE n(i) AS (SELECT 1 UNION ALL SELECT i + 1 FROM n WHERE i < 9) INSERT INTO T_BF_SYSPARAMWBLOG SELECT i, 'P0', i, CASE i % 2 WHEN 1 THEN 'R1' ELSE 'R2' END FROM n",
+				"sql WITH RECURSIVE n(i) AS (SELECT 1 UNION ALL SELECT i + 1 FROM n WHERE i < 9) INSERT INTO T_BF_SYSPARAMWBLOG SELECT i, 'P0', i, CASE WHEN i = 1 THEN ' ' WHEN i % 2 = 1 THEN 'R1' ELSE 'R2' END FROM n",
 				"open BOS_SystemParameter", "op NewEntry", "pick FWBRule R2", "op NewEntry", "show", "close", "show");
 			Assert.Contains("value FMonthToHis=1", lines);
 			Assert.Contains("value FMonthToBK=1", lines);

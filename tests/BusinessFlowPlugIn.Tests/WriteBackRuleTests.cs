@@ -223,7 +223,7 @@ namespace BusinessFlowPlugIn.Tests
 			Assert.Contains("tree FSourceTree: nodes=FBillHead(销售出库单)[FBillNo(单据编号)] FEntity(明细)[FRealQty(实发数量) FPrice(单价) FQty(数量)] FSerial(序列号)[FSerialQty(序列号数量)]", lines);
 			Assert.Contains("control FEQUAL: disabled text==", lines);
 			Assert.DoesNotContain(lines, l => l.StartsWith("control FADD:"));
-			lines = Start.Play("set FSearchText 数量", "click FSearchBtn", "click FSearchBtn", "show", "click FSearchBtn", "click FSearchBtn", "set FSearchText 无此字段", "click FSearchBtn");
+			lines = Start.Play("set FSearchText 数量", "click FSearchBtn", "click FSearchBtn", "show", "node FBillNo", "click FSearchBtn", "click FSearchBtn", "click FSearchBtn", "click FSearchBtn", "set FSearchText 无此字段", "click FSearchBtn");
 			Assert.Contains("tree FSourceTree: nodes=FBillHead(销售出库单)[FBillNo(单据编号)] FEntity(明细)[FRealQty(实发数量) FPrice(单价) FQty(数量)] FSerial(序列号)[FSerialQty(序列号数量)] selected=FQty", lines);
 			Assert.Contains("message(Notice): 已是最后的查询字段", lines);
 			Assert.Contains("message(Notice): 没有对应的字段", lines);
