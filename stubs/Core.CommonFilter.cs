@@ -5,31 +5,27 @@ using Kingdee.BOS.Core.DynamicForm;
 
 namespace Kingdee.BOS.Core.CommonFilter
 {
-	/// <summary>An entity chosen in a filter, by key.</summary>
-	public class FilterEntity
-	{
-		public FilterEntity()
-		{
-		}
+    /// <summary>An entity chosen in a filter, by key.</summary>
+    public class FilterEntity
+    {
+        public FilterEntity(string key)
+        {
+            Key = key;
+        }
 
-		public FilterEntity(string key)
-		{
-			Key = key;
-		}
+        public string Key { get; set; }
+    }
 
-		public string Key { get; set; }
-	}
-
-	/// <summary>Helpers for filter schemes.</summary>
-	public static class FilterSchemeUtil
-	{
-		/// <summary>
-		/// The filter schemes a view offers, from the schemes of its filter model. The stand-in
-		/// offers every given scheme, in the given order.
-		/// </summary>
-		public static List<T> GetSchemeList<T>(IDynamicFormView view, IEnumerable<T> schemes, object schemeEntity, bool onlyShared)
-		{
-			return schemes == null ? new List<T>() : schemes.ToList();
-		}
-	}
+    /// <summary>Helpers for filter schemes.</summary>
+    public static class FilterSchemeUtil
+    {
+        /// <summary>
+        /// The filter schemes a view offers, from the schemes of its filter model. The stand-in
+        /// offers every given scheme, in the given order.
+        /// </summary>
+        public static List<T> GetSchemeList<T>(IDynamicFormView view, IEnumerable<T> schemes, object schemeEntity, bool onlyShared)
+        {
+            return schemes == null ? new List<T>() : schemes.ToList();
+        }
+    }
 }

@@ -2,9 +2,9 @@
 
 namespace Kingdee.BOS.Core.DynamicForm.Operation
 {
-	/// <summary>An operation being run on a form.</summary>
-	public interface IFormOperation
-	{
-		Kingdee.BOS.Core.Metadata.FormElement.FormOperation FormOperation { get; }
-	}
+    /// <summary>An operation being run on a form.</summary>
+    public interface IFormOperation
+    {
+        Kingdee.BOS.Core.Metadata.FormElement.FormOperation FormOperation { get; }
+    }
 }

@@ -2,6 +2,6 @@
 
 namespace Kingdee.BOS.Core.DynamicForm.PlugIn
 {
-	public class DynamicFormModelPlugInProxy { }
-	public class DynamicFormViewPlugInProxy { }
+    public class DynamicFormModelPlugInProxy { }
+    public class DynamicFormViewPlugInProxy { }
 }

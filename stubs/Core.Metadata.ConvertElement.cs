@@ -2,10 +2,10 @@
 
 namespace Kingdee.BOS.Core.Metadata.ConvertElement
 {
-	/// <summary>A form that bills can be converted to (a target of a convert rule).</summary>
-	public class ConvertBillElement
-	{
-		public string FormID { get; set; }
-		public LocaleValue Name { get; set; } = new LocaleValue();
-	}
+    /// <summary>A form that bills can be converted to (a target of a convert rule).</summary>
+    public class ConvertBillElement
+    {
+        public string FormID { get; set; }
+        public LocaleValue Name { get; set; } = new LocaleValue();
+    }
 }
