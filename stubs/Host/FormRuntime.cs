@@ -335,7 +335,8 @@ namespace Kingdee.BOS.Host
             HostView view = Need();
             Entity entity = view.BusinessInfo.GetEntity(entryKey) as EntryEntity;
             if (entity == null) throw new InvalidOperationException("no entry: " + entryKey);
-            foreach (int row in rows.Where(r => r < 0 || r >= view.Model.GetEntityDataObject(entity).Count)) throw new InvalidOperationException("not a shown row: " + row);
+            int shown = view.Model.GetEntityDataObject(entity).Count;
+            foreach (int row in rows.Where(r => r < 0 || r >= shown)) throw new InvalidOperationException("not a shown row: " + row);
             view.UserEntryKey = entity.Key;
             view.HostModel.SetCurrentRow(entryKey, rows.Count == 0 ? -1 : rows[0]);
             Core.DynamicForm.PlugIn.ControlModel.EntryGrid grid = view.GetControl<Core.DynamicForm.PlugIn.ControlModel.EntryGrid>(entryKey);
@@ -348,7 +349,11 @@ namespace Kingdee.BOS.Host
 
         public static void TreeNodeClick(string nodeId, bool doubleClick)
         {
-            HostView view = Need();
+            TreeNodeClick(Need(), nodeId, doubleClick);
+        }
+
+        private static void TreeNodeClick(HostView view, string nodeId, bool doubleClick)
+        {
             TreeNodeArgs e = new TreeNodeArgs(nodeId);
             view.HostModel.CurrGroupParentId = nodeId;
             if (doubleClick) view.Raise(p => p.TreeNodeDoubleClick(e));
@@ -388,7 +393,7 @@ namespace Kingdee.BOS.Host
             {
                 string nodeId = tree.ClickToReport;
                 tree.ClickToReport = null;
-                view.Raise(p => p.TreeNodeClick(new TreeNodeArgs(nodeId)));
+                TreeNodeClick(view, nodeId, false);
             }
             int last = -1;
             for (int poll = 0; poll < 100; poll++)

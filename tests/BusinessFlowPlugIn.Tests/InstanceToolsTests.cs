@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using Kingdee.BOS.Core;
 using Kingdee.BOS.Host;
@@ -43,11 +42,7 @@ namespace BusinessFlowPlugIn.Tests
         private static List<string> Fresh(string[] seed, params string[] lines)
         {
             Start.Reset();
-            string dir = Path.Combine(Path.GetTempPath(), "bf-instance-forms");
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, "TST_SO.json"), string.Format(Bill, "TST_SO", "销售订单", "T_SO", ""));
-            File.WriteAllText(Path.Combine(dir, "TST_DN.json"), string.Format(Bill, "TST_DN", "发货通知单", "T_DN", Link));
-            FormRegistry.AddFolder(dir);
+            Start.AddForms("bf-instance-forms", string.Format(Bill, "TST_SO", "销售订单", "T_SO", ""), string.Format(Bill, "TST_DN", "发货通知单", "T_DN", Link));
             Start.Play(seed);
             return Start.Play(lines);
         }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using Kingdee.BOS.Host;
 using Xunit;
 
@@ -17,11 +16,7 @@ namespace BusinessFlowPlugIn.Tests
         private static void SeedBills()
         {
             Start.Reset();
-            string dir = Path.Combine(Path.GetTempPath(), "bf-tracker-forms");
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, "TRK_Order.json"), string.Format(Bill, "TRK_Order", "销售订单", "T_TRK_ORDER"));
-            File.WriteAllText(Path.Combine(dir, "TRK_Delivery.json"), string.Format(Bill, "TRK_Delivery", "发货通知单", "T_TRK_DELIVERY"));
-            FormRegistry.AddFolder(dir);
+            Start.AddForms("bf-tracker-forms", string.Format(Bill, "TRK_Order", "销售订单", "T_TRK_ORDER"), string.Format(Bill, "TRK_Delivery", "发货通知单", "T_TRK_DELIVERY"));
             Start.Play(
                 "sql CREATE TABLE T_TRK_ORDER (FID INTEGER PRIMARY KEY, FBILLNO TEXT, FCUSTOMER TEXT); CREATE TABLE T_TRK_ORDERENTRY (FENTRYID INTEGER PRIMARY KEY, FID INTEGER, FMATERIAL TEXT)",
                 "sql CREATE TABLE T_TRK_DELIVERY (FID INTEGER PRIMARY KEY, FBILLNO TEXT, FCUSTOMER TEXT); CREATE TABLE T_TRK_DELIVERYENTRY (FENTRYID INTEGER PRIMARY KEY, FID INTEGER, FMATERIAL TEXT)",
