@@ -74,7 +74,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn
             // Workflow* names before the text goes to the WorkflowChart control.
             designerXml = designerXml.Replace('\n', ' ').Replace('\r', ' ');
             designerXml = designerXml.Replace("RefBusinessFlowElementId", "RefWorkflowElementId");
-            designerXml = designerXml.Replace("BusinessFlowElementTypeId", "WorkflowElementType");
+            designerXml = designerXml.Replace("BusinessFlowElementTypeId", "WorkflowElementTypeId");
             designerXml = designerXml.Replace("BusinessFlowElementClass", "WorkflowElementClass");
             return designerXml;
         }

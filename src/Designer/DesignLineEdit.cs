@@ -277,7 +277,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Designer
                 {
                     users.Add(new RoleMember
                     {
-                        Id = "U" + j,
+                        Id = "R" + j,
                         RoleId = dynamicObject2["Id"].ToString()
                     });
                 }

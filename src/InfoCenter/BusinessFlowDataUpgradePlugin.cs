@@ -117,6 +117,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.InfoCenter
                     this._progressInfoCtl.SetValue(this._progressInfo + "\r\n");
                     this._CancelControl.Enabled = false;
                     this._progressBar.Visible = false;
+                    this._isFinish = true;
                     return;
                 }
 
@@ -162,6 +163,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.InfoCenter
             catch (Exception ex)
             {
                 View.ShowErrMessage(ex.Message);
+                this._btnControl.Enabled = true;
             }
             finally
             {
@@ -205,8 +207,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.InfoCenter
                 jsonObj2.Put("text", top.Name.ToString());
                 jsonObj2.Put("id", top.Id);
                 jsonObj2.Put("tooltip", top.ToolTips.ToString());
-                // This sets ForeColor on the outer node on each pass, not on the item being added.
-                jsonObj.Put("ForeColor", "#ff0000");
+                jsonObj2.Put("ForeColor", "#ff0000");
                 jSONArray.Add(jsonObj2);
             }
 

@@ -166,7 +166,8 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Instances
             }
 
             OQLFilter oQLFilter = null;
-            // The id takes priority. The bill number is used only when the id is 0 or negative.
+            // The id takes priority. The bill number is used only when the id is 0 or negative and
+            // the form has a bill number field.
             if (billID > 0)
             {
                 oQLFilter = new OQLFilter();
@@ -176,7 +177,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Instances
                     FilterString = string.Format("FID='{0}'", billID)
                 });
             }
-            else if (!string.IsNullOrWhiteSpace(billNO))
+            else if (billNoField != null && !string.IsNullOrWhiteSpace(billNO))
             {
                 oQLFilter = new OQLFilter();
                 oQLFilter.Add(new OQLFilterHeadEntityItem

@@ -143,13 +143,13 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Instances
             {
                 try
                 {
-                    // Exceptions are logged and swallowed here, so a failing action shows no error
-                    // to the user unless it reports one itself.
+                    // Exceptions are logged and shown to the user.
                     action();
                 }
                 catch (Exception exc)
                 {
                     LoggerWithContext.Error(this.Context, "BOS", "DataRepairToolsEdit.DoAsync Error", exc);
+                    this.View.ShowErrMessage(exc.Message);
                 }
                 finally
                 {

@@ -125,13 +125,15 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Instances
                 // Free-flow instances are stored with FFlowId blank, and the blank is written
                 // differently per database, so this branch tests a single space while the default
                 // branch tests the empty string; both keep only instances that have a flow chart.
+                // Oracle reads the empty string as NULL, which no comparison matches, so it tests
+                // the single space.
                 case DatabaseType.MsSqlServer:
                 case DatabaseType.Kingbase:
                 case DatabaseType.DM:
+                case DatabaseType.Oracle:
                     e.AppendQueryFilter(" FFlowId <> ' ' ");
                     break;
 
-                case DatabaseType.Oracle:
                 case DatabaseType.MySql:
                 case DatabaseType.PostgreSQL:
                 default:
@@ -200,10 +202,6 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Instances
                         Description = ResManager.LoadKDString("数据归档完成", "002546000002416", SubSystemType.BASE)
                     };
 
-                    // The archive log entry is written before the archive itself runs, so it is
-                    // recorded even if BackUpInstance fails.
-                    LogServiceHelper.WriteLog(this.Context, logObj);
-
                     ViewUtils.ShowProcessForm(this.View, fr =>
                     {
                     }, true, ResManager.LoadKDString("正在进行数据归档", "002546000002417", SubSystemType.BASE));
@@ -214,6 +212,8 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Instances
                     var msg = ResManager.LoadKDString("数据归档执行完毕！", "002546030025348", SubSystemType.BASE);
 
                     BusinessFlowDataServiceHelper.BackUpInstance(Context);
+                    // The archive log entry is written only once the archive has run.
+                    LogServiceHelper.WriteLog(this.Context, logObj);
                     this.View.Session["ProcessRateValue"] = 100;
 
                     this.View.ShowMessage(msg);

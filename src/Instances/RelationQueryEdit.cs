@@ -109,20 +109,20 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Instances
 
             foreach (var row in _listSelectedRow )
             {
-                Model.GetEntryRowCount("FBillNOEntity");
+                int rowIndex = Model.GetEntryRowCount("FBillNOEntity");
                 // One FBillNOEntity row is created for each selected source row, and the following
                 // values go into that row.
                 Model.CreateNewEntryRow("FBillNOEntity");
                 if (string.IsNullOrWhiteSpace(row.EntryEntityKey))
                 {
-                    Model.SetValue("FBillId", row.PrimaryKeyValue);
+                    Model.SetValue("FBillId", row.PrimaryKeyValue, rowIndex);
 
                 }
                 else
                 {
-                    Model.SetValue("FBillId", row.EntryPrimaryKeyValue);
+                    Model.SetValue("FBillId", row.EntryPrimaryKeyValue, rowIndex);
                 }
-                Model.SetValue("FBillNO", row.BillNo);
+                Model.SetValue("FBillNO", row.BillNo, rowIndex);
                 
             }
             // The entry grid is refreshed once, after all of its rows have been added.
@@ -204,7 +204,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Instances
             // click while the tab is open selects it instead of opening a second copy.
             _formBillList[formId] = _formBillList.Count();
             _tabShowFormId = formId;
-            View.ShowForm(listArgs,new Action<FormResult>(CloseFun));
+            View.ShowForm(listArgs,new Action<FormResult>(data => CloseFun(formId)));
         }
 
         /// <summary>
@@ -285,14 +285,19 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Instances
         /// <summary>
         /// 弹窗关闭回调函数
         /// </summary>
-        /// <param name="data"></param>
-        private void CloseFun(FormResult data)
+        /// <param name="formId"></param>
+        private void CloseFun(string formId)
         {
-            // Removing the entry lets the next click on that button open the list again. The key
-            // removed is whichever form was opened most recently.
-            if (_formBillList.ContainsKey(_tabShowFormId))
+            // Removing the entry lets the next click on that button open the list again. The tabs
+            // after the closed one move one place forward.
+            if (_formBillList.ContainsKey(formId))
             {
-                _formBillList.Remove(_tabShowFormId);
+                int index = _formBillList[formId];
+                _formBillList.Remove(formId);
+                foreach (string key in _formBillList.Keys.Where(k => _formBillList[k] > index).ToList())
+                {
+                    _formBillList[key]--;
+                }
             }
         }
         

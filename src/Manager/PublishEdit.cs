@@ -42,7 +42,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Manager
             // other operations keep their own text.
             if (StringUtils.EqualsIgnoreCase(e.Operation.Operation, "Save"))
             {
-                if (e.OperationResult.OperateResult.Count == 0)
+                if (!e.OperationResult.IsSuccess || e.OperationResult.OperateResult.Count == 0)
                 {
                     return;
                 }

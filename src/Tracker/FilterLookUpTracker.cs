@@ -232,10 +232,15 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Tracker
             // linked documents the tree is rebuilt with only the root node.
             this._dicTbDefineXIds = new Dictionary<TableDefine, List<long>>();
             // Lists opened for the previous scheme are closed so their tabs do not show results of
-            // a scheme no longer selected; the action is sent so the client closes them too.
+            // a scheme no longer selected; the action is sent so the client closes them too. A
+            // list whose tab the user already closed has no view left.
             foreach (var item in this._openPageInfo)
             {
                 var ftView = this.View.GetView(item.Value.Item1);
+                if (ftView == null)
+                {
+                    continue;
+                }
                 ftView.Close();
                 this.View.SendAynDynamicFormAction(ftView);
             }

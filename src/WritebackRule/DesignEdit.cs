@@ -205,12 +205,15 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
             {
                 //根据反写规则ID，获取反写规则元数据
                 _metadata = (WriteBackRuleMetadata)MetaDataServiceHelper.LoadByModelTypeId(Context, _ruleId, 780, false);
-                // OldId marks the rule as existing. Save logging, the enable checkbox and version
-                // history all depend on it being non-empty for loaded rules.
-                _metadata.OldId = _ruleId;
-                // When editing an existing rule, the downstream form comes from the rule itself,
-                // not from the open parameter.
-                _targetFormId = _metadata.TargetFormId;
+                if (_metadata != null)
+                {
+                    // OldId marks the rule as existing. Save logging, the enable checkbox and
+                    // version history all depend on it being non-empty for loaded rules.
+                    _metadata.OldId = _ruleId;
+                    // When editing an existing rule, the downstream form comes from the rule
+                    // itself, not from the open parameter.
+                    _targetFormId = _metadata.TargetFormId;
+                }
             }
 
             // Covers both a new rule and a RULEID that loaded nothing. A fresh rule gets a new
@@ -1405,9 +1408,9 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
         /// <param name="fieldKey"></param>
         private void SetCloseFieldStatus(string fieldKey)
         {
-            // With no key chosen, the status lists keep their previous items.
+            // With no key chosen, or no upstream form, the status lists keep their previous items.
             string field = (string)Model.GetValue(fieldKey);
-            if (string.IsNullOrWhiteSpace(field))
+            if (string.IsNullOrWhiteSpace(field) || _sourceBusinessInfo == null)
             {
                 return;
             }

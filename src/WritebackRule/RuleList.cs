@@ -629,7 +629,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
 			}
 			else
 			{
-				e.FilterString += " AND FSysStatus = '0'";
+				e.FilterString = "(" + e.FilterString + ") AND FSysStatus = '0'";
 			}
 		}
 	}

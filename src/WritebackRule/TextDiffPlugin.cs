@@ -164,8 +164,8 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
             entry.UpdateHeader("FDestText", string.Format(ResManager.LoadKDString("后版元数据（修改时间：{0} 修改人：{1}）", "00215265000005166", SubSystemType.FORM, new object[0]), this._DestModifyTime, this._DestModifierName));
             foreach (KeyValuePair<int, string[]> dt in this._dicTextColor)
             {
-                entry.SetForecolor("FSrcText", dt.Value[0], dt.Key);
-                entry.SetForecolor("FDestText", dt.Value[1], dt.Key);
+                entry.SetForecolor("FSrcText", dt.Value[0], dt.Key - 1);
+                entry.SetForecolor("FDestText", dt.Value[1], dt.Key - 1);
             }
         }
     }

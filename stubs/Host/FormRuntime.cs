@@ -134,7 +134,7 @@ namespace Kingdee.BOS.Host
 
         public static HostView FindView(string pageId)
         {
-            return _views.FirstOrDefault(v => v.PageId == pageId);
+            return _views.FirstOrDefault(v => v.PageId == pageId && !v.Closed);
         }
 
         public static Type FindType(string className)
@@ -380,9 +380,12 @@ namespace Kingdee.BOS.Host
             AfterAction(view);
         }
 
-        public static void Close()
+        /// <summary>Closes the current form, or the open tab page of the given form (the user closes a tab).</summary>
+        public static void Close(string tabFormId)
         {
-            Need().Close();
+            HostView tab = tabFormId == null ? null : _inTabs.Keys.LastOrDefault(v => !v.Closed && v.FormId == tabFormId);
+            if (tabFormId != null && tab == null) throw new InvalidOperationException("no open tab of " + tabFormId);
+            (tab ?? Need()).Close();
         }
 
         /// <summary>The host polls progress while a progress bar of the form runs.</summary>

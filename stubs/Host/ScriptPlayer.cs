@@ -120,7 +120,7 @@ namespace Kingdee.BOS.Host
                     FormRuntime.Answer((MessageBoxResult)Enum.Parse(typeof(MessageBoxResult), a[0], true));
                     break;
                 case "close":
-                    FormRuntime.Close();
+                    FormRuntime.Close(a.Count > 0 ? a[0] : null);
                     break;
                 case "show":
                     Show(FormRuntime.Current);

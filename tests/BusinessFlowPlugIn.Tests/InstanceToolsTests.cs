@@ -118,7 +118,7 @@ namespace BusinessFlowPlugIn.Tests
             Fresh(Versions, "open BF_Instance", "bar tbBackUp", "answer no");
             Assert.Equal(0L, Scalar("SELECT count(1) FROM T_BF_INSTANCEHIS"));
             List<string> lines = Start.Play("bar tbBackUp", "answer yes");
-            Assert.Equal(new[] { "log: 数据归档完成", "form shown: BOS_ProcessForm {caption=正在进行数据归档}", "message(Notice): 数据归档执行完毕！" }, lines.Skip(2));
+            Assert.Equal(new[] { "form shown: BOS_ProcessForm {caption=正在进行数据归档}", "log: 数据归档完成", "message(Notice): 数据归档执行完毕！" }, lines.Skip(2));
             Assert.Equal("I1 R1 A1", Scalar("SELECT h.FINSTANCEID || ' ' || e.FROUTEID || ' ' || a.FDETAILID FROM T_BF_INSTANCEHIS h, T_BF_INSTANCEENTRYHIS e, T_BF_INSTANCEAMOUNTHIS a WHERE h.FBACKUPTIME IS NOT NULL"));
             Assert.Equal(0L, Scalar("SELECT count(1) FROM T_BF_INSTANCE WHERE FINSTANCEID = 'I1'"));
         }
@@ -232,13 +232,17 @@ namespace BusinessFlowPlugIn.Tests
         [Fact]
         public void RelationQueryListsTargetsAndOpensATargetListInItsTab()
         {
-            List<string> lines = Fresh(Bills, "pick FObjectType TST_SO", "click FRelationQuery", "set FBillID 100", "set FBillNO SO001", "click FRelationQuery", "show", "bar TST_DN", "bar TST_DN");
+            List<string> lines = Fresh(Bills.Concat(new[] { "sql INSERT INTO T_BF_INSTANCEENTRY (FROUTEID, FINSTANCEID, FSTABLENAME, FSTABLEID, FSID, FTTABLENAME, FTTABLEID, FTID) VALUES ('R2', 'I1', 'T_SO', 'SO', 100, 'T_SO', 'SO', 101)" }).ToArray(),
+                "pick FObjectType TST_SO", "click FRelationQuery", "set FBillID 100", "set FBillNO SO001", "click FRelationQuery", "show", "bar TST_DN", "bar TST_DN");
             Assert.Equal("message(Error): 单据内码不能为空。", lines[0]);
             Assert.Contains("form shown: BF_RelationQuery {BillFormId=TST_SO, BillId=100, BillNo=SO001}", lines);
             Assert.Contains("menu item added: TST_DN 发货通知单（1） (next to tbRefresh)", lines);
             Assert.Contains("  0: FBillId=100; FBillNO=SO001", lines);
             Assert.Contains("form shown: TST_DN {filter=FBillHead_FID IN (200)}", lines);
             Assert.Equal(new[] { "row 200: FBillNo=DN001", "tab FBillTab: page 0", "tab FBillTab: page 0" }, lines.Skip(lines.Count - 3));
+            lines = Start.Play("bar TST_SO", "close TST_DN", "bar TST_SO", "bar TST_DN");
+            Assert.Equal(new[] { "tab FBillTab: page 1", "close: TST_DN", "tab FBillTab: page 0", "form shown: TST_DN {filter=FBillHead_FID IN (200)}", "tab FBillTab: page 1" },
+                lines.Where(l => l.StartsWith("tab ") || l.StartsWith("close: ") || l.StartsWith("form shown: TST_DN")));
             lines = Start.Play("close", "show");
             Assert.Contains("TST_DN（1）" + Environment.NewLine + "    FBillHead_200_Cur", Value(lines, "FQueryDataInfo"));
         }

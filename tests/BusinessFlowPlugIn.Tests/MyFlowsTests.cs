@@ -102,7 +102,7 @@ namespace BusinessFlowPlugIn.Tests
         public void ChartViewerRewritesTheVersionsChartAndClosesWithoutAnId()
         {
             Seed();
-            Assert.Contains("control FWorkflowChart: value=<C WorkflowElementType=\"B\"> <L RefWorkflowElementId=\"N1\" WorkflowElementClass=\"X\"/></C>",
+            Assert.Contains("control FWorkflowChart: value=<C WorkflowElementTypeId=\"B\"> <L RefWorkflowElementId=\"N1\" WorkflowElementClass=\"X\"/></C>",
                 Play("open BOS_BFViewFlowChart flowid=V1", "show", "close"));
             Assert.Contains("control FWorkflowChart:", Play("open BOS_BFViewFlowChart flowid=V9", "show", "close"));
             Assert.Equal(new[] { "opened: BOS_BFViewFlowChart", "message(Error): 业务流程图内码是必须传入的参数!", "close: BOS_BFViewFlowChart" }, Play("open BOS_BFViewFlowChart"));

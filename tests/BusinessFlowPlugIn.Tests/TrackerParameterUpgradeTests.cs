@@ -43,6 +43,8 @@ namespace BusinessFlowPlugIn.Tests
             Assert.Contains("control FTreeView: tree=AllNode(全部)[TRK_Delivery(发货通知单(1))]", lines);
             Assert.Contains("form shown: TRK_Delivery {OpenSource=Track, filter=FEntity_FEntryID IN (22)}", lines);
             Assert.Equal("tab FTab: page 0", lines[lines.Count - 1]);
+            lines = Start.Play("close TRK_Delivery", "set FLstScheme S1", "show");
+            Assert.Contains("control FTreeView: tree=AllNode(全部)[TRK_Delivery(发货通知单(3))]", lines);
             lines = Start.Play("close", "open TRK_Delivery", "op FilterTrackUp", "show");
             Assert.Contains("title: 发货通知单按过滤方案上查", lines);
             Assert.Contains("control FTreeView: tree=AllNode(全部)[TRK_Order(销售订单(3))]", lines);
@@ -105,7 +107,7 @@ namespace BusinessFlowPlugIn.Tests
                 "sql INSERT INTO T_META_TOPCLASS (FID, FNAME, FTOOLTIPS, FSEQ) VALUES ('SCM', '供应链', '供应链管理', 1)",
                 "sql INSERT INTO T_BF_INSTANCESNAP (FID, FFORMID, FTABLENAME, FBILLID, FUPGRADED) VALUES ('a', 'F1', 'T_LK', 1, 0), ('b', 'F1', 'T_LK', 2, 0), ('c', 'F1', 'T_LK', 3, 1)",
                 "open kd_BusinessFlow_DataUpgrade", "click FbtnUpgrade", "show");
-            Assert.Contains("control FSysList: value=[{\"id\":\"*\",\"icon\":\"ListItems.png\",\"text\":\"系统列表\",\"items\":[{\"text\":\"供应链\",\"id\":\"SCM\",\"tooltip\":\"供应链管理\"}],\"ForeColor\":\"#ff0000\"}]", lines);
+            Assert.Contains("control FSysList: value=[{\"id\":\"*\",\"icon\":\"ListItems.png\",\"text\":\"系统列表\",\"items\":[{\"text\":\"供应链\",\"id\":\"SCM\",\"tooltip\":\"供应链管理\",\"ForeColor\":\"#ff0000\"}]}]", lines);
             Assert.Contains("progress: 100 进度为：100%", lines);
             Assert.Contains("control FUpgradeInfo: value=恭喜您！数据已成功完成升级。", lines);
             Assert.Contains("control FbtnUpgrade: text=确定", lines);

@@ -94,6 +94,9 @@ namespace BusinessFlowPlugIn.Tests
             Assert.Contains("form shown: BOS_BFDesignWriteBack {RULEID=WB01, TARGETFORMID=, ISVIEW=false, ISCOPY=true}", lines);
             Assert.DoesNotContain("value FKey=WB01", lines);
             Assert.Contains("value FFormula=", lines);
+            lines = Start.Play("close", "sql DELETE FROM T_BF_WRITEBACKRULE WHERE FID = 'WB01'", "bar tbView", "show");
+            Assert.Contains("form shown: BOS_BFDesignWriteBack {RULEID=WB01, TARGETFORMID=, ISVIEW=false}", lines);
+            Assert.DoesNotContain("value FKey=WB01", lines);
         }
 
         [Fact]
@@ -155,7 +158,7 @@ namespace BusinessFlowPlugIn.Tests
             Assert.Contains(lines, l => l.StartsWith("value FMetaXml=") && l.Contains("<WriteBackType>Lessen</WriteBackType>"));
             Assert.Contains("message(Notice): 请选择两条修改记录进行差异对比", lines);
             string grid = lines.Single(l => l.StartsWith("control FEntity: header FSrcText=前版元数据"));
-            Assert.Contains("color FSrcText[17]=#FF0000 color FDestText[17]=#458B00", grid);
+            Assert.Contains("color FSrcText[16]=#FF0000 color FDestText[16]=#458B00", grid);
             Assert.Contains(lines, l => l.StartsWith("  16: FRowNumber=17; FSrcText=    <WriteBackType>Add</WriteBackType>; FDestText=    <WriteBackType>Lessen"));
         }
 
@@ -242,6 +245,8 @@ namespace BusinessFlowPlugIn.Tests
             Assert.Contains("control FEntityCloseFieldFailStatus: items=:,A:未关闭,B:已关闭", lines);
             Assert.Contains("control FWriteBackFallbackValue: items=NotProcess:不处理,Clear:清空,FieldDefaultValue:字段缺省值", lines);
             Assert.Contains("control FExcessSelectFormula:", lines);
+            lines = Start.Play("set FSourceFormId", "set FEntityCloseFieldKey FCloseStatus", "show");
+            Assert.Contains("control FEntityCloseFieldFailStatus: items=:,A:未关闭,B:已关闭", lines);
         }
 
         [Fact]
