@@ -99,8 +99,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn
 					// after.
 					OpenProcDesignWindow();
 					View.ParentFormView.Refresh();
-					IDynamicFormView parentFormView = View.ParentFormView;
-					View.SendDynamicFormAction(parentFormView);
+					View.SendDynamicFormAction(View.ParentFormView);
 				}
 				View.Close();
 			}

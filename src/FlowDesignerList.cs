@@ -82,8 +82,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn
 
 		public override void BarItemClick(BarItemClickEventArgs e)
 		{
-			string key;
-			switch (key = e.BarItemKey.ToLower())
+			switch (e.BarItemKey.ToLower())
 			{
 			case "tbcreate":
 				PopupNewProcessWindow();
@@ -149,24 +148,24 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn
 			}
 			string[] ids = e.Ids.Select((object t) => t.ToString()).ToArray();
 			DynamicObjectCollection usedFlowIds = BusinessFlowServiceHelper.GetUsedFlowIds(View.Context, ids);
-			List<object> list = e.Ids.ToList();
+			List<object> idsToDisable = e.Ids.ToList();
 			// Walks backwards so each error row index matches the id's position in the original
 			// array while referenced ids are dropped from the copy.
-			for (int num = e.Ids.Length - 1; num >= 0; num--)
+			for (int i = e.Ids.Length - 1; i >= 0; i--)
 			{
-				object id = e.Ids[num];
+				object id = e.Ids[i];
 				// Equals compares boxed values, so a referenced id is only matched when its type
 				// matches the FPROCDEFID column type.
 				DynamicObject dynamicObject = usedFlowIds.FirstOrDefault((DynamicObject t) => t["FPROCDEFID"].Equals(id));
 				if (dynamicObject != null)
 				{
-					e.Result.ValidationErrors.Add(new ValidationErrorInfo(dynamicObject["FNUMBER"].ToString(), dynamicObject["FPROCDEFID"].ToString(), num, num, "E1", ResManager.LoadKDString("流程已经被引用，不能禁用。", "002546030019219", SubSystemType.BOS, new object[0]), dynamicObject["FNUMBER"].ToString(), ErrorLevel.SysError));
-					list.Remove(id);
+					e.Result.ValidationErrors.Add(new ValidationErrorInfo(dynamicObject["FNUMBER"].ToString(), dynamicObject["FPROCDEFID"].ToString(), i, i, "E1", ResManager.LoadKDString("流程已经被引用，不能禁用。", "002546030019219", SubSystemType.BOS, new object[0]), dynamicObject["FNUMBER"].ToString(), ErrorLevel.SysError));
+					idsToDisable.Remove(id);
 				}
 			}
 			// Only unreferenced ids go on to be disabled; referenced ones stay as validation
 			// errors.
-			e.Ids = list.ToArray();
+			e.Ids = idsToDisable.ToArray();
 		}
 
 		private bool ValidateCurrentRow()
@@ -176,11 +175,10 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn
 
 		private string GetSelectedEntityStatus()
 		{
-			string text = "BOS_BFDesigner";
 			string primaryKeyValue = SelectedRow.PrimaryKeyValue;
 			QueryBuilderParemeter queryBuilderParemeter = new QueryBuilderParemeter
 			{
-				FormId = text,
+				FormId = "BOS_BFDesigner",
 				FilterClauseWihtKey = $"{base.View.Model.BillBusinessInfo.GetForm().PkFieldName}='{(primaryKeyValue ?? string.Empty).Replace("'", "''")}'",
 				SelectItems = new List<SelectorItemInfo>
 				{
@@ -229,8 +227,8 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn
 				{
 					FormId = "BOS_BFAdd"
 				};
-				string item = ((ITreeListModel)base.Model).CurrGroupParentId as string;
-				dynamicFormShowParameter.CustomParams.Add("BusinessFlowCategory", item);
+				string groupParentId = ((ITreeListModel)base.Model).CurrGroupParentId as string;
+				dynamicFormShowParameter.CustomParams.Add("BusinessFlowCategory", groupParentId);
 				View.ShowForm(dynamicFormShowParameter);
 			}
 		}
@@ -269,7 +267,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn
 				return;
 			}
 			// A status of "1" marks a disabled process, which cannot be published.
-			if (GetSelectedEntityStatus() == "1")
+			if (GetSelectedEntityStatus() == Const_DesignCenter.ENABLE_STATUS_DISABLED)
 			{
 				View.ShowMessage(ResManager.LoadKDString("对不起，禁用的流程无法发布。请先将其启动。", "002546030019225", SubSystemType.BOS, new object[0]));
 				return;
@@ -296,14 +294,12 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn
 			modelById.Definition.ObjectTypeId = modelById.ObjectTypeId;
 			Kingdee.BOS.Core.BusinessFlow.ValidationResult validationResult = new Kingdee.BOS.Core.BusinessFlow.ValidationResult();
 			modelById.Definition.Validate(validationResult);
-			OperateResultCollection operateResults = new OperateResultCollection();
-			// The empty collection created above is replaced by the validation result, so
-			// conversion errors are appended to that.
-			operateResults = validationResult.GetOperateResult();
+			// Conversion errors are appended to the validation result.
+			OperateResultCollection operateResults = validationResult.GetOperateResult();
 			// Runs after validation, which needs the plain XML; the conversion check then receives
 			// the Base64 form.
 			modelById.KernelXml = FlowElement.SerializeToBase64(Convert.ToString(modelById.KernelXml));
-			ValidataConvert(modelById, operateResults);
+			ValidateConvert(modelById, operateResults);
 			// Any validation or conversion message blocks publishing and is shown instead of the
 			// publisher form.
 			if (operateResults.Count > 0)
@@ -320,17 +316,16 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn
 			}
 		}
 
-		private bool ValidataConvert(BusinessflowModel model, OperateResultCollection operateResults)
+		private bool ValidateConvert(BusinessflowModel model, OperateResultCollection operateResults)
 		{
-			string[] array = BusinessFlowServiceHelper.ValidateConvert(base.Context, model);
+			string[] messages = BusinessFlowServiceHelper.ValidateConvert(base.Context, model);
 			// An empty array means every conversion passed; each returned string becomes one
 			// failed result.
-			if (array.Count() == 0)
+			if (messages.Count() == 0)
 			{
 				return true;
 			}
-			string[] array2 = array;
-			foreach (string message in array2)
+			foreach (string message in messages)
 			{
 				operateResults.Add(new OperateResult
 				{
@@ -347,30 +342,30 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn
 			bool result = true;
 			string id = View.Model.BillBusinessInfo.GetForm().Id;
 			string permissionItemId = null;
-			string text = null;
+			string operationName = null;
 			// Keys not listed here have no permission item and always pass.
 			switch (barItemKey)
 			{
 			case "tbpublish":
-				permissionItemId = "b6b7e58530d24f60b556a9e1366f2584";
-				text = ResManager.LoadKDString("发布", "002546030019207", SubSystemType.BOS, new object[0]);
+				permissionItemId = Const_DesignCenter.DESIGNCENTER_RIGHT_PUBLIST;
+				operationName = ResManager.LoadKDString("发布", "002546030019207", SubSystemType.BOS, new object[0]);
 				break;
 			case "tbeditinfo":
-				permissionItemId = "428637a681aa4b52abbc753a6126f834";
-				text = ResManager.LoadKDString("流程信息管理", "002546030019237", SubSystemType.BOS, new object[0]);
+				permissionItemId = Const_DesignCenter.DESIGNCENTER_RIGHT_EDITINFO;
+				operationName = ResManager.LoadKDString("流程信息管理", "002546030019237", SubSystemType.BOS, new object[0]);
 				break;
 			case "tbeditprocess":
 				permissionItemId = "f323992d896745fbaab4a2717c79ce2e";
-				text = ResManager.LoadKDString("修改", "002546030019240", SubSystemType.BOS, new object[0]);
+				operationName = ResManager.LoadKDString("修改", "002546030019240", SubSystemType.BOS, new object[0]);
 				break;
 			}
-			if (permissionItemId != null && text != null)
+			if (permissionItemId != null && operationName != null)
 			{
 				// Checks one key, so the first result is the only one read.
-				List<PermissionAuthResult> list = View.Model.FuncPermissionAuth(new string[1] { pkValue }, permissionItemId, text, true);
-				if (!list[0].Passed)
+				List<PermissionAuthResult> authResults = View.Model.FuncPermissionAuth(new string[1] { pkValue }, permissionItemId, operationName, true);
+				if (!authResults[0].Passed)
 				{
-					View.ShowMessage(string.Format(list[0].Message, text));
+					View.ShowMessage(string.Format(authResults[0].Message, operationName));
 					result = false;
 				}
 			}
@@ -381,26 +376,25 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn
 		{
 			bool result = true;
 			// Message template with a {0} slot for the operation name.
-			string text = ResManager.LoadKDString("没有", "002546030019483", SubSystemType.BOS, new object[0]) + "\"{0}\"" + ResManager.LoadKDString("权限", "002546030019246", SubSystemType.BOS, new object[0]);
+			string messageTemplate = ResManager.LoadKDString("没有", "002546030019483", SubSystemType.BOS, new object[0]) + "\"{0}\"" + ResManager.LoadKDString("权限", "002546030019246", SubSystemType.BOS, new object[0]);
 			string id = View.Model.BillBusinessInfo.GetForm().Id;
-			string text2 = null;
-			string text3 = null;
-			string key;
+			string permissionItemId = null;
+			string operationName = null;
 			// Only "tbcreate" maps to a function permission; any other key passes unchecked.
-			if ((key = barItemKey) != null && key == "tbcreate")
+			if (barItemKey == "tbcreate")
 			{
-				text2 = "fce8b1aca2144beeb3c6655eaf78bc34";
-				text3 = ResManager.LoadKDString("新增", "002546030019249", SubSystemType.BOS, new object[0]);
+				permissionItemId = "fce8b1aca2144beeb3c6655eaf78bc34";
+				operationName = ResManager.LoadKDString("新增", "002546030019249", SubSystemType.BOS, new object[0]);
 			}
-			if (text2 != null && text3 != null)
+			if (permissionItemId != null && operationName != null)
 			{
 				PermissionAuthResult permissionAuthResult = PermissionServiceHelper.FuncPermissionAuth(View.Context, new Kingdee.BOS.Core.Permission.BusinessObject
 				{
 					Id = id
-				}, text2);
+				}, permissionItemId);
 				if (!permissionAuthResult.Passed)
 				{
-					View.ShowMessage(string.Format(text, text3));
+					View.ShowMessage(string.Format(messageTemplate, operationName));
 					result = false;
 				}
 			}

@@ -28,12 +28,12 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn
         {
             var topSystemMetas = MetaDataServiceHelper.GetTopClasses(ctx);
             var nodeList = new System.Collections.Generic.List<TreeNode>();
-            foreach (TopClass obj in from t in topSystemMetas
+            foreach (TopClass topClass in from t in topSystemMetas
                                      orderby t.Seq
                                      select t)
             {
-                string nodeId = "T" + obj.Id;
-                string text = obj.Name.ToString();
+                string nodeId = "T" + topClass.Id;
+                string text = topClass.Name.ToString();
                 TreeNode node = new TreeNode();
                 node.id = nodeId;
                 node.text = text;
@@ -49,13 +49,13 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn
         private static void AddSubSystemNodes(Context ctx, ref TreeNode rootNode)
         {
             var subSystems = BusinessDataServiceHelper.GetConsoleSubSystem(ctx);
-            foreach (SubSystem obj in from t in subSystems
+            foreach (SubSystem subSystem in from t in subSystems
                                       orderby t.Seq
                                       select t)
             {
-                string nodeId = "S" + obj.Id;
-                string text = obj.Name.ToString();
-                string topClassNodeId = "T" + obj.TopClassID;
+                string nodeId = "S" + subSystem.Id;
+                string text = subSystem.Name.ToString();
+                string topClassNodeId = "T" + subSystem.TopClassID;
                 var parentNode = rootNode.children.FirstOrDefault((TreeNode item) => item.id.Equals(topClassNodeId));
                 // A subsystem whose top class is not among the top-class nodes is left out of the
                 // tree.

@@ -30,13 +30,13 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Designer
 
         public override void OnInitialize(InitializeEventArgs e)
         {
-            var cutomParam = e.Paramter.GetCustomParameter("inputData");
+            var customParam = e.Paramter.GetCustomParameter("inputData");
             // With no input, BFElement stays default and subclasses must handle null.
-            if (cutomParam == null)
+            if (customParam == null)
             {
                 return;
             }
-            var param = cutomParam.ToString();
+            var param = customParam.ToString();
             // The parameter is a JSON string literal holding base64 text over the XML.
             string base64Flow = JsonConvert.DeserializeObject<string>(param);
             string xml = FlowElement.DeserializeFromBase64(base64Flow);

@@ -50,10 +50,10 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Designer
             else
             {
                 var refField = View.BusinessInfo.GetField("FEntryBill") as BaseDataField;
-                string Key = refField.NumberProperty.PropertyName;
+                string numberPropertyName = refField.NumberProperty.PropertyName;
                 DynamicObject entryBill = View.Model.GetValue("FEntryBill") as DynamicObject;
                 // A null number is stored as "" so a chosen bill never leaves ObjectTypeId null.
-                this.BFElement.ObjectTypeId = entryBill[Key] == null ? "" : entryBill[Key].ToString();
+                this.BFElement.ObjectTypeId = entryBill[numberPropertyName] == null ? "" : entryBill[numberPropertyName].ToString();
             }
             return true;
         }

@@ -209,30 +209,30 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Designer
 
         private int GetUserCount()
         {
-            int num = 0;
-            int num2 = View.Model.GetEntryRowCount(USERENTITY_KEY);
-            for (int i = 0; i < num2; i++)
+            int userCount = 0;
+            int rowCount = View.Model.GetEntryRowCount(USERENTITY_KEY);
+            for (int i = 0; i < rowCount; i++)
             {
                 if (View.Model.GetValue("FBaseUser", i) is DynamicObject)
                 {
-                    num++;
+                    userCount++;
                 }
             }
-            return num;
+            return userCount;
         }
 
         private int GetRoleCount()
         {
-            int num = 0;
-            int num2 = View.Model.GetEntryRowCount(ROLEENTITY_KEY);
-            for (int i = 0; i < num2; i++)
+            int roleCount = 0;
+            int rowCount = View.Model.GetEntryRowCount(ROLEENTITY_KEY);
+            for (int i = 0; i < rowCount; i++)
             {
                 if (View.Model.GetValue("FBaseRole", i) is DynamicObject)
                 {
-                    num++;
+                    roleCount++;
                 }
             }
-            return num;
+            return roleCount;
         }
 
         private void GetWriteBackRuleData(LineElement line)
@@ -257,32 +257,32 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Designer
             // saving.
             line.Message.Title = GetConstArgumentForDynamicText<StringInArgument>("FTitle");
             line.Message.Content = GetConstArgumentForDynamicText<StringInArgument>("FContent");
-            List<Member> users = new List<Member>();
+            List<Member> receivers = new List<Member>();
             int entryRowCount = Model.GetEntryRowCount(USERENTITY_KEY);
             for (int i = 0; i < entryRowCount; i++)
             {
-                if (Model.GetValue("FBaseUser", i) is DynamicObject dynamicObject)
+                if (Model.GetValue("FBaseUser", i) is DynamicObject user)
                 {
-                    users.Add(new UserMember
+                    receivers.Add(new UserMember
                     {
                         Id = "U" + i,
-                        UserId = dynamicObject["Id"].ToString()
+                        UserId = user["Id"].ToString()
                     });
                 }
             }
             entryRowCount = Model.GetEntryRowCount(ROLEENTITY_KEY);
             for (int j = 0; j < entryRowCount; j++)
             {
-                if (Model.GetValue("FBaseRole", j) is DynamicObject dynamicObject2)
+                if (Model.GetValue("FBaseRole", j) is DynamicObject role)
                 {
-                    users.Add(new RoleMember
+                    receivers.Add(new RoleMember
                     {
                         Id = "R" + j,
-                        RoleId = dynamicObject2["Id"].ToString()
+                        RoleId = role["Id"].ToString()
                     });
                 }
             }
-            line.Message.Receivers = users;
+            line.Message.Receivers = receivers;
         }
 
         private void BindWriteBackGrid()
@@ -298,11 +298,11 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Designer
             {
                 return;
             }
-            foreach (DynamicObject objs in writeBackRules)
+            foreach (DynamicObject writeBackRule in writeBackRules)
             {
                 // Each rule goes in at row 0, so the grid shows the loaded rules in reverse order.
                 Model.InsertEntryRow(WRITEBACKENTITY_KEY, 0);
-                Model.SetValue(writeBackField, objs, 0);
+                Model.SetValue(writeBackField, writeBackRule, 0);
             }
         }
 
@@ -314,15 +314,15 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Designer
             }
             SetConstArgumentForDynamicText("FTitle", BFElement.Line.Message.Title);
             SetConstArgumentForDynamicText("FContent", BFElement.Line.Message.Content);
-            foreach (Member obj in BFElement.Line.Message.Receivers)
+            foreach (Member receiver in BFElement.Line.Message.Receivers)
             {
-                if (obj is UserMember userMember)
+                if (receiver is UserMember userMember)
                 {
                     // Inserting at row 0 reverses the stored receiver order in each grid.
                     Model.InsertEntryRow(USERENTITY_KEY, 0);
                     Model.SetValue("FBaseUser", userMember.UserId, 0);
                 }
-                else if (obj is RoleMember roleMember)
+                else if (receiver is RoleMember roleMember)
                 {
                     Model.InsertEntryRow(ROLEENTITY_KEY, 0);
                     Model.SetValue("FBaseRole", roleMember.RoleId, 0);
@@ -359,14 +359,14 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Designer
                     foreach (var field in fields)
                     {
                         //格式：实体.字段ID.字段显示名.类型
-                        JSONArray list = new JSONArray();
+                        JSONArray fieldInfo = new JSONArray();
                         // Only the first entry is labelled as the bill head; any later main entity
                         // gets the sub-head label.
                         string entityName = i == 0 ? ResManager.LoadKDString("单据头字段", "002546030019192", SubSystemType.NCP) : ResManager.LoadKDString("子单据头字段", "002546030019195", SubSystemType.NCP);
-                        list.Add(entityName);
-                        list.Add(field.Key);
-                        list.Add(field.Name[View.Context.UserLocale.LCID]);
-                        list.Add("BillHead");
+                        fieldInfo.Add(entityName);
+                        fieldInfo.Add(field.Key);
+                        fieldInfo.Add(field.Name[View.Context.UserLocale.LCID]);
+                        fieldInfo.Add("BillHead");
                         _fieldList.Add(field);
                         // Proxy fields, image fields and fields with no column name are not
                         // offered as placeholders.
@@ -402,9 +402,9 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Designer
                                 {
                                     participantType = ParticipantType.Contacts;
                                 }
-                                list.Add(participantType);
+                                fieldInfo.Add(participantType);
                             }
-                            _designDynamicTextData.Add(list);
+                            _designDynamicTextData.Add(fieldInfo);
                         }
                     }
                 }
@@ -469,14 +469,14 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Designer
             {
                 if (item.Contains('}'))
                 {
-                    string text = item.Substring(0, item.IndexOf('}'));
+                    string placeholder = item.Substring(0, item.IndexOf('}'));
                     string remainText = item.Substring(item.IndexOf('}'));
                     foreach (JSONArray field in _designDynamicTextData)
                     {
                         // Matching is on the display name, so two fields with the same name both
                         // map to the first one's key. A placeholder with no matching name is
                         // dropped, along with the text that follows it up to the next '{'.
-                        if (field[2].ToString() == text)
+                        if (field[2].ToString() == placeholder)
                         {
                             data = data + "{" + field[1] + remainText;
                             break;
@@ -507,11 +507,11 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Designer
             {
                 if (item.Contains('}'))
                 {
-                    string text = item.Substring(0, item.IndexOf('}'));
+                    string placeholder = item.Substring(0, item.IndexOf('}'));
                     string remainText = item.Substring(item.IndexOf('}'));
                     foreach (JSONArray field in _designDynamicTextData)
                     {
-                        if (field[1].ToString() == text)
+                        if (field[1].ToString() == placeholder)
                         {
                             data = data + "{" + field[2] + remainText;
                             break;

@@ -77,29 +77,29 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Designer
             node.DisplayName = View.Model.GetValue("FDisplayName") as LocaleValue;
             if (node is BillNodeElement)
             {
-                DynamicObject dynamicObject = View.Model.GetValue("FFormId") as DynamicObject;
+                DynamicObject selectedForm = View.Model.GetValue("FFormId") as DynamicObject;
                 // Saving fails with a message when no form is chosen, and the node keeps its old
                 // FormId.
-                if (dynamicObject == null)
+                if (selectedForm == null)
                 {
                     View.ShowMessage(ResManager.LoadKDString("请选择节点单据。", "002546030019198", 
                         SubSystemType.NCP));
                     return false;
                 }
-                ((BillNodeElement)node).FormId = dynamicObject["Id"].ToString();
-                bool num = (bool)View.Model.GetValue("FIsTerminateBusiness");
-                ((BillNodeElement)node).IsTerminateBusiness = num;
+                ((BillNodeElement)node).FormId = selectedForm["Id"].ToString();
+                bool isTerminateBusiness = (bool)View.Model.GetValue("FIsTerminateBusiness");
+                ((BillNodeElement)node).IsTerminateBusiness = isTerminateBusiness;
             }
             else if (node is PartnerFlowNodeElement)
             {
-                DynamicObject dynamicObject2 = View.Model.GetValue("FBusinessFlowId") as DynamicObject;
+                DynamicObject selectedFlow = View.Model.GetValue("FBusinessFlowId") as DynamicObject;
                 // A partner-flow node likewise must have a flow chosen before it can be saved.
-                if (dynamicObject2 == null)
+                if (selectedFlow == null)
                 {
                     View.ShowMessage(ResManager.LoadKDString("请选择节点流程。", "002546030019201", SubSystemType.NCP));
                     return false;
                 }
-                ((PartnerFlowNodeElement)node).BusinessFlowId = dynamicObject2["Id"].ToString();
+                ((PartnerFlowNodeElement)node).BusinessFlowId = selectedFlow["Id"].ToString();
             }
             return true;
         }

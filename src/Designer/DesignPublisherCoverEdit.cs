@@ -125,11 +125,11 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Designer
             this.AfterPublish(_metaVersion.NVersion, _metaVersion.IsDefault);
         }
 
-        private void AfterPublish(string verId, bool isDefaultVer)
+        private void AfterPublish(string versionNumber, bool isDefaultVer)
         {
             this.View.SetClientDialogResult(MessageBoxResult.OK);
-            string str = isDefaultVer ? verId : "";
-            this.View.SetClientReturnData(str);
+            string returnData = isDefaultVer ? versionNumber : "";
+            this.View.SetClientReturnData(returnData);
             this.View.ReturnToParentWindow("true");
             this.View.Close();
         }

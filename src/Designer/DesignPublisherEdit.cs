@@ -122,13 +122,13 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Designer
         /// <summary>
         /// 发布后操作
         /// </summary>
-        private void AfterPublish(string verId, bool isDefaultVer)
+        private void AfterPublish(string versionNumber, bool isDefaultVer)
         {
             this.View.SetClientDialogResult(MessageBoxResult.OK);
             // The caller gets the version number only when it was made the default; otherwise it
             // gets an empty string.
-            string str = isDefaultVer ? verId : "";
-            this.View.SetClientReturnData(str);
+            string returnData = isDefaultVer ? versionNumber : "";
+            this.View.SetClientReturnData(returnData);
             this.View.ReturnToParentWindow("true");
             this.View.Close();
         }
