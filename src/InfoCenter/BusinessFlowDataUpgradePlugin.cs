@@ -27,10 +27,10 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.InfoCenter
         /// Format string with a {0} placeholder for the percentage; it is also shown raw by the
         /// cancel button before formatting.
         /// </summary>
-        private string _cancleMsg = ResManager.LoadKDString("  已完成{0}%的数据升级，如需继续，可再次按升级按钮。", "0025366000004204", SubSystemType.BASE);
+        private string _cancelMsg = ResManager.LoadKDString("  已完成{0}%的数据升级，如需继续，可再次按升级按钮。", "0025366000004204", SubSystemType.BASE);
         private Control _btnControl;
         private bool _isFinish;
-        private Control _CancelControl;
+        private Control _cancelControl;
         private bool _isCancel;
 
         public override void AfterBindData(EventArgs e)
@@ -47,8 +47,8 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.InfoCenter
             this._progressBar.Visible = false;
 
             this._btnControl = this.View.GetControl("FbtnUpgrade");
-            this._CancelControl = this.View.GetControl("FbtnCancel");
-            this._CancelControl.Enabled = false;
+            this._cancelControl = this.View.GetControl("FbtnCancel");
+            this._cancelControl.Enabled = false;
         }
 
         public override void ButtonClick(ButtonClickEventArgs e)
@@ -72,16 +72,16 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.InfoCenter
                 MainWorker.QuequeTask(() =>
                 {
                     this.UpgradeData();
-                }, (T) => { });
+                }, (result) => { });
             }
             else if (StringUtils.EqualsIgnoreCase(e.Key, "FbtnCancel"))
             {
                 // Only sets a flag; the worker stops before its next batch, and the batch in
                 // progress still completes.
                 this._isCancel = true;
-                this._CancelControl.Enabled = false;
+                this._cancelControl.Enabled = false;
                 this._btnControl.Enabled = true;
-                this._progressInfoCtl.SetValue(_cancleMsg);
+                this._progressInfoCtl.SetValue(_cancelMsg);
             }
         }
 
@@ -98,7 +98,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.InfoCenter
             e.Caption = string.Format(ResManager.LoadKDString("进度为：{0}%", "002014000005225", SubSystemType.BASE), this._progressValue);
             if (this._isCancel && !this._isFinish)
             {
-                this._progressInfo = string.Format(this._cancleMsg, this._progressValue);
+                this._progressInfo = string.Format(this._cancelMsg, this._progressValue);
                 this._progressBar.Enabled = false;
             }
             this._progressInfoCtl.SetValue(this._progressInfo);
@@ -115,27 +115,27 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.InfoCenter
                 {
                     this._progressInfo = ResManager.LoadKDString("没有需要升级的数据！", "0025366000004203", SubSystemType.BASE);
                     this._progressInfoCtl.SetValue(this._progressInfo + "\r\n");
-                    this._CancelControl.Enabled = false;
+                    this._cancelControl.Enabled = false;
                     this._progressBar.Visible = false;
                     this._isFinish = true;
                     return;
                 }
 
-                this._CancelControl.Enabled = true;
+                this._cancelControl.Enabled = true;
 
                 int batchCount = 2000;
                 int totalThreadCnt = 4;
 
-                int threadCnt = 0;
+                int batchesIssued = 0;
 
                 this._progressInfo = "";
 
-                var rNd = new Random();
+                var random = new Random();
                 // Loop ends at 100% or on cancel; progress is computed from batches issued, not
                 // from rows actually upgraded.
                 while (this._progressValue < 100 && !_isCancel)
                 {
-                    var processedCnt = batchCount * threadCnt;
+                    var processedCnt = batchCount * batchesIssued;
                     // Example: 3 batches of 2000 against 15000 rows gives 6000 / 15000, i.e. 40%.
                     this._progressValue = (int)(1.0 * processedCnt / upgradeTotalCount * 100);
                     this._progressValue = this._progressValue > 100 ? 100 : this._progressValue;
@@ -144,18 +144,18 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.InfoCenter
                     {
                         // The displayed count is a random value within the last batch, e.g.
                         // between 4000 and 5999 for 6000 processed.
-                        processedCnt = rNd.Next(processedCnt - batchCount, processedCnt);
+                        processedCnt = random.Next(processedCnt - batchCount, processedCnt);
                     }
                     processedCnt = processedCnt > upgradeTotalCount ? upgradeTotalCount : processedCnt;
                     this._progressInfo = string.Format("{0} / {1}", processedCnt, upgradeTotalCount);
                     BusinessFlowTrackerServiceHelper.UpgateSheet(this.Context, batchCount, totalThreadCnt);
-                    threadCnt++;
+                    batchesIssued++;
                 }
                 // A cancelled run leaves _isFinish false, so pressing upgrade again resumes with
                 // the same loop.
                 if (this._progressValue == 100)
                 {
-                    this._CancelControl.Enabled = false;
+                    this._cancelControl.Enabled = false;
                     this._isFinish = true;
                     this._progressInfo = ResManager.LoadKDString("恭喜您！数据已成功完成升级。", "0025366000006266", SubSystemType.BASE);
                 }
@@ -192,29 +192,29 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.InfoCenter
             {
                 this._lstTopClass = MetaDataServiceHelper.GetTopClasses(this.Context);
             }
-            JSONObject jsonObj = new JSONObject();
-            JSONArray jSONArray = new JSONArray();
-            JSONArray jsonArray2 = new JSONArray();
+            JSONObject systemListItem = new JSONObject();
+            JSONArray topClassItems = new JSONArray();
+            JSONArray rootItems = new JSONArray();
 
-            jsonObj.Put("id", "*");
-            jsonObj.Put("icon", "ListItems.png");
-            jsonObj.Put("text", ResManager.LoadKDString("系统列表", "0025366000006268", SubSystemType.BASE));
-            jsonObj.Put("items", jSONArray);
-            JSONObject jsonObj2;
-            foreach (TopClass top in this._lstTopClass)
+            systemListItem.Put("id", "*");
+            systemListItem.Put("icon", "ListItems.png");
+            systemListItem.Put("text", ResManager.LoadKDString("系统列表", "0025366000006268", SubSystemType.BASE));
+            systemListItem.Put("items", topClassItems);
+            JSONObject topClassItem;
+            foreach (TopClass topClass in this._lstTopClass)
             {
-                jsonObj2 = new JSONObject();
-                jsonObj2.Put("text", top.Name.ToString());
-                jsonObj2.Put("id", top.Id);
-                jsonObj2.Put("tooltip", top.ToolTips.ToString());
-                jsonObj2.Put("ForeColor", "#ff0000");
-                jSONArray.Add(jsonObj2);
+                topClassItem = new JSONObject();
+                topClassItem.Put("text", topClass.Name.ToString());
+                topClassItem.Put("id", topClass.Id);
+                topClassItem.Put("tooltip", topClass.ToolTips.ToString());
+                topClassItem.Put("ForeColor", "#ff0000");
+                topClassItems.Add(topClassItem);
             }
 
-            jsonArray2.Add(jsonObj);
+            rootItems.Add(systemListItem);
 
             ListView lvSysList = View.GetControl<ListView>("FSysList");
-            lvSysList.SetValue(jsonArray2);
+            lvSysList.SetValue(rootItems);
             lvSysList.SetAutoScroll(false);
         }
     }

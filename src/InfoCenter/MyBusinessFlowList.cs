@@ -71,11 +71,11 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.InfoCenter
 
         private void AddFavouriteBFlow()
         {
-            var lst = ((IListView)this.View).SelectedRowsInfo;
-            if (lst != null && lst.Count != 0)
+            var selectedRows = ((IListView)this.View).SelectedRowsInfo;
+            if (selectedRows != null && selectedRows.Count != 0)
             {
                 // Throws if a primary key does not convert to a long integer.
-                long[] flowIds = lst.Select(p => Convert.ToInt64(p.PrimaryKeyValue)).ToArray();
+                long[] flowIds = selectedRows.Select(p => Convert.ToInt64(p.PrimaryKeyValue)).ToArray();
 
                 bool result = BusinessFlowServiceHelper.AddFavouriteBFlow(this.Context, flowIds);
 
@@ -93,24 +93,23 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.InfoCenter
 
         protected void ShowBillForm()
         {
-            var Msg = new System.Collections.Generic.Dictionary<SelectedRowType, string>();
-            Msg[SelectedRowType.MulSelected] = ResManager.LoadKDString("不支持批量发起流程，请选中一条流程进行发起!", "002546030019261", SubSystemType.BOS, new object[0]);
-            Msg[SelectedRowType.None] = ResManager.LoadKDString("请选中要发起的流程!", "002546030019264", SubSystemType.BOS, new object[0]);
-            Msg[SelectedRowType.NoParentView] = ResManager.LoadKDString("找不到主控界面，无法在主控界面上开启新页签，发起流程!", "002546030019267", SubSystemType.BOS, new object[0]);
+            var messages = new System.Collections.Generic.Dictionary<SelectedRowType, string>();
+            messages[SelectedRowType.MulSelected] = ResManager.LoadKDString("不支持批量发起流程，请选中一条流程进行发起!", "002546030019261", SubSystemType.BOS, new object[0]);
+            messages[SelectedRowType.None] = ResManager.LoadKDString("请选中要发起的流程!", "002546030019264", SubSystemType.BOS, new object[0]);
+            messages[SelectedRowType.NoParentView] = ResManager.LoadKDString("找不到主控界面，无法在主控界面上开启新页签，发起流程!", "002546030019267", SubSystemType.BOS, new object[0]);
             // Never shown, because OnlyOne continues; it is kept so every SelectedRowType has a
             // message.
-            Msg[SelectedRowType.OnlyOne] = ResManager.LoadKDString("正确选择，无须提示", "002546030019270", SubSystemType.BOS, new object[0]);
+            messages[SelectedRowType.OnlyOne] = ResManager.LoadKDString("正确选择，无须提示", "002546030019270", SubSystemType.BOS, new object[0]);
             ListSelectedRow row = null;
-            SelectedRowType ret = this.TryGetSelectRow(ref row);
-            if (ret != SelectedRowType.OnlyOne)
+            SelectedRowType selectedRowType = this.TryGetSelectRow(ref row);
+            if (selectedRowType != SelectedRowType.OnlyOne)
             {
-                this.View.ShowErrMessage(Msg[ret], "", MessageBoxType.Notice);
+                this.View.ShowErrMessage(messages[selectedRowType], "", MessageBoxType.Notice);
                 return;
             }
             DynamicObject dataObject = this.LoadSingle(row);
             //打开流程单据列表的业务对象必须增加新增权限
-            bool flag = this.BeforeOpenBillForm(dataObject);
-            if (flag)
+            if (this.BeforeOpenBillForm(dataObject))
             {
                 this.OpenBillForm(dataObject);
             }
@@ -119,16 +118,16 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.InfoCenter
 
         protected void ShowFlowChat()
         {
-            var Msg = new System.Collections.Generic.Dictionary<SelectedRowType, string>();
-            Msg[SelectedRowType.MulSelected] = ResManager.LoadKDString("不支持批量查看流程图，请选中一条流程!", "002546030019273", SubSystemType.BOS, new object[0]);
-            Msg[SelectedRowType.None] = ResManager.LoadKDString("请选中要查看流程图的流程!", "002546030019276", SubSystemType.BOS, new object[0]);
-            Msg[SelectedRowType.NoParentView] = ResManager.LoadKDString("找不到主控界面，无法在主控界面上开启新页签，查看流程图!", "002546030019279", SubSystemType.BOS, new object[0]);
-            Msg[SelectedRowType.OnlyOne] = ResManager.LoadKDString("正确选择，无须提示", "002546030019270", SubSystemType.BOS, new object[0]);
+            var messages = new System.Collections.Generic.Dictionary<SelectedRowType, string>();
+            messages[SelectedRowType.MulSelected] = ResManager.LoadKDString("不支持批量查看流程图，请选中一条流程!", "002546030019273", SubSystemType.BOS, new object[0]);
+            messages[SelectedRowType.None] = ResManager.LoadKDString("请选中要查看流程图的流程!", "002546030019276", SubSystemType.BOS, new object[0]);
+            messages[SelectedRowType.NoParentView] = ResManager.LoadKDString("找不到主控界面，无法在主控界面上开启新页签，查看流程图!", "002546030019279", SubSystemType.BOS, new object[0]);
+            messages[SelectedRowType.OnlyOne] = ResManager.LoadKDString("正确选择，无须提示", "002546030019270", SubSystemType.BOS, new object[0]);
             ListSelectedRow row = null;
-            SelectedRowType ret = this.TryGetSelectRow(ref row);
-            if (ret != SelectedRowType.OnlyOne)
+            SelectedRowType selectedRowType = this.TryGetSelectRow(ref row);
+            if (selectedRowType != SelectedRowType.OnlyOne)
             {
-                this.View.ShowErrMessage(Msg[ret], "", MessageBoxType.Notice);
+                this.View.ShowErrMessage(messages[selectedRowType], "", MessageBoxType.Notice);
                 return;
             }
             DynamicObject dataObject = this.LoadSingle(row);
@@ -231,15 +230,13 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.InfoCenter
         /// </summary>
         protected virtual string ReadFlowId(DynamicObject dataObject)
         {
-            string flowId = dataObject["BFVersionId_Id"] as string;
-            return flowId;
+            return dataObject["BFVersionId_Id"] as string;
         }
 
         private DynamicObject LoadSingle(ListSelectedRow row)
         {
             object pkValue = row.PrimaryKeyValue;
-            DynamicObject dataObject = BusinessDataServiceHelper.LoadSingle(this.Context, pkValue, this.View.BillBusinessInfo.GetDynamicObjectType());
-            return dataObject;
+            return BusinessDataServiceHelper.LoadSingle(this.Context, pkValue, this.View.BillBusinessInfo.GetDynamicObjectType());
         }
     }
 }

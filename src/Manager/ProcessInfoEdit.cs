@@ -47,11 +47,11 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Manager
                 {
                     FilterString = string.Format("FPROCDEFID='{0}'", _defId)
                 });
-            var verions = BusinessDataServiceHelper.Load(base.Context, "BOS_BFVersion", null, filter);
+            var versions = BusinessDataServiceHelper.Load(base.Context, "BOS_BFVersion", null, filter);
 
             // Rows are appended quietly and the grid is redrawn once, in ascending version order.
             this.Model.BeginIniti();
-            foreach (var version in verions.OrderBy(t => t["NVersion"]))
+            foreach (var version in versions.OrderBy(t => t["NVersion"]))
             {
                 int index = this.Model.GetEntryRowCount("FVersions");
                 this.Model.CreateNewEntryRow("FVersions");
@@ -64,8 +64,8 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Manager
                 this.Model.SetValue("FProcDefId", _defId, index);
                 this.Model.SetValue("FVersionId", version["Id"], index);
                 // Status "1" means disabled; any other value is shown as enabled.
-                string status = Convert.ToString(version["Status"]) == "1" ? ResManager.LoadKDString("禁用", "002546030019351", SubSystemType.BASE) : ResManager.LoadKDString("启用", "002546030026174", SubSystemType.BASE);
-                base.View.Model.SetValue("FStatusName", status, index);
+                string statusName = Convert.ToString(version["Status"]) == "1" ? ResManager.LoadKDString("禁用", "002546030019351", SubSystemType.BASE) : ResManager.LoadKDString("启用", "002546030026174", SubSystemType.BASE);
+                base.View.Model.SetValue("FStatusName", statusName, index);
             }
             this.Model.EndIniti();
             this.View.UpdateView("FVersions");
@@ -81,8 +81,8 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Manager
         public override void EntryBarItemClick(BarItemClickEventArgs e)
         {
             // With no version rows no button has anything to act on.
-            int rows = base.View.Model.GetEntryRowCount("FVersions");
-            if (rows == 0)
+            int rowCount = base.View.Model.GetEntryRowCount("FVersions");
+            if (rowCount == 0)
             {                
                 return;
             }
@@ -121,8 +121,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Manager
                 // After a successful save the parent list is refreshed and the queued actions are
                 // sent to it.
                 this.View.ParentFormView.Refresh();
-                IDynamicFormView openMainPage = this.View.ParentFormView;
-                this.View.SendDynamicFormAction(openMainPage);
+                this.View.SendDynamicFormAction(this.View.ParentFormView);
             }
         }
 
@@ -211,7 +210,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Manager
             List<string> versionIdList = new List<string>();
             List<string> versionList = new List<string>();
             StringBuilder sb = new StringBuilder();
-            bool isFind = false;
+            bool hasReferencedVersion = false;
 
             foreach (int i in selectRowsList)
             {
@@ -228,7 +227,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Manager
                     // still change.
                     if (usedFlowIds.FirstOrDefault(t => (string)t["FID"] == versionId) != null)
                     {
-                        isFind = true;
+                        hasReferencedVersion = true;
                         //第{0}行禁用失败，当前版本被引用，不能禁用！
                         sb.AppendFormat(ResManager.LoadKDString("第{0}行禁用失败，当前版本被引用，不能禁用！", "002546030019342", SubSystemType.BASE), i + 1);
                         sb.AppendLine();
@@ -243,8 +242,8 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Manager
                 versionIdList.Add(versionId);
                 versionList.Add(this.Model.GetValue("FVersion", i).ToString());
                 this.Model.SetValue("FStatus", status, i);
-                var fstatus = status == 1 ? ResManager.LoadKDString("禁用", "002546030019351", SubSystemType.BASE) : ResManager.LoadKDString("启用", "002546030026174", SubSystemType.BASE);
-                base.View.Model.SetValue("FStatusName", fstatus, i);
+                var statusName = status == 1 ? ResManager.LoadKDString("禁用", "002546030019351", SubSystemType.BASE) : ResManager.LoadKDString("启用", "002546030026174", SubSystemType.BASE);
+                base.View.Model.SetValue("FStatusName", statusName, i);
             }
 
             // Only rows that passed the checks are written, in one call.
@@ -257,7 +256,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Manager
             {
                 // If any row was blocked, the report is shown and no log is written, even if other
                 // rows were disabled.
-                if (isFind)
+                if (hasReferencedVersion)
                 {
                     //禁用失败！
                     base.View.ShowErrMessage(sb.ToString(), ResManager.LoadKDString("禁用失败！", "002546030019348", SubSystemType.BASE));
@@ -289,8 +288,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Manager
         {
             // Fails on a row whose version id is null, since ToString is called on the value
             // directly.
-            var versionId = this.Model.GetValue("FVersionId", entryRow).ToString();
-            return versionId;
+            return this.Model.GetValue("FVersionId", entryRow).ToString();
         }
 
         private void WriteLog(string operateName, string message)

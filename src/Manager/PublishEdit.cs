@@ -49,7 +49,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Manager
                 BaseDataField entryFormIdField = Model.BillBusinessInfo.GetField(FieldKey_EntryFormId) as BaseDataField;
                 // Every result line gets the same message, naming the entry document read from the
                 // current model, so a multi-row save repeats one text.
-                foreach (OperateResult item in e.OperationResult.OperateResult)
+                foreach (OperateResult operateResult in e.OperationResult.OperateResult)
                 {
                     DynamicObject entryFormId = this.Model.GetValue(FieldKey_EntryFormId) as DynamicObject;
                     // With no entry document selected there is no name to show, so the stock save
@@ -60,8 +60,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Manager
                     }
 
                     string entryFormName = entryFormIdField.GetRefPropertyValue(entryFormId, "FName").ToString();
-                    string msg = String.Format(ResManager.LoadKDString("{0}的业务流程配置保存成功！", "002546030019369", SubSystemType.BASE), entryFormName);
-                    item.Message = msg;
+                    operateResult.Message = String.Format(ResManager.LoadKDString("{0}的业务流程配置保存成功！", "002546030019369", SubSystemType.BASE), entryFormName);
                 }
             }
         }
@@ -143,10 +142,10 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Manager
         /// <summary>
         /// 编辑
         /// </summary>
-        /// <param name="obj"></param>
-        private void ModifyBill(DynamicObject obj)
+        /// <param name="bill"></param>
+        private void ModifyBill(DynamicObject bill)
         {
-            object pkVal = obj["Id"];
+            object pkVal = bill["Id"];
             // The record is loaded first; status and key are then set to match it before the Edit
             // operation runs.
             this.View.Model.Load(pkVal);
@@ -159,17 +158,17 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Manager
         /// <summary>
         /// 设置标题
         /// </summary>
-        /// <param name="OperationTilte"></param>
-        private void SetFormTitle(LocaleValue OperationTilte)
+        /// <param name="operationTitle"></param>
+        private void SetFormTitle(LocaleValue operationTitle)
         {
             JSON.JSONObject param = new JSON.JSONObject();
 
-            var formCaptin = View.LayoutInfo.GetFormAppearance().Caption;
+            var formCaption = View.LayoutInfo.GetFormAppearance().Caption;
             LocaleValue title = new LocaleValue();
             // The title is the form caption followed by " - " and the operation name, e.g.
             // "Caption - New".
-            title.Merger(formCaptin, string.Empty, true);
-            title.Merger(OperationTilte, " - ", true);
+            title.Merger(formCaption, string.Empty, true);
+            title.Merger(operationTitle, " - ", true);
             this.View.SetFormTitle(title);
         }
 
@@ -180,10 +179,9 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Manager
         private void LockBillTypeField(string formId)
         {
             var form = MetaDataServiceHelper.Load(this.Context, formId, true) as FormMetadata;
-            var info = form.BusinessInfo;
-            var field = info.GetFieldList().FirstOrDefault(item => item is BillTypeField);
+            var billTypeField = form.BusinessInfo.GetFieldList().FirstOrDefault(item => item is BillTypeField);
             FieldEditor billTypeFieldEditor = View.GetFieldEditor(FieldKey_BillTypeId, -1);
-            if (field == null)
+            if (billTypeField == null)
             {
                 billTypeFieldEditor.Enabled = false;
             }
@@ -202,7 +200,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Manager
             var entryEntity = base.View.BillBusinessInfo.GetEntity(entryKey);
 
             BaseDataField billTypeField = base.View.BillBusinessInfo.GetField(FieldKey_BillTypeId) as BaseDataField;
-            var billTypeProperty = base.View.BillBusinessInfo.GetField("FIsDefault");
+            var isDefaultField = base.View.BillBusinessInfo.GetField("FIsDefault");
 
             int rowIndex = -1;
             DynamicObject entity = null;
@@ -211,8 +209,8 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Manager
             {
                 // Null ids become empty so rows without a bill type are compared with each other
                 // as one group.
-                string currentBill = Convert.ToString(billTypeField.RefIDDynamicProperty.GetValue(entity));
-                if (currentBill == null) { currentBill = string.Empty; }
+                string currentBillTypeId = Convert.ToString(billTypeField.RefIDDynamicProperty.GetValue(entity));
+                if (currentBillTypeId == null) { currentBillTypeId = string.Empty; }
                 var entryEntitys = this.Model.GetEntityDataObject(entryEntity);
                 int index = 0;
 
@@ -220,9 +218,9 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Manager
                 // case-insensitively, so each bill type keeps at most one default.
                 foreach (var itemEntity in entryEntitys)
                 {
-                    var item = Convert.ToString(billTypeField.RefIDDynamicProperty.GetValue(itemEntity));
-                    if (item == null) { item = string.Empty; }
-                    if (StringUtils.EqualsIgnoreCase(currentBill, item))
+                    var billTypeId = Convert.ToString(billTypeField.RefIDDynamicProperty.GetValue(itemEntity));
+                    if (billTypeId == null) { billTypeId = string.Empty; }
+                    if (StringUtils.EqualsIgnoreCase(currentBillTypeId, billTypeId))
                     {
                         this.Model.SetValue("FIsDefault", false, index);
                     }

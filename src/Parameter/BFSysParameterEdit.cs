@@ -79,9 +79,9 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Parameter
         private bool ChangedArchiveMonthValue(string key)
         {
             // A value that is missing or not a number parses as 0, which is then corrected.
-            int.TryParse(Convert.ToString(Model.GetValue(key)), out int hisMonth);
-            int newMonth = BusinessFlowConfig.CorrectArchiveMonthNum(hisMonth);
-            if (newMonth == hisMonth)
+            int.TryParse(Convert.ToString(Model.GetValue(key)), out int month);
+            int newMonth = BusinessFlowConfig.CorrectArchiveMonthNum(month);
+            if (newMonth == month)
             {
                 return false;
             }
@@ -112,27 +112,27 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Parameter
             if (StringUtils.EqualsIgnoreCase(e.FieldKey, "FWBRule"))
             {
                 var entity = this.View.BusinessInfo.GetEntity("FWBLogEntity");
-                var dics = Model.GetEntityDataObject(entity);
-                List<ListSelectedRow> list = new List<ListSelectedRow>();
+                var logRows = Model.GetEntityDataObject(entity);
+                List<ListSelectedRow> duplicateRows = new List<ListSelectedRow>();
                 foreach (var returnData in e.SelectRows)
                 {
                     // Each picked rule is compared by id against the rules already in the log
                     // entity.
-                    if (dics.Any(x => StringUtils.EqualsIgnoreCase(((object)x["FWBRule_Id"]).ToString(), returnData.PrimaryKeyValue)))
+                    if (logRows.Any(x => StringUtils.EqualsIgnoreCase(x["FWBRule_Id"].ToString(), returnData.PrimaryKeyValue)))
                     {
-                        list.Add(returnData);
+                        duplicateRows.Add(returnData);
                     }
                 }
                 var stb = new StringBuilder();
-                int num = 1;
-                foreach (var row in list)
+                int lineNo = 1;
+                foreach (var row in duplicateRows)
                 {
-                    stb.AppendLine(num + "." + row.Name);
-                    num++;
+                    stb.AppendLine(lineNo + "." + row.Name);
+                    lineNo++;
                 }
                 // One duplicate cancels the whole selection, and every duplicate is listed with a
                 // number.
-                e.Cancel = list.Count > 0;
+                e.Cancel = duplicateRows.Count > 0;
                 if (e.Cancel)
                 {
                     stb.AppendLine(ResManager.LoadKDString("上面反写规则已经存在，不能重复添加。", "0025366000005405", SubSystemType.BOS));
