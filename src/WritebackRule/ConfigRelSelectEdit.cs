@@ -98,8 +98,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
             object type = e.Paramter.GetCustomParameter("EXPTYPE");
             if (type != null)
             {
-                int iType = Convert.ToInt32(type);
-                this._exptype = (ExpType)iType;
+                this._exptype = (ExpType)Convert.ToInt32(type);
             }
 
             // The config is handed over through the parent's session and removed once read, so a
@@ -208,9 +207,8 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
         public override void CustomEvents(CustomEventsArgs e)
         {
             base.CustomEvents(e);
-            string key = e.EventName;
 
-            if (key == "ExpressionChanged")
+            if (e.EventName == "ExpressionChanged")
             {
                 // The new text goes to the backup field only, since FExpression already shows it;
                 // both descriptions get the same fresh translation.
@@ -260,14 +258,14 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
 
                     // Matches either the key or the caption, case-sensitively, over every node
                     // built for the tree.
-                    List<TreeNode> listNode = this.lstNodes.FindAll(x => x.id.Contains(searchKey) || x.text.Contains(searchKey));
+                    List<TreeNode> matchedNodes = this.lstNodes.FindAll(x => x.id.Contains(searchKey) || x.text.Contains(searchKey));
 
-                    if (listNode.Count > 0)
+                    if (matchedNodes.Count > 0)
                     {
                         // After the last match one click shows a notice and resets, so the next
                         // click starts over. Example: with 3 matches, clicks select 0, 1 and 2,
                         // the fourth shows the notice, and the fifth selects 0 again.
-                        if (listNode.Count == this._searchIndex)
+                        if (matchedNodes.Count == this._searchIndex)
                         {
                             this._searchIndex = 0;
                             // 已是最后的查询字段
@@ -276,7 +274,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
                             return;
                         }
 
-                        TreeNode node = listNode[this._searchIndex];
+                        TreeNode node = matchedNodes[this._searchIndex];
 
                         tree.SetFocus();
                         tree.Select(node.id);
@@ -359,7 +357,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
             // also added to lstNodes so the search can find both.
             foreach (Entity entry in formMeta.BusinessInfo.Entrys)
             {
-                if (entry.EntityType != 2)
+                if (entry.EntityType != EntityType.SubEntryEntity)
                 {
                     TreeNode parentNode = new TreeNode
                     {

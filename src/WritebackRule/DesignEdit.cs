@@ -377,13 +377,12 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
             {
                 // Version history is keyed by the rule id given at open time. For a new or copied
                 // rule that id is empty.
-                var wbRuleId = this._ruleId;
                 var fshowParameter = new DynamicFormShowParameter()
                 {
                     FormId = "BOS_BF_WBHisVesion",
                     ParentPageId = this.View.PageId
                 };
-                fshowParameter.CustomParams.Add("WbRuleId", wbRuleId);
+                fshowParameter.CustomParams.Add("WbRuleId", this._ruleId);
                 View.ShowForm(fshowParameter);
             }
         }
@@ -639,14 +638,14 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
         /// <returns></returns>
         private bool StartCheck()
         {
-            bool flag = true;
+            bool isValid = true;
             // Link checks run only when the rule is being saved as enabled. A disabled rule can be
             // saved with an incomplete link set.
             if (_metadata.Rule.ForbidStatus == "A")
             {
-                flag = (flag && this.CheckLinkSet());
+                isValid = (isValid && this.CheckLinkSet());
             }
-            return flag;
+            return isValid;
         }
 
         /// <summary>
@@ -669,21 +668,21 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
             {
                 targetFormBusinessInfo.GetForm().Name.ToString()
             });
-            bool flag = false;
+            bool hasError = false;
             if (linkTableSet == null)
             {
-                flag = true;
+                hasError = true;
             }
             else if (linkTableSet.LinkEntitys == null || linkTableSet.LinkEntitys.Count == 0)
             {
-                flag = true;
+                hasError = true;
             }
             else
             {
                 LinkEntity linkEntity = linkTableSet.LinkEntitys[0];
                 if (string.IsNullOrWhiteSpace(linkEntity.ParentEntityKey) || string.IsNullOrWhiteSpace(linkEntity.TableName))
                 {
-                    flag = true;
+                    hasError = true;
                 }
                 else
                 {
@@ -700,13 +699,13 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
                         if (field != null && !(field.Entity is HeadEntity) && !(field.Entity is SubHeadEntity) && !field.EntityKey.EqualsIgnoreCase(linkEntity.ParentEntityKey))
                         {
                             message = ResManager.LoadKDString("反写值计算公式所用的字段，必须是单据头及关联主单据体中的字段。", "002546030026779", SubSystemType.BOS, new object[0]);
-                            flag = true;
+                            hasError = true;
                             break;
                         }
                     }
                 }
             }
-            if (flag)
+            if (hasError)
             {
                 this.View.ShowErrMessage(message, "", MessageBoxType.Notice);
                 return false;
@@ -883,8 +882,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
             items.Add(new EnumItem { Seq = 1, Value = "Audit", Caption = new LocaleValue(ResManager.LoadKDString("审核", "002546030019432"), localeId) });
             _dctOperation.Add("Save", ResManager.LoadKDString("保存", "002546030019411"));
             _dctOperation.Add("Audit", ResManager.LoadKDString("审核", "002546030019432"));
-            ComboFieldEditor control1 = View.GetControl<ComboFieldEditor>("FOperationNumber");
-            control1.SetComboItems(items);
+            View.GetControl<ComboFieldEditor>("FOperationNumber").SetComboItems(items);
             // This default is replaced by BindRule when a rule is bound. It only matters if
             // binding does not set the field.
             Model.SetValue("FOperationNumber", "Save");
@@ -901,8 +899,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
             items.Add(new EnumItem { Seq = 1, Value = "Weight", Caption = new LocaleValue(ResManager.LoadKDString("按权重", "002546030019438"), localeId) });
             _dctDistributeType.Add("TopDown", ResManager.LoadKDString("自上而下", "002546030019435"));
             _dctDistributeType.Add("Weight", ResManager.LoadKDString("按权重", "002546030019438"));
-            ComboFieldEditor control1 = View.GetControl<ComboFieldEditor>("FDistributeType");
-            control1.SetComboItems(items);
+            View.GetControl<ComboFieldEditor>("FDistributeType").SetComboItems(items);
             Model.SetValue("FDistributeType", 0);
         }
 
@@ -919,8 +916,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
             _dctWriteBackType.Add("Add", ResManager.LoadKDString("累加", "002546030019441"));
             _dctWriteBackType.Add("Lessen", ResManager.LoadKDString("扣减", "002546030019444"));
             _dctWriteBackType.Add("Cover", ResManager.LoadKDString("覆盖", "002546030019447"));
-            ComboFieldEditor control1 = View.GetControl<ComboFieldEditor>("FWriteBackType");
-            control1.SetComboItems(items);
+            View.GetControl<ComboFieldEditor>("FWriteBackType").SetComboItems(items);
             Model.SetValue("FWriteBackType", 0);
         }
 
@@ -935,13 +931,11 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
             string oneRowClosed = ResManager.LoadKDString("任一分录关闭后，即关闭整单", "002546030024330");
             items.Add(new EnumItem { Seq = 0, Value = "AllRowsClosed", Caption = new LocaleValue(allRowsClosed, localeId) });
             items.Add(new EnumItem { Seq = 1, Value = "OneRowClosed", Caption = new LocaleValue(oneRowClosed, localeId) });
-            ComboFieldEditor control1;
             // The bill close policy field may be absent from the form layout. In that case no list
             // is bound, and a blank value is read back as AllRowsClosed.
             if (View.BillBusinessInfo.GetField("FBillClosePolicy") != null)
             {
-                control1 = View.GetControl<ComboFieldEditor>("FBillClosePolicy");
-                control1.SetComboItems(items);
+                View.GetControl<ComboFieldEditor>("FBillClosePolicy").SetComboItems(items);
                 Model.SetValue("FBillClosePolicy", "AllRowsClosed");
             }
         }
@@ -967,8 +961,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
             _dctExcessCheckType.Add(ExcessCheckType.Warning.ToString(), warning);
             _dctExcessCheckType.Add(ExcessCheckType.GiveWarningWhilePushAgain.ToString(), GiveWarningWhilePushAgain);
             _dctExcessCheckType.Add(ExcessCheckType.SelectCheckTypeByCondition.ToString(), SelectCheckTypeByCondition);
-            ComboFieldEditor control1 = View.GetControl<ComboFieldEditor>("FExcessCheckType");
-            control1.SetComboItems(items);
+            View.GetControl<ComboFieldEditor>("FExcessCheckType").SetComboItems(items);
             Model.SetValue("FExcessCheckType", 0);
         }
 
@@ -986,11 +979,9 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
             items.Add(new EnumItem { Seq = 0, Value = ExcessCheckType.Forbid.ToString(), Caption = new LocaleValue(forbid, localeId) });
             items.Add(new EnumItem { Seq = 1, Value = ExcessCheckType.Warning.ToString(), Caption = new LocaleValue(warning, localeId) });
             items.Add(new EnumItem { Seq = 2, Value = ExcessCheckType.GiveWarningWhilePushAgain.ToString(), Caption = new LocaleValue(GiveWarningWhilePushAgain, localeId) });
-            ComboFieldEditor control = View.GetControl<ComboFieldEditor>("FExcessSelectTrue");
-            control.SetComboItems(items);
+            View.GetControl<ComboFieldEditor>("FExcessSelectTrue").SetComboItems(items);
             Model.SetValue("FExcessSelectTrue", 0);
-            ComboFieldEditor control1 = View.GetControl<ComboFieldEditor>("FExcessSelectFalse");
-            control1.SetComboItems(items);
+            View.GetControl<ComboFieldEditor>("FExcessSelectFalse").SetComboItems(items);
             Model.SetValue("FExcessSelectFalse", 0);
         }
 
@@ -1095,12 +1086,12 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
             // The expression editor is opened on whichever form the expression refers to: upstream
             // for commit, distribution and check formulas, downstream for the condition and the
             // formula.
-            string targetFormId = ((DynamicObject)formIdObj)["Id"].ToString();
+            string expressionFormId = formIdObj["Id"].ToString();
             ExpressionConfig expConfig = BuildExpressConfig(expKey, fieldKey);
 
             PlugInHelper.ShowExpressionForm(
                 View,
-                targetFormId,
+                expressionFormId,
                 expConfig,
                 expType,
                 (result) =>
@@ -1179,13 +1170,12 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
             // even if it was typed over the bound text. This changes the LocaleValue held by
             // _tmpMetadata for this locale only.
             expressionDesc[Context.UserLocale.LCID] = string.IsNullOrWhiteSpace(newDisplayText) ? string.Empty : newDisplayText;
-            ExpressionConfig expConfig = new ExpressionConfig
+            return new ExpressionConfig
             {
                 Expression = expression,
                 ExpressionDesc = expressionDesc,
                 Locked = isLocked
             };
-            return expConfig;
         }
 
         /// <summary>
@@ -1356,8 +1346,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
             // This assumes the write-back type combo holds an enum name. A blank value cannot be
             // parsed.
             string writeBackType = (string)Model.GetValue("FWriteBackType");
-            WriteBackType type = (WriteBackType)Enum.Parse(typeof(WriteBackType), writeBackType, true);
-            return type;
+            return (WriteBackType)Enum.Parse(typeof(WriteBackType), writeBackType, true);
         }
 
         /// <summary>
@@ -1409,8 +1398,8 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
         private void SetCloseFieldStatus(string fieldKey)
         {
             // With no key chosen, or no upstream form, the status lists keep their previous items.
-            string field = (string)Model.GetValue(fieldKey);
-            if (string.IsNullOrWhiteSpace(field) || _sourceBusinessInfo == null)
+            string sourceFieldKey = (string)Model.GetValue(fieldKey);
+            if (string.IsNullOrWhiteSpace(sourceFieldKey) || _sourceBusinessInfo == null)
             {
                 return;
             }
@@ -1418,29 +1407,29 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
             // The chosen key may not be a bill status field on the current upstream form, for
             // example after the upstream form was changed. That case is only logged, and the
             // status lists are left as they were.
-            BillStatusField statusField = _sourceBusinessInfo.GetField(field) as BillStatusField;
+            BillStatusField statusField = _sourceBusinessInfo.GetField(sourceFieldKey) as BillStatusField;
             if (statusField == null)
             {
                 Kingdee.BOS.Log.LoggerWithContext.Info(Context
                                     , ResManager.LoadKDString("业务流程反写规则", "002546000002418")
                                     , string.Format(ResManager.LoadKDString("WritebackRule.DesignEdit.SetCloseFieldStatus方法，寻找实体【{0}】中标示为【{1}】的字段失败！此字段不在当前实体！", "002546000002419")
-                                    , _sourceBusinessInfo.GetForm().Name.ToString(), field
+                                    , _sourceBusinessInfo.GetForm().Name.ToString(), sourceFieldKey
                                     ));
                 return;
             }
             List<EnumItem> comboItems = new List<EnumItem>();
             // An empty first item lets the user clear the status selection.
-            EnumItem emptyItem = new EnumItem() { Value = "", EnumId = "", Caption = null };
-            comboItems.Add(emptyItem);
+            EnumItem comboItem = new EnumItem() { Value = "", EnumId = "", Caption = null };
+            comboItems.Add(comboItem);
             foreach (StatusItem item in statusField.StatusItems)
             {
-                emptyItem = new EnumItem(new DynamicObject(EnumItem.EnumItemType))
+                comboItem = new EnumItem(new DynamicObject(EnumItem.EnumItemType))
                 {
                     Value = item.StatusValue,
                     EnumId = item.StatusValue,
                     Caption = item.StatusName
                 };
-                comboItems.Add(emptyItem);
+                comboItems.Add(comboItem);
             }
             if (fieldKey.Equals("FEntityCloseFieldKey"))
             {
@@ -1469,7 +1458,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
         /// <returns></returns>
         private BusinessInfo LoadBusinessInfo(string formId = "", BillType billType = BillType.SourceForm)
         {
-            string sourceFormId = "";
+            string billFormId = "";
             string fieldKey = "FSourceFormId";
             if (billType == BillType.TargetForm)
             {
@@ -1477,26 +1466,25 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
             }
             if (!string.IsNullOrWhiteSpace(formId))
             {
-                sourceFormId = formId;
+                billFormId = formId;
             }
             else
             {
-                DynamicObject sourceForm = (DynamicObject)Model.GetValue(fieldKey);
-                if (sourceForm == null)
+                DynamicObject billForm = (DynamicObject)Model.GetValue(fieldKey);
+                if (billForm == null)
                 {
                     return null;
                 }
 
-                sourceFormId = sourceForm["Id"].ToString();
+                billFormId = billForm["Id"].ToString();
             }
-            if (string.IsNullOrWhiteSpace(sourceFormId))
+            if (string.IsNullOrWhiteSpace(billFormId))
             {
                 return null;
             }
             // This assumes the loaded metadata is a form.
-            FormMetadata formMetadata = (FormMetadata)MetaDataServiceHelper.Load(Context, sourceFormId, true);
-            BusinessInfo businessInfo = formMetadata.BusinessInfo;
-            return businessInfo;
+            FormMetadata formMetadata = (FormMetadata)MetaDataServiceHelper.Load(Context, billFormId, true);
+            return formMetadata.BusinessInfo;
         }
 
         /// <summary>
@@ -1532,17 +1520,17 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
             _dctSourceStatusField = new Dictionary<string, string>();
             // Only bill status fields of the upstream form may serve as row or bill close fields.
             IEnumerable<Field> statusFields = _sourceBusinessInfo.GetFieldList().Where(t => t is BillStatusField);
-            EnumItem emptyItem = new EnumItem() { Value = "", EnumId = "", Caption = null };
-            comboItems.Add(emptyItem);
+            EnumItem comboItem = new EnumItem() { Value = "", EnumId = "", Caption = null };
+            comboItems.Add(comboItem);
             foreach (Field field in statusFields)
             {
-                emptyItem = new EnumItem(new DynamicObject(EnumItem.EnumItemType))
+                comboItem = new EnumItem(new DynamicObject(EnumItem.EnumItemType))
                 {
                     Value = field.Key,
                     EnumId = field.Key,
                     Caption = field.Name
                 };
-                comboItems.Add(emptyItem);
+                comboItems.Add(comboItem);
                 // Two status fields sharing a key would throw on Add. Keys are unique within one
                 // form's business info.
                 _dctSourceStatusField.Add(field.Key, field.Name.ToString());
@@ -1714,8 +1702,8 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
 
             string billText = ReadBillName();
             string sourceBillText = ReadBillName("FSourceFormId");
-            string opNmae = ReadEnumItemCaption("FOperationNumber");
-            string wbTyp = ReadEnumItemCaption("FWriteBackType");
+            string operationName = ReadEnumItemCaption("FOperationNumber");
+            string writeBackTypeName = ReadEnumItemCaption("FWriteBackType");
 
             string condition = _tmpMetadata.Rule.Condition;
             string conditionStr = _tmpMetadata.Rule.ConditionDesc.ToString();
@@ -1754,7 +1742,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
 
             string allotRule = ReadEnumItemCaption("FDistributeType");
 
-            var result = string.Format(desc, billText, opNmae, cond, formula, wbTyp, sourceBillText, sourceKey, limit, allotRule);
+            var result = string.Format(desc, billText, operationName, cond, formula, writeBackTypeName, sourceBillText, sourceKey, limit, allotRule);
 
             WriteBackType type = this.GetWriteBackType();
             if (type == WriteBackType.Cover)
@@ -1764,8 +1752,8 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
                 // An unknown or empty fallback value leaves the text null, and the bracket is
                 // shown empty.
                 _dctWriteBackValueType.TryGetValue(afterValue ?? string.Empty, out afterValueText);
-                string wtring = string.Format(ResManager.LoadKDString("\n反写回退值为 [ {0} ]；", "002546000005781"), afterValueText);
-                result += wtring;
+                string fallbackValueDesc = string.Format(ResManager.LoadKDString("\n反写回退值为 [ {0} ]；", "002546000005781"), afterValueText);
+                result += fallbackValueDesc;
             }
             Model.SetValue("FRemarks2", result);
         }
@@ -1913,30 +1901,30 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
                 message = View.BillBusinessInfo.GetField("FExcessCheckMessage").Name.ToString();
             }
 
-            string allotRule = "";
+            string excessCheckDesc = "";
 
             // Warning checks before the write-back and blocks it. Forbid checks after it and rolls
             // it back. The condition-based mode describes only the selection and its two outcomes.
             switch (excessCheckType)
             {
                 case ExcessCheckType.GiveWarningWhilePushAgain:
-                    allotRule = string.Format(desc1, billtext);
+                    excessCheckDesc = string.Format(desc1, billtext);
                     break;
 
                 case ExcessCheckType.Warning:
-                    allotRule = string.Format(desc2, billtext, formula, message);
+                    excessCheckDesc = string.Format(desc2, billtext, formula, message);
                     break;
 
                 case ExcessCheckType.Forbid:
-                    allotRule = string.Format(desc3, billtext, formula, message);
+                    excessCheckDesc = string.Format(desc3, billtext, formula, message);
                     break;
 
                 case ExcessCheckType.SelectCheckTypeByCondition:
-                    allotRule = string.Format(desc4, billtext, selectFormula, selectTrueItem, selectFalseItem);
+                    excessCheckDesc = string.Format(desc4, billtext, selectFormula, selectTrueItem, selectFalseItem);
                     break;
             }
 
-            Model.SetValue("FRemarks4", allotRule);
+            Model.SetValue("FRemarks4", excessCheckDesc);
         }
 
         /// <summary>
@@ -1978,29 +1966,29 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
                 return "";
             }
 
-            string statusFieldName = "";
+            string caption = "";
 
             switch (comboFieldKey)
             {
                 case "FOperationNumber":
-                    _dctOperation.TryGetValue(comboItemValue, out statusFieldName);
+                    _dctOperation.TryGetValue(comboItemValue, out caption);
                     break;
 
                 case "FWriteBackType":
-                    _dctWriteBackType.TryGetValue(comboItemValue, out statusFieldName);
+                    _dctWriteBackType.TryGetValue(comboItemValue, out caption);
                     break;
 
                 case "FDistributeType":
-                    _dctDistributeType.TryGetValue(comboItemValue, out statusFieldName);
+                    _dctDistributeType.TryGetValue(comboItemValue, out caption);
                     break;
 
                 case "FEntityCloseFieldKey":
                 case "FBillCloseFieldKey":
-                    _dctSourceStatusField.TryGetValue(comboItemValue, out statusFieldName);
+                    _dctSourceStatusField.TryGetValue(comboItemValue, out caption);
                     break;
             }
 
-            return statusFieldName;
+            return caption;
         }
 
         /// <summary>
@@ -2011,8 +1999,8 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
         /// <returns></returns>
         private string ReadSrcFormEnumItemCaption(string statusFieldKey, string statusValueKey)
         {
-            string statusField = Convert.ToString(Model.GetValue(statusFieldKey));
-            if (string.IsNullOrWhiteSpace(statusField))
+            string sourceFieldKey = Convert.ToString(Model.GetValue(statusFieldKey));
+            if (string.IsNullOrWhiteSpace(sourceFieldKey))
             {
                 return "";
             }
@@ -2022,8 +2010,8 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
                 return "";
             }
 
-            BillStatusField _statusField = _sourceBusinessInfo.GetField(statusField) as BillStatusField;
-            if (_statusField == null)
+            BillStatusField statusField = _sourceBusinessInfo.GetField(sourceFieldKey) as BillStatusField;
+            if (statusField == null)
             {
                 return "";
             }
@@ -2034,7 +2022,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
                 return "";
             }
 
-            StatusItem statusItem = _statusField.StatusItems.FirstOrDefault(item => item.StatusValue.EqualsIgnoreCase(statusValue));
+            StatusItem statusItem = statusField.StatusItems.FirstOrDefault(item => item.StatusValue.EqualsIgnoreCase(statusValue));
             if (statusItem == null)
             {
                 // A stored status value that the status field no longer defines is shown raw, not

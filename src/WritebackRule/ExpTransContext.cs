@@ -70,10 +70,8 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
             {
                 return null;
             }
-            var model = MetaDataServiceHelper.Load(ctx, formId, true) as FormMetadata;
-            var info = model.BusinessInfo;
-            var context = new ExpTransContext(info);
-            return context;
+            var formMeta = MetaDataServiceHelper.Load(ctx, formId, true) as FormMetadata;
+            return new ExpTransContext(formMeta.BusinessInfo);
         }
         /// <summary>
         /// 翻译公式（公式字段置空，需要根据公式重新翻译进行存储）
@@ -95,8 +93,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
             {
                 return new LocaleValue();
             }
-            var desc = string.Empty;
-            desc = TranslateFormula(expContext, formula);
+            var desc = TranslateFormula(expContext, formula);
             return new LocaleValue(desc, ctx.UserLocale.LCID);
         }
         /// <summary>
@@ -112,8 +109,8 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
                 return "";
             }
 
-            string desc = formula;
-            string descFormaula = formula;
+            string template = formula;
+            string formulaDesc = formula;
             //添加异常捕获，当用户自定义公式错误时，捕获异常，返回原公式
             try
             {
@@ -121,33 +118,33 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
                 // Descending order puts a key before any shorter key that is its prefix, e.g.
                 // "FQty2" before "FQty", so the shorter key cannot replace part of the longer one.
                 var fieldNameList = fieldNames.OrderByDescending(item => item).ToList();
-                var tmpFieldNameDic = new Dictionary<string, string>();
+                var bracedFieldByPlaceholder = new Dictionary<string, string>();
                 int i = 1;
-                string tmpFieldKey;
-                foreach (var item in fieldNameList)
+                string placeholder;
+                foreach (var fieldName in fieldNameList)
                 {
                     // Placeholders such as "###1###" contain no field key, so later Replace calls
                     // cannot hit text already substituted.
-                    tmpFieldKey = string.Format("###{0}###", i.ToString());
-                    tmpFieldNameDic.Add(tmpFieldKey, '{' + item + '}');
-                    desc = desc.Replace(item, tmpFieldKey);
+                    placeholder = string.Format("###{0}###", i.ToString());
+                    bracedFieldByPlaceholder.Add(placeholder, '{' + fieldName + '}');
+                    template = template.Replace(fieldName, placeholder);
                     i++;
                 }
                 // Braces are added only after every key is swapped out, so a key inside another
                 // key's braces is never replaced twice.
-                foreach (var item in tmpFieldNameDic)
+                foreach (var item in bracedFieldByPlaceholder)
                 {
-                    desc = desc.Replace(item.Key, item.Value);
+                    template = template.Replace(item.Key, item.Value);
                 }
 
-                DynamicText dynamicText = new DynamicText(desc);
+                DynamicText dynamicText = new DynamicText(template);
                 // Each "{key}" is resolved through TryGetValue, turning the formula into field
                 // captions.
-                descFormaula = dynamicText.Parse(expContext);
+                formulaDesc = dynamicText.Parse(expContext);
             }
             catch { }
             // If parsing throws, the untranslated formula is returned unchanged.
-            return descFormaula;
+            return formulaDesc;
         }
     }
 }

@@ -48,20 +48,20 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
             }
             else
             {
-                var tmpInfo = this.View.ParentFormView.BillBusinessInfo;
+                var businessInfo = this.View.ParentFormView.BillBusinessInfo;
                 // Only the first selected row's remark is shown when the opener did not supply
                 // one.
                 var pkID = (this.View.ParentFormView as IListView).SelectedRowsInfo.Select(x => x.PrimaryKeyValue).First();
-                QueryBuilderParemeter buidler = new QueryBuilderParemeter();
-                buidler.FormId = this.View.ParentFormView.BillBusinessInfo.GetForm().Id;
-                buidler.SelectItems.Add(new SelectorItemInfo("FRemark"));
+                QueryBuilderParemeter queryParameter = new QueryBuilderParemeter();
+                queryParameter.FormId = this.View.ParentFormView.BillBusinessInfo.GetForm().Id;
+                queryParameter.SelectItems.Add(new SelectorItemInfo("FRemark"));
                 // Single quotes are doubled because the key is embedded in the SQL filter text.
-                buidler.FilterClauseWihtKey = string.Format(" {0} = '{1}' ", tmpInfo.GetForm().PkFieldName, (pkID ?? string.Empty).Replace("'", "''"));
-                var dyRemark = QueryServiceHelper.GetDynamicObjectCollection(this.Context, buidler, null);
+                queryParameter.FilterClauseWihtKey = string.Format(" {0} = '{1}' ", businessInfo.GetForm().PkFieldName, (pkID ?? string.Empty).Replace("'", "''"));
+                var remarkRows = QueryServiceHelper.GetDynamicObjectCollection(this.Context, queryParameter, null);
                 // No matching row leaves the remark field empty.
-                if (null != dyRemark && dyRemark.Count > 0)
+                if (null != remarkRows && remarkRows.Count > 0)
                 {
-                    this.Model.SetValue("FRemark", dyRemark[0]["FRemark"]);
+                    this.Model.SetValue("FRemark", remarkRows[0]["FRemark"]);
                 }
             }
 
@@ -74,36 +74,36 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
             // list.
             if (e.BarItemKey.EqualsIgnoreCase("tbSave") && this.View.ParentFormView is IListView)
             {
-                var tmpInfo = this.View.ParentFormView.BillBusinessInfo;
-                var tmpRemark = ObjectUtils.Object2String(this.Model.GetValue("FRemark"));
+                var businessInfo = this.View.ParentFormView.BillBusinessInfo;
+                var remark = ObjectUtils.Object2String(this.Model.GetValue("FRemark"));
 
                 var pkIDs = (this.View.ParentFormView as Kingdee.BOS.Core.List.IListView).SelectedRowsInfo.Select(x => x.PrimaryKeyValue).ToArray();
-                var dynamics = BusinessDataServiceHelper.Load(this.Context, pkIDs, tmpInfo.GetDynamicObjectType());
-                var tmpRemarkEntry= tmpInfo.GetEntity("FCustomerSetting");
+                var rules = BusinessDataServiceHelper.Load(this.Context, pkIDs, businessInfo.GetDynamicObjectType());
+                var remarkEntity= businessInfo.GetEntity("FCustomerSetting");
                 DynamicObjectCollection remarkDatas;
-                foreach (var item in dynamics)
+                foreach (var rule in rules)
                 {
-                     remarkDatas = tmpRemarkEntry.DynamicProperty.GetValue(item) as DynamicObjectCollection;
+                     remarkDatas = remarkEntity.DynamicProperty.GetValue(rule) as DynamicObjectCollection;
                     // A rule with no remark entry row gets one created; otherwise only its first
                     // row is overwritten.
                     if (0==remarkDatas.Count)
                     {
-                        var newRemarkData = new Orm.DataEntity.DynamicObject(tmpRemarkEntry.DynamicObjectType);
+                        var newRemarkData = new Orm.DataEntity.DynamicObject(remarkEntity.DynamicObjectType);
                         // Index 0 is copied from the header into the new entry row before the
                         // remark is set.
-                        newRemarkData[0] = item[0];
-                        newRemarkData["FRemark"] = tmpRemark;
+                        newRemarkData[0] = rule[0];
+                        newRemarkData["FRemark"] = remark;
                         remarkDatas.Add(newRemarkData);
                     }
                     else
                     {
-                        remarkDatas[0]["FRemark"] = tmpRemark;
+                        remarkDatas[0]["FRemark"] = remark;
                     }
                     
                 }
                 // All selected rules are saved in one call, then the list is told to refresh and
                 // the dialog closes.
-                BusinessDataServiceHelper.Save(this.Context, tmpInfo, dynamics, null, "");
+                BusinessDataServiceHelper.Save(this.Context, businessInfo, rules, null, "");
                 this.View.ReturnToParentWindow(true);
                 this.View.Close();
             }

@@ -73,16 +73,16 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
 					e.Cancel = true;
 					return;
 				}
-				DynamicObject[] objs = BusinessDataServiceHelper.Load(this.Context, e.Ids, this.Model.BillBusinessInfo.GetDynamicObjectType());
+				DynamicObject[] rules = BusinessDataServiceHelper.Load(this.Context, e.Ids, this.Model.BillBusinessInfo.GetDynamicObjectType());
 
 				// Any rule that has a package id counts as built-in. The first such rule cancels
 				// the whole delete, so none of the selected rules are deleted.
-				foreach (var obj in objs)
+				foreach (var rule in rules)
 				{
-					var packid = (string)obj["FPackageId"];
-					if (!string.IsNullOrWhiteSpace(packid))
+					var packageId = (string)rule["FPackageId"];
+					if (!string.IsNullOrWhiteSpace(packageId))
 					{
-						this.View.ShowErrMessage(string.Format(ResManager.LoadKDString("规则[{0}]为内置数据，不能删除。", "002546030019477", SubSystemType.WF, new object[0]), (obj)["Name"]),
+						this.View.ShowErrMessage(string.Format(ResManager.LoadKDString("规则[{0}]为内置数据，不能删除。", "002546030019477", SubSystemType.WF, new object[0]), (rule)["Name"]),
 							ResManager.LoadKDString("删除失败", "002546030019480", SubSystemType.WF, new object[0]), MessageBoxType.Notice);
 
 						e.Cancel = true;
@@ -136,9 +136,9 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
 					string msg = string.Format(ResManager.LoadKDString("禁用反写规则，可能会导致下游单据保存、审核时停止调用此反写规则的数据反写、业务关闭更新与超额判断管控等。建议在系统闲置期间调整反写规则设计，避免给此时正在处理的业务单据带来数据问题。\n您确认禁用本次选择的{0}条反写规则吗？", "002546000008546", SubSystemType.WF, new object[0]), ListView.SelectedRowsInfo.Count);
 					this.View.ShowWarnningMessage(msg, "",
 						MessageBoxOptions.YesNo,
-						reslt =>
+						result =>
 						{
-							if (reslt == MessageBoxResult.Yes)
+							if (result == MessageBoxResult.Yes)
 							{
 								string opKey = "Forbid";
 								FormOperation formOp = this.View.BillBusinessInfo.GetForm().GetOperation(opKey);
@@ -162,12 +162,12 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
 		/// <param name="e"></param>
 		public override void TreeLoadData(TreeLoadDataArgs e)
 		{
-			TreeView view = this.View.GetControl<TreeView>("FGroupTreeView");
+			TreeView treeView = this.View.GetControl<TreeView>("FGroupTreeView");
 
 			_groupRootNode = GroupTreeBuildHelper.BuildSubSystemTree(this.Context);
 
-			view.SetRootNode(_groupRootNode);
-			view.SetExpanded(true);
+			treeView.SetRootNode(_groupRootNode);
+			treeView.SetExpanded(true);
 			e.Cancel = true;
 		}
 
@@ -189,42 +189,42 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
 				return;
 			}
 
-			var businessTypes = new List<string>();
+			var subSystemIds = new List<string>();
 			// _groupRootNode is set by TreeLoadData or by a group search, so this lookup only sees
 			// nodes built by one of those calls.
-			var myGroup = _groupRootNode.children.FirstOrDefault(item => item.id.Equals(e.NodeId));
-			if (myGroup != null && (myGroup.children == null || myGroup.children.Count < 1))
+			var clickedGroup = _groupRootNode.children.FirstOrDefault(item => item.id.Equals(e.NodeId));
+			if (clickedGroup != null && (clickedGroup.children == null || clickedGroup.children.Count < 1))
 			{
 				return;
 			}
 
-			if (myGroup != null && myGroup.children != null)
+			if (clickedGroup != null && clickedGroup.children != null)
 			{
 				// Each child node id drops its first character, the rest is treated as a subsystem
 				// id, and single quotes are doubled before it goes into the SQL text. For example,
 				// a child id "Sab'c" becomes 'ab''c'.
-				businessTypes =
-					(myGroup.children.Where(item => !ObjectUtils.IsNullOrEmptyOrWhiteSpace(item.id)).Select(item =>
+				subSystemIds =
+					(clickedGroup.children.Where(item => !ObjectUtils.IsNullOrEmptyOrWhiteSpace(item.id)).Select(item =>
 						string.Format("'{0}'", item.id.Substring(1).Replace("'", "''")))).ToList();
 			}
-			string filterSring;
+			string filterString;
 			// With no usable child id (a subsystem node), the filter is built from the clicked
 			// node's own id, minus its first character, instead of from the children.
-			if (businessTypes.Count < 1)
+			if (subSystemIds.Count < 1)
 			{
-				filterSring = string.Format(" FTargetFormId in (SELECT FID FROM {0} WHERE  FSubSysId = '{1}') ", "T_META_OBJECTTYPE",
+				filterString = string.Format(" FTargetFormId in (SELECT FID FROM {0} WHERE  FSubSysId = '{1}') ", "T_META_OBJECTTYPE",
 							e.NodeId.Substring(1).Replace("'", "''"));
 			}
 			else
 			{
-				filterSring = string.Format(" FTargetFormId in (SELECT FID FROM {0} WHERE  FSubSysId in ({1})) ", "T_META_OBJECTTYPE",
-							string.Join(",", businessTypes));
+				filterString = string.Format(" FTargetFormId in (SELECT FID FROM {0} WHERE  FSubSysId in ({1})) ", "T_META_OBJECTTYPE",
+							string.Join(",", subSystemIds));
 			}
 
 			// The tree group selection is ignored only while a subsystem filter is set. A click on
 			// the root ("0") or on an empty group leaves the list with no extra filter.
 			treeViewFilterParameter.IgnoreSelectedGroupIds = true;
-			treeViewFilterParameter.FilterString = filterSring;
+			treeViewFilterParameter.FilterString = filterString;
 		}
 
 		/// <summary>
@@ -237,7 +237,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
 			if (StringUtils.EqualsIgnoreCase(e.Key, "FGroupQuery"))
 			{
 				e.Cancel = true;
-				TreeView view = this.View.GetControl<TreeView>("FGroupTreeView");
+				TreeView treeView = this.View.GetControl<TreeView>("FGroupTreeView");
 
 				_groupRootNode = GroupTreeBuildHelper.BuildSubSystemTree(this.Context);
 
@@ -249,25 +249,25 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
 
 				// Each group's children are replaced by the matches only, so the tree is rebuilt
 				// first. That keeps one search from narrowing the next.
-				_groupRootNode.children.ForEach(item =>
+				_groupRootNode.children.ForEach(group =>
 				{
-					var myGroups = item.children.ToList().Where(citem => citem.text != null && citem.text.ToUpperInvariant().Contains(queryValue)).ToList();
-					if (myGroups.Count < 1)
+					var matchedChildren = group.children.ToList().Where(child => child.text != null && child.text.ToUpperInvariant().Contains(queryValue)).ToList();
+					if (matchedChildren.Count < 1)
 					{
 						return;
 					}
-					item.children = myGroups;
-					nodes.Add(item);
+					group.children = matchedChildren;
+					nodes.Add(group);
 				});
 
-				view.SetNodes(null, nodes);
+				treeView.SetNodes(null, nodes);
 				// Expansion and selection only happen when a group matched. With no match the tree
 				// is left empty.
 				if (nodes.Count > 0)
 				{
-					view.SetExpanded(true);
-					view.ExpandNode(nodes[0].id);
-					view.Select(nodes[0].id);
+					treeView.SetExpanded(true);
+					treeView.ExpandNode(nodes[0].id);
+					treeView.Select(nodes[0].id);
 				}
 			}
 			base.ButtonClick(e);
@@ -440,7 +440,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
 			else if (StringUtils.EqualsIgnoreCase(args.Header.FieldName, "FWBNetWorkCtrlType"))
 			{
 				// 网控类型
-				if (args.Value != null && args.Value.ToString() == "1")
+				if (args.Value != null && args.Value.ToString() == ((int)WBNetWorkCtrlType.OnlyWBCtrl).ToString())
 				{
 					args.FormateValue = ResManager.LoadKDString("启用新网控", "002546030045509", SubSystemType.WF, new object[0]);
 				}
@@ -485,16 +485,16 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
 					hasValue = true;
 				}
 
-				DynamicFormShowParameter dshow = new DynamicFormShowParameter();
-				dshow.FormId = "BOS_BFWriteBackRemark";
-				dshow.ParentPageId = this.View.PageId;
-				dshow.Caption = ResManager.LoadKDString("反写规则备注", "002546000004741", SubSystemType.WF, new object[0]);
+				DynamicFormShowParameter showParameter = new DynamicFormShowParameter();
+				showParameter.FormId = "BOS_BFWriteBackRemark";
+				showParameter.ParentPageId = this.View.PageId;
+				showParameter.Caption = ResManager.LoadKDString("反写规则备注", "002546000004741", SubSystemType.WF, new object[0]);
 
-				dshow.CustomParams.Add("FRemark", remark);
-				dshow.CustomComplexParams.Add("HasValue", hasValue);
+				showParameter.CustomParams.Add("FRemark", remark);
+				showParameter.CustomComplexParams.Add("HasValue", hasValue);
 
 				// 返回true 则更改成功，则刷新列表类
-				this.View.ShowForm(dshow, CallFunction);
+				this.View.ShowForm(showParameter, CallFunction);
 			}
 		}
 
@@ -523,12 +523,12 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
 				}
 
 				var id = rows.First().PrimaryKeyValue;
-				var dshow = new DynamicFormShowParameter();
-				dshow.FormId = "BOS_BF_WBHisVesion";
-				dshow.ParentPageId = this.View.PageId;
-				dshow.CustomParams.Add("WbRuleId", id.ToString());
+				var showParameter = new DynamicFormShowParameter();
+				showParameter.FormId = "BOS_BF_WBHisVesion";
+				showParameter.ParentPageId = this.View.PageId;
+				showParameter.CustomParams.Add("WbRuleId", id.ToString());
 
-				this.View.ShowForm(dshow);
+				this.View.ShowForm(showParameter);
 			}
 		}
 
@@ -549,8 +549,8 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
 		/// <summary>
 		/// 修改网控类型
 		/// </summary>
-		/// <param name="WBNetWorkCtrlType"></param>
-		private void SetNetWorkCtrlType(WBNetWorkCtrlType WBNetWorkCtrlType)
+		/// <param name="netWorkCtrlType"></param>
+		private void SetNetWorkCtrlType(WBNetWorkCtrlType netWorkCtrlType)
 		{
 			var rows = (this.View as IListView).SelectedRowsInfo;
 
@@ -575,22 +575,22 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
 
 			foreach (DynamicObject dataObj in dataEntitys)
 			{
-				var mainRule = customEntity.DynamicProperty.GetValue(dataObj) as DynamicObjectCollection;
-				if (mainRule != null)
+				var customRows = customEntity.DynamicProperty.GetValue(dataObj) as DynamicObjectCollection;
+				if (customRows != null)
 				{
 					// A rule with no custom setting row gets one. The new row takes the rule's
 					// first property value, and it is stored as the enum's integer value written
 					// as text.
-					if (mainRule.Count == 0)
+					if (customRows.Count == 0)
 					{
-						var cusRule = new DynamicObject(customEntity.DynamicObjectType);
-						cusRule[0] = dataObj[0];
-						cusRule["FWBNetWorkCtrlType"] = ((int)WBNetWorkCtrlType).ToString();
-						mainRule.Add(cusRule);
+						var customRow = new DynamicObject(customEntity.DynamicObjectType);
+						customRow[0] = dataObj[0];
+						customRow["FWBNetWorkCtrlType"] = ((int)netWorkCtrlType).ToString();
+						customRows.Add(customRow);
 					}
-					else if (mainRule.Count > 0 && mainRule[0] != null)
+					else if (customRows.Count > 0 && customRows[0] != null)
 					{
-						mainRule[0]["FWBNetWorkCtrlType"] = ((int)WBNetWorkCtrlType).ToString();
+						customRows[0]["FWBNetWorkCtrlType"] = ((int)netWorkCtrlType).ToString();
 					}
 				}
 			}

@@ -70,7 +70,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
             List<DiffResultSpan> diffReport = diffEngine.DiffReport();
             // Rows are added straight to the data object rather than through the model's entry-row
             // methods. This runs during new-data creation, before binding.
-            DynamicObjectType objType = ((Entity)base.Model.BusinessInfo.GetEntryEntity("FEntity")).DynamicObjectType;
+            DynamicObjectType objType = base.Model.BusinessInfo.GetEntryEntity("FEntity").DynamicObjectType;
             DynamicObjectCollection rows = base.Model.DataObject["FEntity"] as DynamicObjectCollection;
             int rowNumber = 1;
             foreach (DiffResultSpan diff in diffReport)
@@ -81,13 +81,13 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
                     // destination grey.
                     case DiffResultSpanStatus.DeleteSource:
                         {
-                            for (int length2 = 0; length2 < diff.Length; length2++)
+                            for (int i = 0; i < diff.Length; i++)
                             {
-                                DynamicObject newRow2 = new DynamicObject(objType);
-                                rows.Add(newRow2);
-                                newRow2["FRowNumber"] = rowNumber;
-                                newRow2["FSrcText"] = ((TextLine)srcList.GetByIndex(diff.SourceIndex + length2)).Line;
-                                newRow2["FDestText"] = "";
+                                DynamicObject newRow = new DynamicObject(objType);
+                                rows.Add(newRow);
+                                newRow["FRowNumber"] = rowNumber;
+                                newRow["FSrcText"] = ((TextLine)srcList.GetByIndex(diff.SourceIndex + i)).Line;
+                                newRow["FDestText"] = "";
                                 this._dicTextColor.Add(rowNumber, new string[2] { "#FF0000", "#666666" });
                                 rowNumber++;
                             }
@@ -97,13 +97,13 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
                     // destination lines stay paired.
                     case DiffResultSpanStatus.NoChange:
                         {
-                            for (int length3 = 0; length3 < diff.Length; length3++)
+                            for (int i = 0; i < diff.Length; i++)
                             {
-                                DynamicObject newRow3 = new DynamicObject(objType);
-                                rows.Add(newRow3);
-                                newRow3["FRowNumber"] = rowNumber;
-                                newRow3["FSrcText"] = ((TextLine)srcList.GetByIndex(diff.SourceIndex + length3)).Line;
-                                newRow3["FDestText"] = ((TextLine)destList.GetByIndex(diff.DestIndex + length3)).Line;
+                                DynamicObject newRow = new DynamicObject(objType);
+                                rows.Add(newRow);
+                                newRow["FRowNumber"] = rowNumber;
+                                newRow["FSrcText"] = ((TextLine)srcList.GetByIndex(diff.SourceIndex + i)).Line;
+                                newRow["FDestText"] = ((TextLine)destList.GetByIndex(diff.DestIndex + i)).Line;
                                 rowNumber++;
                             }
                             break;
@@ -112,13 +112,13 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
                     // destination green.
                     case DiffResultSpanStatus.AddDestination:
                         {
-                            for (int length5 = 0; length5 < diff.Length; length5++)
+                            for (int i = 0; i < diff.Length; i++)
                             {
-                                DynamicObject newRow5 = new DynamicObject(objType);
-                                rows.Add(newRow5);
-                                newRow5["FRowNumber"] = rowNumber;
-                                newRow5["FSrcText"] = "";
-                                newRow5["FDestText"] = ((TextLine)destList.GetByIndex(diff.DestIndex + length5)).Line;
+                                DynamicObject newRow = new DynamicObject(objType);
+                                rows.Add(newRow);
+                                newRow["FRowNumber"] = rowNumber;
+                                newRow["FSrcText"] = "";
+                                newRow["FDestText"] = ((TextLine)destList.GetByIndex(diff.DestIndex + i)).Line;
                                 this._dicTextColor.Add(rowNumber, new string[2] { "#666666", "#458B00" });
                                 rowNumber++;
                             }
@@ -129,13 +129,13 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
                     // gives rows from source lines 10–12 beside destination lines 12–14.
                     case DiffResultSpanStatus.Replace:
                         {
-                            for (int length4 = 0; length4 < diff.Length; length4++)
+                            for (int i = 0; i < diff.Length; i++)
                             {
-                                DynamicObject newRow4 = new DynamicObject(objType);
-                                rows.Add(newRow4);
-                                newRow4["FRowNumber"] = rowNumber;
-                                newRow4["FSrcText"] = ((TextLine)srcList.GetByIndex(diff.SourceIndex + length4)).Line;
-                                newRow4["FDestText"] = ((TextLine)destList.GetByIndex(diff.DestIndex + length4)).Line;
+                                DynamicObject newRow = new DynamicObject(objType);
+                                rows.Add(newRow);
+                                newRow["FRowNumber"] = rowNumber;
+                                newRow["FSrcText"] = ((TextLine)srcList.GetByIndex(diff.SourceIndex + i)).Line;
+                                newRow["FDestText"] = ((TextLine)destList.GetByIndex(diff.DestIndex + i)).Line;
                                 this._dicTextColor.Add(rowNumber, new string[2] { "#FF0000", "#458B00" });
                                 rowNumber++;
                             }
@@ -162,10 +162,10 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
             // Each column header carries the modify time and modifier of the version it shows.
             entry.UpdateHeader("FSrcText", string.Format(ResManager.LoadKDString("前版元数据（修改时间：{0} 修改人：{1}）", "00215265000005165", SubSystemType.FORM, new object[0]), this._SrcModifyTime, this._SrcModifierName));
             entry.UpdateHeader("FDestText", string.Format(ResManager.LoadKDString("后版元数据（修改时间：{0} 修改人：{1}）", "00215265000005166", SubSystemType.FORM, new object[0]), this._DestModifyTime, this._DestModifierName));
-            foreach (KeyValuePair<int, string[]> dt in this._dicTextColor)
+            foreach (KeyValuePair<int, string[]> rowColors in this._dicTextColor)
             {
-                entry.SetForecolor("FSrcText", dt.Value[0], dt.Key - 1);
-                entry.SetForecolor("FDestText", dt.Value[1], dt.Key - 1);
+                entry.SetForecolor("FSrcText", rowColors.Value[0], rowColors.Key - 1);
+                entry.SetForecolor("FDestText", rowColors.Value[1], rowColors.Key - 1);
             }
         }
     }

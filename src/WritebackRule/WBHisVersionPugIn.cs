@@ -126,17 +126,17 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.WritebackRule
                 return;
             }
             // FID holds the log primary key. If it cannot be read as a number, 0 is used.
-            string text = MetaDataServiceHelper.GetMetadataLogDetail(base.Context, ObjectUtils.Object2Int(first["FID"], 0), this._metaType);
-            string curDetail = MetaDataServiceHelper.GetMetadataLogDetail(base.Context, ObjectUtils.Object2Int(second["FID"], 0), this._metaType);
+            string firstDetail = MetaDataServiceHelper.GetMetadataLogDetail(base.Context, ObjectUtils.Object2Int(first["FID"], 0), this._metaType);
+            string secondDetail = MetaDataServiceHelper.GetMetadataLogDetail(base.Context, ObjectUtils.Object2Int(second["FID"], 0), this._metaType);
             DynamicFormShowParameter parameter = new DynamicFormShowParameter();
             parameter.FormId = "BOS_TextDiff";
             parameter.ParentPageId = base.View.PageId;
             parameter.CustomParams.Add("DestModifyTime", ObjectUtils.Object2String(first["FModifyTime"]));
             parameter.CustomParams.Add("DestModifierName", ObjectUtils.Object2String(first["FModifierName"]));
-            parameter.CustomParams.Add("DestText", text.ToFormattedXmlString());
+            parameter.CustomParams.Add("DestText", firstDetail.ToFormattedXmlString());
             parameter.CustomParams.Add("SrcModifyTime", ObjectUtils.Object2String(second["FModifyTime"]));
             parameter.CustomParams.Add("SrcModifierName", ObjectUtils.Object2String(second["FModifierName"]));
-            parameter.CustomParams.Add("SrcText", curDetail.ToFormattedXmlString());
+            parameter.CustomParams.Add("SrcText", secondDetail.ToFormattedXmlString());
             base.View.ShowForm(parameter);
         }
     }
