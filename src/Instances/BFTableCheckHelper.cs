@@ -224,15 +224,15 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Instances
             string tbEntryErrorInstSql = $@"SELECT CHECKENTRY.FROUTEID FROM {tablePair.Entry} CHECKENTRY
 LEFT JOIN {tablePair.Node} CHECKNODE ON CHECKENTRY.FINSTANCEID = CHECKNODE.FINSTANCEID
 WHERE CHECKNODE.FINSTANCEID IS NULL";
-            var errorFInstanceIds = new List<string>();
+            var errorRouteIds = new List<string>();
             using (IDataReader reader = DBServiceHelper.ExecuteReader(Context, tbEntryErrorInstSql))
             {
                 while (reader.Read())
                 {
-                    errorFInstanceIds.Add(DBReaderUtils.GetValue<string>(reader, "FROUTEID"));
+                    errorRouteIds.Add(DBReaderUtils.GetValue<string>(reader, "FROUTEID"));
                 }
             }
-            return new Tuple<string, List<string>>(tbEntryErrorInstSql, errorFInstanceIds);
+            return new Tuple<string, List<string>>(tbEntryErrorInstSql, errorRouteIds);
         }
 
         private Func<Tuple<string, List<string>>> EntryFunc(InstTablePair tablePair)
@@ -251,15 +251,15 @@ WHERE CHECKNODE.FINSTANCEID IS NULL";
 LEFT JOIN {tablePair.Entry} CHECKENTRY ON CHECKAMOUNT.FROUTEID = CHECKENTRY.FROUTEID
 LEFT JOIN {tablePair.Node} CHECKNODE ON CHECKENTRY.FINSTANCEID = CHECKNODE.FINSTANCEID
 WHERE CHECKNODE.FINSTANCEID IS NULL";
-            var errorFInstanceIds = new List<string>();
+            var errorDetailIds = new List<string>();
             using (IDataReader reader = DBServiceHelper.ExecuteReader(Context, tbAmountErrorInstSql))
             {
                 while (reader.Read())
                 {
-                    errorFInstanceIds.Add(DBReaderUtils.GetValue<string>(reader, "FDETAILID"));
+                    errorDetailIds.Add(DBReaderUtils.GetValue<string>(reader, "FDETAILID"));
                 }
             }
-            return new Tuple<string, List<string>>(tbAmountErrorInstSql, errorFInstanceIds);
+            return new Tuple<string, List<string>>(tbAmountErrorInstSql, errorDetailIds);
         }
 
         private Func<Tuple<string, List<string>>> AmountFunc(InstTablePair tablePair)
@@ -283,35 +283,34 @@ WHERE CHECKNODE.FINSTANCEID IS NULL";
         /// Writes ids as literals into script text: one id uses a declared variable, up to 20 an IN
         /// list, more a udt_varchartable variable filled by one multi-row insert.
         /// </summary>
-        private static string GetIdsWhereSql_Export(string pkName, List<string> repeatIds, StringBuilder sqlBuilder)
+        private static string GetIdsWhereSql_Export(string pkName, List<string> idsList, StringBuilder sqlBuilder)
         {
-            if (repeatIds == null || repeatIds.Count <= 0)
+            if (idsList == null || idsList.Count <= 0)
             {
                 // An empty list yields a condition that matches no row.
                 return "1=0";
             }
-            if (repeatIds.Count == 1)
+            if (idsList.Count == 1)
             {
                 var pkParam = CreateSqlParam("@PkId");
                 sqlBuilder.AppendLine($"declare {pkParam} varchar(50)");
-                sqlBuilder.AppendLine($"set {pkParam} = '{repeatIds[0]}'");
+                sqlBuilder.AppendLine($"set {pkParam} = '{idsList[0]}'");
                 return $"{pkName} = {pkParam}";
             }
-            if (repeatIds.Count <= 20)
+            if (idsList.Count <= 20)
             {
-                var idsStr = GetIdsJoinString(repeatIds);
-                return $"{pkName} in ({idsStr})";
+                return $"{pkName} in ({GetIdsJoinString(idsList)})";
             }
 
             var udtParam = CreateSqlParam("@PkIds");
             sqlBuilder.AppendLine($"declare {udtParam} udt_varchartable");
             sqlBuilder.AppendLine($"insert into {udtParam}(fid) values");
-            for (var i = 0; i < repeatIds.Count; i++)
+            for (var i = 0; i < idsList.Count; i++)
             {
-                sqlBuilder.Append($"('{repeatIds[i]}'),");
+                sqlBuilder.Append($"('{idsList[i]}'),");
                 // Drops the trailing comma after the last value tuple so the insert statement
                 // stays valid.
-                if (i == repeatIds.Count - 1)
+                if (i == idsList.Count - 1)
                 {
                     sqlBuilder.Remove(sqlBuilder.Length - 1, 1);
                 }
@@ -333,8 +332,7 @@ WHERE CHECKNODE.FINSTANCEID IS NULL";
             if (idsList.Count == 1)
             {
                 var paramName = CreateSqlParam("@PkId");
-                var sqlParam = new SqlParam(paramName, KDDbType.AnsiString, idsList[0]);
-                paramList.Add(sqlParam);
+                paramList.Add(new SqlParam(paramName, KDDbType.AnsiString, idsList[0]));
                 return $"{pkName} in ({paramName})";
             }
             if (idsList.Count <= 20)
@@ -352,9 +350,9 @@ WHERE CHECKNODE.FINSTANCEID IS NULL";
             var udtParamName = CreateSqlParam("@PkIds");
             // Builds a select over the table-valued parameter aliased b, which the EXISTS clause
             // then joins on FID.
-            var getSqlFunc = StringUtils.GetSqlWithCardinality(idsList.Count, udtParamName, 2, false);
+            var udtSelectSql = StringUtils.GetSqlWithCardinality(idsList.Count, udtParamName, 2, false);
             paramList.Add(new SqlParam(udtParamName, KDDbType.Udt, idsList));
-            return $" EXISTS ({getSqlFunc} WHERE b.FID = {pkName})";
+            return $" EXISTS ({udtSelectSql} WHERE b.FID = {pkName})";
         }
 
         private static string CreateBackUpTable(Context ctx, string tableName)

@@ -83,10 +83,10 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Instances
         {
             if (StringUtils.EqualsIgnoreCase(e.Key, "FbtnOK"))
             {
-                DynamicObject newFlowId = this.Model.GetValue("FNewFlowId") as DynamicObject;
+                DynamicObject newFlow = this.Model.GetValue("FNewFlowId") as DynamicObject;
 
                 // With no selection the window stays open and nothing is returned.
-                if (newFlowId == null)
+                if (newFlow == null)
                 {
                     // 请选择新版本
                     this.View.ShowMessage(ResManager.LoadKDString("请选择新版本", "002546030019291", SubSystemType.BOS),
@@ -95,7 +95,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Instances
                 }
 
                 // The id is read with "as string", so a non-string key is returned as null.
-                string pk = newFlowId["Id"] as string;
+                string pk = newFlow["Id"] as string;
                 this.View.ReturnToParentWindow(pk);
                 this.View.Close();
             }

@@ -133,37 +133,37 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Instances
             //创建数据节点
             Collection<KDChartSeries> chartData = new Collection<KDChartSeries>();
             //流程实例个数
-            KDChartSeries serie = new KDChartSeries();
-            serie.Name = "instance count";
-            serie.DisplayName = "实例数量";
-            chartData.Add(serie);
+            KDChartSeries instanceCountSeries = new KDChartSeries();
+            instanceCountSeries.Name = "instance count";
+            instanceCountSeries.DisplayName = "实例数量";
+            chartData.Add(instanceCountSeries);
 
-            serie.Points = new Collection<KDChartSeriesPoint>();
+            instanceCountSeries.Points = new Collection<KDChartSeriesPoint>();
             //流程实例分录行数
-            KDChartSeries serie2 = new KDChartSeries();
-            serie2.Name = "entry count";
-            serie2.DisplayName = "分录数量";
-            chartData.Add(serie2);
+            KDChartSeries entryCountSeries = new KDChartSeries();
+            entryCountSeries.Name = "entry count";
+            entryCountSeries.DisplayName = "分录数量";
+            chartData.Add(entryCountSeries);
 
-            serie2.Points = new Collection<KDChartSeriesPoint>();
+            entryCountSeries.Points = new Collection<KDChartSeriesPoint>();
 
             // One point per returned day is added to each series, so both series always have the
             // same number of points in the same order.
             foreach (JSONObject item in dayCount)
             {
-                KDChartSeriesPoint serirPoints = new KDChartSeriesPoint();
+                KDChartSeriesPoint instanceCountPoint = new KDChartSeriesPoint();
                 // XValue is fixed per series (1 for instance count, 2 for entry count); the date
                 // in XText is what places each point on the axis.
-                serirPoints.XValue = 1;
-                serirPoints.YValue = item["FCount"];
-                serirPoints.XText = item["FDate"];
-                serie.Points.Add(serirPoints);
+                instanceCountPoint.XValue = 1;
+                instanceCountPoint.YValue = item["FCount"];
+                instanceCountPoint.XText = item["FDate"];
+                instanceCountSeries.Points.Add(instanceCountPoint);
 
-                KDChartSeriesPoint serie2Points = new KDChartSeriesPoint();
-                serie2Points.XValue = 2;
-                serie2Points.YValue = item["FEntryCount"];
-                serie2Points.XText = item["FDate"];
-                serie2.Points.Add(serie2Points);
+                KDChartSeriesPoint entryCountPoint = new KDChartSeriesPoint();
+                entryCountPoint.XValue = 2;
+                entryCountPoint.YValue = item["FEntryCount"];
+                entryCountPoint.XText = item["FDate"];
+                entryCountSeries.Points.Add(entryCountPoint);
             }
 
             chart.SetSeriersPoints(chartData);

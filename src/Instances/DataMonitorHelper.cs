@@ -26,8 +26,8 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Instances
             // 查询流程实例历史行数
             GetTableRowCount(ctx, info, "T_BF_INSTANCEHIS", "FInstanceHisCount");
             // 查询流程最近备份时间
-            var time = DBServiceHelper.ExecuteScalar<string>(ctx, "select max(fbackuptime) from t_BF_Instancehis", "");
-            info.Add("BackupTime", time);
+            var backupTime = DBServiceHelper.ExecuteScalar<string>(ctx, "select max(fbackuptime) from t_BF_Instancehis", "");
+            info.Add("BackupTime", backupTime);
 
             return info;
         }

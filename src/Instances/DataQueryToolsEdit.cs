@@ -51,46 +51,46 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Instances
                 // already on screen while the counts load.
                 View.GetControl("FInstanceStatPanel").Visible = true;
                 View.UpdateView("FInstanceStatPanel");
-                JSONObject jSONObject = DataQueryToolsHelper.GetInstanceStatInfo(this.Context);
+                JSONObject statInfo = DataQueryToolsHelper.GetInstanceStatInfo(this.Context);
                 // Warns only when live amount records exceed 20,000,000 while archived ones stay
                 // under 5,000,000, i.e. many live records with little archiving; both keys must be
                 // present and numeric or Convert throws.
-                if (Convert.ToInt64(jSONObject["FInstanceAmountCount"]) > 20000000 && Convert.ToInt64(jSONObject["FInstanceAmountHisCount"]) < 5000000)
+                if (Convert.ToInt64(statInfo["FInstanceAmountCount"]) > 20000000 && Convert.ToInt64(statInfo["FInstanceAmountHisCount"]) < 5000000)
                 {
                     View.ShowWarnningMessage(ResManager.LoadKDString("当前业务流程实例数量超大，请联系系统管理，确认流程归档是否启动，或归档执行计划设置是否合理？", "00215178030046800", SubSystemType.BOS));
                 }
                 // 异常实例正常数据
-                Model.SetValue("FInstanceCount", jSONObject["FInstanceCount"]);
+                Model.SetValue("FInstanceCount", statInfo["FInstanceCount"]);
 
-                Model.SetValue("FInstanceNodeCount", jSONObject["FInstanceNodeCount"]);
+                Model.SetValue("FInstanceNodeCount", statInfo["FInstanceNodeCount"]);
 
-                Model.SetValue("FInstanceEntryCount", jSONObject["FInstanceEntryCount"]);
+                Model.SetValue("FInstanceEntryCount", statInfo["FInstanceEntryCount"]);
 
-                Model.SetValue("FInstanceAmountCount", jSONObject["FInstanceAmountCount"]);
+                Model.SetValue("FInstanceAmountCount", statInfo["FInstanceAmountCount"]);
 
-                Model.SetValue("FInstanceSnapCount", jSONObject["FInstanceSnapCount"]);
+                Model.SetValue("FInstanceSnapCount", statInfo["FInstanceSnapCount"]);
 
                 // 已归档数据
-                Model.SetValue("FInstanceHisCount", jSONObject["FInstanceHisCount"]);
+                Model.SetValue("FInstanceHisCount", statInfo["FInstanceHisCount"]);
 
-                Model.SetValue("FInstanceNodeHisCount", jSONObject["FInstanceNodeHisCount"]);
+                Model.SetValue("FInstanceNodeHisCount", statInfo["FInstanceNodeHisCount"]);
 
-                Model.SetValue("FInstanceEntryHisCount", jSONObject["FInstanceEntryHisCount"]);
+                Model.SetValue("FInstanceEntryHisCount", statInfo["FInstanceEntryHisCount"]);
 
-                Model.SetValue("FInstanceAmountHisCount", jSONObject["FInstanceAmountHisCount"]);
+                Model.SetValue("FInstanceAmountHisCount", statInfo["FInstanceAmountHisCount"]);
 
-                Model.SetValue("FInstanceSnapHisCount", jSONObject["FInstanceSnapHisCount"]);
+                Model.SetValue("FInstanceSnapHisCount", statInfo["FInstanceSnapHisCount"]);
 
                 // 异常实例回迁数据
-                Model.SetValue("FInstanceBackCount", jSONObject["FInstanceBackCount"]);
+                Model.SetValue("FInstanceBackCount", statInfo["FInstanceBackCount"]);
 
-                Model.SetValue("FInstanceNodeBackCount", jSONObject["FInstanceNodeBackCount"]);
+                Model.SetValue("FInstanceNodeBackCount", statInfo["FInstanceNodeBackCount"]);
 
-                Model.SetValue("FInstanceEntryBackCount", jSONObject["FInstanceEntryBackCount"]);
+                Model.SetValue("FInstanceEntryBackCount", statInfo["FInstanceEntryBackCount"]);
 
-                Model.SetValue("FInstanceAmountBackCount", jSONObject["FInstanceAmountBackCount"]);
+                Model.SetValue("FInstanceAmountBackCount", statInfo["FInstanceAmountBackCount"]);
 
-                Model.SetValue("FInstanceSnapBackCount", jSONObject["FInstanceSnapBackCount"]);
+                Model.SetValue("FInstanceSnapBackCount", statInfo["FInstanceSnapBackCount"]);
             }
             else if (StringUtils.EqualsIgnoreCase(e.BarItemKey, "tbEnableClearUpExecute"))
             {
@@ -183,12 +183,12 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Instances
             if (StringUtils.EqualsIgnoreCase(e.FieldKey, "FBillNO"))
             {
                 string billNO = this.Model.GetValue("FBillNO") as string;
-                this.SeleteBill(billNO, 0);
+                this.SelectBill(billNO, 0);
             }
             else if (StringUtils.EqualsIgnoreCase(e.FieldKey, "FBillID"))
             {
                 long billID = Convert.ToInt64(this.Model.GetValue("FBillID"));
-                this.SeleteBill(string.Empty, billID);
+                this.SelectBill(string.Empty, billID);
             }
         }
 
@@ -214,7 +214,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Instances
                 // bill of the previous object.
                 this._billFormMetadata = (MetaDataServiceHelper.Load(this.Context, selectedFormId, true) as FormMetadata);
                 // The bill number field is enabled only when the chosen object has a bill number
-                // field, since SeleteBill can only filter by number in that case.
+                // field, since SelectBill can only filter by number in that case.
                 if (this._billFormMetadata.BusinessInfo.GetBillNoField() != null)
                 {
                     enabled = true;
@@ -230,7 +230,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Instances
             this.View.UpdateView("FBillNO");
         }
 
-        private void SeleteBill(string billNO, long billID)
+        private void SelectBill(string billNO, long billID)
         {
             if (!this.IsSeletedFormMetadata())
             {
@@ -241,14 +241,14 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Instances
             par.IsShowQuickFilter = true;
             par.IsLookUp = true;
             par.MultiSelect = false;
-            Field fld = this._billFormMetadata.BusinessInfo.GetBillNoField();
+            Field billNoField = this._billFormMetadata.BusinessInfo.GetBillNoField();
             // A bill number takes precedence over an ID; with neither, the lookup list opens
             // without a filter.
-            if (!string.IsNullOrWhiteSpace(billNO) && fld != null)
+            if (!string.IsNullOrWhiteSpace(billNO) && billNoField != null)
             {
                 // Single quotes in the bill number are doubled because the value is placed inside
                 // a SQL string literal; the leading and trailing % make it a contains match.
-                par.ListFilterParameter.Filter = string.Format(" {0} like '%{1}%' ", fld.Key, billNO.Replace("'", "''"));
+                par.ListFilterParameter.Filter = string.Format(" {0} like '%{1}%' ", billNoField.Key, billNO.Replace("'", "''"));
             }
             else if (billID > 0)
             {
@@ -472,18 +472,18 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Instances
             // The timing brackets only the service call, so the reported milliseconds exclude
             // grouping and formatting.
             DateTime dtStart = DateTime.Now;
-            List<TargetEntityInfo> tragetInfo = BusinessFlowDataServiceHelper.GetTargetEntityInfo(this.Context, this._billFormMetadata.BusinessInfo.GetForm().Id, string.Empty, new long[]
+            List<TargetEntityInfo> targetInfo = BusinessFlowDataServiceHelper.GetTargetEntityInfo(this.Context, this._billFormMetadata.BusinessInfo.GetForm().Id, string.Empty, new long[]
             {
                 billID
             }, targetEntityKey);
             DateTime dtEnd = DateTime.Now;
-            TimeSpan sapnTime = dtEnd - dtStart;
-            strResult.AppendFormat(ResManager.LoadKDString("接口调用耗时：{0}毫秒", "00215178030046799", SubSystemType.BOS, new object[0]), sapnTime.TotalMilliseconds).AppendLine();
-            if (tragetInfo != null && tragetInfo.Count > 0)
+            TimeSpan spanTime = dtEnd - dtStart;
+            strResult.AppendFormat(ResManager.LoadKDString("接口调用耗时：{0}毫秒", "00215178030046799", SubSystemType.BOS, new object[0]), spanTime.TotalMilliseconds).AppendLine();
+            if (targetInfo != null && targetInfo.Count > 0)
             {
                 // Results are grouped by target form, and each header shows its row count, e.g.
                 // "FormA（3）" followed by three indented entity_target_status lines.
-                var grp = from t in tragetInfo
+                var grp = from t in targetInfo
                           group t by t.FormId;
                 int lstCount;
                 foreach (var item in grp)
@@ -574,10 +574,10 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Instances
             {
                 ','
             });
-            List<BusinessFlowTracker> bfStracks = BusinessFlowDataServiceHelper.GetBusinessFlowTracker(this.Context, instanceIds);
+            List<BusinessFlowTracker> bfTracks = BusinessFlowDataServiceHelper.GetBusinessFlowTracker(this.Context, instanceIds);
             // An empty result can mean either no such instance or one already archived to file;
             // this method does not distinguish the two.
-            if (bfStracks.Count==0)
+            if (bfTracks.Count==0)
             {
                 this.Model.SetValue("FQueryDataInfo", Kingdee.BOS.Resource.ResManager.LoadKDString("没有对应流程实例数据，或者流程实例已归档到文件。", "00215178030046548", Kingdee.BOS.Resource.SubSystemType.BOS, new object[0]));
 
@@ -589,7 +589,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Instances
 
                 strResult.AppendLine("RouteId       InstanceId       SourceTableName       SourceId       TargetTableName       TargetId       FirstNode       CreateTime");
 
-                foreach (BusinessFlowTracker bf in bfStracks)
+                foreach (BusinessFlowTracker bf in bfTracks)
                 {
                     strResult.AppendFormat("{0},  {1},  {2},  {3},  {4},  {5},  {6},  {7}", new object[]
                     {

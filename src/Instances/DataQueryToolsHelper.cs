@@ -82,20 +82,19 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Instances
         /// </summary>
         public static string Compress(string str)
         {
-            var base64CompressStr = Convert.ToBase64String(Encoding.Default.GetBytes(str));
-            var fromBase64CompressStr = Convert.FromBase64String(base64CompressStr);
+            var base64Str = Convert.ToBase64String(Encoding.Default.GetBytes(str));
+            var fromBase64Str = Convert.FromBase64String(base64Str);
             byte[] compressStrByteArray = null;
             using (MemoryStream ms = new MemoryStream())
             {
                 var gZipStream = new GZipStream(ms, CompressionMode.Compress);
-                gZipStream.Write(fromBase64CompressStr, 0, fromBase64CompressStr.Length);
+                gZipStream.Write(fromBase64Str, 0, fromBase64Str.Length);
                 // Closing the gzip stream writes the trailer. It must happen before ms.ToArray(),
                 // or the array is truncated and cannot be decompressed.
                 gZipStream.Close();
                 compressStrByteArray = ms.ToArray();
             }
-            var compressBase64Str = Convert.ToBase64String(compressStrByteArray);
-            return compressBase64Str;
+            return Convert.ToBase64String(compressStrByteArray);
         }
 
         /// <summary>
@@ -116,8 +115,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Instances
                     decompressStrByteArray = decompressMemory.ToArray();
                 }
             }
-            var base64CompressStr = Encoding.Default.GetString(decompressStrByteArray);
-            return base64CompressStr;
+            return Encoding.Default.GetString(decompressStrByteArray);
         }
         /// <summary>
         /// Returns the document matched by id, or else by bill number, as indented JSON. It returns
@@ -260,8 +258,8 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Instances
             using (TextReader tr = new StringReader(jsonString))
             using (JsonTextReader jtr = new JsonTextReader(tr))
             {
-                var obj = jsonParse.Deserialize(jtr);
-                if (obj != null)
+                var parsedJson = jsonParse.Deserialize(jtr);
+                if (parsedJson != null)
                 {
                     StringBuilder stringBuilder = new StringBuilder();
                     using (StringWriter stringWriter = new StringWriter(stringBuilder))
@@ -272,7 +270,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Instances
                                IndentChar = ' '
                            })
                     {
-                        jsonParse.Serialize(jsonWriter, obj);
+                        jsonParse.Serialize(jsonWriter, parsedJson);
                         // Read inside the using block. The writer flushes on Serialize, so the
                         // builder already holds the full text.
                         jsonStr = stringBuilder.ToString();

@@ -195,8 +195,8 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Instances
 
             // Single quotes are doubled because the value is placed inside a DataTable.Select
             // filter expression.
-            DataRow[] drs = this._dtScan.Select(String.Format("FMASTERID='{0}'", masterId.Replace("'", "''")));
-            if (drs == null || drs.Length==0)
+            DataRow[] matchedRows = this._dtScan.Select(String.Format("FMASTERID='{0}'", masterId.Replace("'", "''")));
+            if (matchedRows == null || matchedRows.Length==0)
             {
                 // 输入的MasterId不在扫描结果中
                 this.View.ShowErrMessage("输入的MasterId不在扫描结果的中!");
@@ -213,7 +213,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Instances
                 // Only the first matching scan row is removed, and it is removed whether
                 // activation succeeds or fails. The same MasterId therefore cannot be retried
                 // unless more matching rows remain or a new scan runs.
-                drs[0].Delete();
+                matchedRows[0].Delete();
                 this._msg.AppendLine();
                 if (success)
                 {
@@ -250,9 +250,9 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Instances
             // 全部激活耗时长，占用资源多，对正常业务操作会有一定影响，请在空闲时执行。执行时，请勿关闭本页面，请问现在要开始执行吗？
             string msg = "全部激活耗时长，占用资源多，对正常业务操作会有一定影响，请在空闲时执行。执行时，请勿关闭本页面，请问现在要开始执行吗？";
             // The repair starts only after the user confirms; answering No does nothing.
-            this.View.ShowMessage(msg, MessageBoxOptions.YesNo, rtn =>
+            this.View.ShowMessage(msg, MessageBoxOptions.YesNo, answer =>
             {
-                if (rtn == MessageBoxResult.Yes)
+                if (answer == MessageBoxResult.Yes)
                 {
                     this.DoAsync(() =>
                     {
@@ -364,18 +364,18 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Instances
                                 // doubled.
                                 Core.Metadata.OQLFilter filter = Core.Metadata.OQLFilter.CreateHeadEntityFilter(string.Format("{0} = '{1}'", fieldName, billNo.Replace("'", "''")));
                                 // 查询单据数据
-                                DynamicObject[] objs = BusinessDataServiceHelper.LoadFromCache(this.Context, mateObjId, null, filter);
-                                if (!ListUtils.IsEmpty(objs))
+                                DynamicObject[] bills = BusinessDataServiceHelper.LoadFromCache(this.Context, mateObjId, null, filter);
+                                if (!ListUtils.IsEmpty(bills))
                                 {
                                     // When several documents share the bill number, only the first
                                     // loaded one is processed.
-                                    DynamicObject obj = objs[0];
-                                    DynamicObjectCollection col = obj[parEntity.EntryName] as DynamicObjectCollection;
-                                    // A head entity has a single row, so only col[0] is used; for
+                                    DynamicObject bill = bills[0];
+                                    DynamicObjectCollection parentRows = bill[parEntity.EntryName] as DynamicObjectCollection;
+                                    // A head entity has a single row, so only parentRows[0] is used; for
                                     // an entry entity every row is collected.
                                     if (parEntity is Core.Metadata.EntityElement.HeadEntity)
                                     {
-                                        var entry = col[0];
+                                        var entry = parentRows[0];
                                         // entry[0] is taken as the row's primary key and filed
                                         // under the parent table's number.
                                         entityIds.Add(new SIdInfo(parDef.TableNumber, Convert.ToInt64(entry[0])));
@@ -384,7 +384,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Instances
                                     }
                                     else
                                     {
-                                        foreach (var entry in col)
+                                        foreach (var entry in parentRows)
                                         {
                                             entityIds.Add(new SIdInfo(parDef.TableNumber, Convert.ToInt64(entry[0])));
                                             DynamicObjectCollection linkCol = childEntity.DynamicProperty.GetValue(entry) as DynamicObjectCollection;
@@ -403,8 +403,8 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Instances
                                     // IDs are grouped by table, so MoveInstToCurrTable is called
                                     // once per source table. Example: the parent row plus two link
                                     // rows in table A and one in table B make two calls.
-                                    var gp = entityIds.GroupBy(t => t.TableNumber);
-                                    foreach (var g in gp)
+                                    var idsByTable = entityIds.GroupBy(t => t.TableNumber);
+                                    foreach (var g in idsByTable)
                                     {
                                         string tbNumber = g.Key;
                                         long[] ids = g.Select<SIdInfo, long>(t => t.EntityId).ToArray();
@@ -438,13 +438,13 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Instances
             // A null link collection (for example, a row with no flow links) adds nothing.
             if (list != null && colLinkDataObjects != null)
             {
-                foreach (var t in colLinkDataObjects)
+                foreach (var linkData in colLinkDataObjects)
                 {
                     list.Add(new SIdInfo(
                         // 数据所在表
-                        ObjectUtils.GetString(t["STableName"]),
+                        ObjectUtils.GetString(linkData["STableName"]),
                         // 数据主键
-                        Convert.ToInt64(t["SID"])));
+                        Convert.ToInt64(linkData["SID"])));
                 }
             }
         }

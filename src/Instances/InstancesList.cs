@@ -34,7 +34,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Instances
         /// <summary>
         /// 业务流数据查询菜单的加载计数
         /// </summary>
-        private int enableBFDataQueryMenu;
+        private int commitFormCount;
 
         public override void AfterBindData(EventArgs e)
         {
@@ -163,7 +163,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Instances
             if (StringUtils.EqualsIgnoreCase(e.EventName, "CommitForm"))
             {
                 //暂定20次加载出菜单
-                if (enableBFDataQueryMenu++ == 20)
+                if (commitFormCount++ == 20)
                 {
                     MenuControl mainMenu = View.GetMainMenu();
 
@@ -385,10 +385,10 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Instances
 
             // The instance is loaded from the header, entry and amount tables together so that
             // BusinessFlowInstance can read its flow id and status.
-            BusinessFlowInstanceType instancetType = new BusinessFlowInstanceType("T_BF_Instance", "T_BF_InstanceEntry", "T_BF_InstanceAmount");
+            BusinessFlowInstanceType instanceType = new BusinessFlowInstanceType("T_BF_Instance", "T_BF_InstanceEntry", "T_BF_InstanceAmount");
 
             //1、检查数据是否符合实例状态
-            var instanceObj = BusinessDataServiceHelper.LoadSingle(this.Context, instanceIds[0], instancetType);
+            var instanceObj = BusinessDataServiceHelper.LoadSingle(this.Context, instanceIds[0], instanceType);
             if (instanceObj == null)
             {
                 this.View.ShowMessage(ResManager.LoadKDString("流程实例数据已经不存在！", "002546030019312", SubSystemType.BASE), MessageBoxType.Notice);
@@ -432,14 +432,12 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Instances
 
         private BusinessFlowVersionMetadata LoadFlow(string oldFlowId)
         {
-            BusinessFlowVersionMetadata oldFlow = BusinessFlowServiceHelper.LoadFlowVersionMetadata(this.Context, oldFlowId);
-
-            return oldFlow;
+            return BusinessFlowServiceHelper.LoadFlowVersionMetadata(this.Context, oldFlowId);
         }
 
         private BusinessFlowInstanceCollection LoadInstances(string[] instanceIds)
         {
-            List<BusinessFlowInstance> rs = new List<BusinessFlowInstance>();
+            List<BusinessFlowInstance> instanceList = new List<BusinessFlowInstance>();
 
             var instanceType = new BusinessFlowInstanceType("T_BF_Instance",
                 "T_BF_InstanceEntry",
@@ -450,13 +448,11 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Instances
             {
                 foreach (DynamicObject instanceObj in instanceObjs)
                 {
-                    rs.Add(new BusinessFlowInstance(instanceObj));
+                    instanceList.Add(new BusinessFlowInstance(instanceObj));
                 }
             }
 
-            BusinessFlowInstanceCollection instances = new BusinessFlowInstanceCollection(rs);
-
-            return instances;
+            return new BusinessFlowInstanceCollection(instanceList);
         }
 
         private void ShowFlowChat(ViewBusinessFlowParameter viewParameter)

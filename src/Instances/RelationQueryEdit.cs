@@ -140,8 +140,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Instances
             // menu item are ignored here.
             if (_dicFormData.ContainsKey(e.BarItemKey))
             {
-                string formId = e.BarItemKey;
-                ShowTargetFormTab(formId);
+                ShowTargetFormTab(e.BarItemKey);
             }
             
         }
@@ -175,16 +174,16 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Instances
                 }
                 // Header entities have no entry primary key, so the form's own primary key field
                 // is used instead.
-                string pk = businessInfo.GetEntity(entityKey).EntryPkFieldName;
-                if (string.IsNullOrWhiteSpace(pk))
+                string pkFieldName = businessInfo.GetEntity(entityKey).EntryPkFieldName;
+                if (string.IsNullOrWhiteSpace(pkFieldName))
                 {
-                    pk = businessInfo.GetForm().PkFieldName;
+                    pkFieldName = businessInfo.GetForm().PkFieldName;
                 }
                regularFilter.SelectEntitys = new List<string>() { entityKey };
             // The filter column is the entity key joined to its primary key field. For example,
             // ids 101 and 102 on the head give " FBillHead_FID IN (101,102) ", assuming the head's
             // key field is FID.
-            regularFilter.Filter = string.Format(" {0}_{1} IN ({2}) ", entityKey, pk, ids);
+            regularFilter.Filter = string.Format(" {0}_{1} IN ({2}) ", entityKey, pkFieldName, ids);
             ListTrackBillShowParameter listArgs = new ListTrackBillShowParameter()
             {
                 FormId = formId,
@@ -223,14 +222,14 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Instances
                 return ;
             }
             var mainMenu = View.GetMainMenu();
-            List<TargetEntityInfo> sourceBillId = BusinessFlowDataServiceHelper.GetTargetEntityInfo(Context, _billFormId, _entityKey, _ids, _targetFormId);
-            if(sourceBillId == null)
+            List<TargetEntityInfo> targetEntityInfos = BusinessFlowDataServiceHelper.GetTargetEntityInfo(Context, _billFormId, _entityKey, _ids, _targetFormId);
+            if(targetEntityInfos == null)
             {
                 return ;
             }
-            var groupTarget = sourceBillId.GroupBy(t => t.FormId);
-            var array = groupTarget.Select(t => t.Key).ToArray();
-            var dicFormName = GetFormNameDic(array);
+            var groupTarget = targetEntityInfos.GroupBy(t => t.FormId);
+            var targetFormIds = groupTarget.Select(t => t.Key).ToArray();
+            var dicFormName = GetFormNameDic(targetFormIds);
             foreach (var targetInfo in groupTarget )
                 {
                 int count = targetInfo.Count();
@@ -240,10 +239,10 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Instances
                 // its documents can never be shown.
                 if (dicFormName.TryGetValue(formId, out dynamicObject))
                 {
-                    string content = dynamicObject["Name"].ToString();
+                    string formName = dynamicObject["Name"].ToString();
                     // For example, a type named Sales Order with 3 linked rows shows "Sales
                     // Order（3）".
-                    string caption = string.Format("{0}（{1}）", content, count);
+                    string caption = string.Format("{0}（{1}）", formName, count);
                     var menuSumBar = new BarButtonItem()
                     {
                         Key = formId,
