@@ -62,7 +62,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Tracker
         public override void OnInitialize(InitializeEventArgs e)
         {
             base.OnInitialize(e);
-            this.Initizlize();
+            this.Initialize();
         }
 
         public override void AfterBindData(EventArgs e)
@@ -91,7 +91,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Tracker
                     this._trackService.FilterSchemeChanged("FQkFilterPanel", filterSchemeId);
                     this.LoadTreeNode();
                 },
-                delegate (AsynResult T)
+                delegate (AsynResult asynResult)
                 {
                     // The short pause lets the progress form open before it is closed when the
                     // task finishes very quickly.
@@ -133,8 +133,8 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Tracker
             BusinessInfo businessInfo = this.LoadBusinessInfo(formId);
             var entity = businessInfo.GetEntity(selectEntity);
             var ids = _dicTbDefineXIds.First(x => StringUtils.EqualsIgnoreCase(x.Key.FormId, formId)).Value;
-            var tp = QueryUtil.GetFilterByEntity(entity, ids, false);
-            var showParameter = this.BuildListShowParameter(formId, selectEntity, tp.Item1, tp.Item2);
+            var entityFilter = QueryUtil.GetFilterByEntity(entity, ids, false);
+            var showParameter = this.BuildListShowParameter(formId, selectEntity, entityFilter.Item1, entityFilter.Item2);
             this.View.ShowForm(showParameter);
         }
 
@@ -207,16 +207,16 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Tracker
             };
             foreach (ConvertBillElement billElem in this._targetbills)
             {
-                string text = billElem.FormID;
-                KeyValuePair<TableDefine, List<long>> keyValuePair = this._dicTbDefineXIds.FirstOrDefault(x => StringUtils.EqualsIgnoreCase(x.Key.FormId, text));
+                string formId = billElem.FormID;
+                KeyValuePair<TableDefine, List<long>> keyValuePair = this._dicTbDefineXIds.FirstOrDefault(x => StringUtils.EqualsIgnoreCase(x.Key.FormId, formId));
                 if (!(keyValuePair.Key == null))
                 {
-                    string text2 = billElem.Name.ToString();
+                    string formName = billElem.Name.ToString();
                     var childNode = new TreeNode()
                     {
                         xtype = "leaf",
-                        id = text,
-                        text = string.Format("{0}({1})", text2, keyValuePair.Value.Count)
+                        id = formId,
+                        text = string.Format("{0}({1})", formName, keyValuePair.Value.Count)
                     };
                     treeNode.children.Add(childNode);
                 }
@@ -302,7 +302,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Tracker
 
             if (enInfos.Any(x => x.IsFilterEntity == false))
             {
-                var dicEntities = enInfos.Where(x => x.IsFilterEntity == false).ToList();
+                var nonFilterEntities = enInfos.Where(x => x.IsFilterEntity == false).ToList();
 
                 List<long> headIds;
                 // When the head itself was a filter entity its ids are reused; otherwise the head
@@ -313,17 +313,16 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Tracker
                 }
                 else
                 {
-                    var firstEnInfos = this.GetEntityId(enInfos.First(x => x.IsHead), dynObjs);
-                    headIds = firstEnInfos;
+                    headIds = this.GetEntityId(enInfos.First(x => x.IsHead), dynObjs);
                 }
 
                 // Entities not in the filter have no columns in the list rows, so their ids are
                 // loaded with a separate query on the parent bill keyed by head id.
-                var aryIds = this.GetDynamicObjects(dicEntities, headIds);
+                var entityRows = this.GetDynamicObjects(nonFilterEntities, headIds);
 
-                foreach (var item in dicEntities)
+                foreach (var item in nonFilterEntities)
                 {
-                    dicRet[item.TbDefine] = this.GetEntityId(item, aryIds);
+                    dicRet[item.TbDefine] = this.GetEntityId(item, entityRows);
                 }
             }
 
@@ -387,31 +386,31 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Tracker
             }
             else if (formInfo.LinkSet.LinkEntitys.Count > 0) //追溯始发基本单据体
             {
-                var pkey = formInfo.LinkSet.LinkEntitys[0].ParentEntityKey;
-                if (!selectedEntityKeys.Any(x => StringUtils.EqualsIgnoreCase(x, pkey)))
+                var parentEntityKey = formInfo.LinkSet.LinkEntitys[0].ParentEntityKey;
+                if (!selectedEntityKeys.Any(x => StringUtils.EqualsIgnoreCase(x, parentEntityKey)))
                 {
-                    selectedEntityKeys.Add(pkey);
+                    selectedEntityKeys.Add(parentEntityKey);
                 }
             }
 
             foreach (string entryKey in selectedEntityKeys)
             {
                 var entity = businessInfo.GetEntity(entryKey);
-                var tpTbDefine = BusinessFlowServiceHelper.LoadTableDefine(this.View.Context, formInfo.Id, entryKey, false);
+                var tbDefine = BusinessFlowServiceHelper.LoadTableDefine(this.View.Context, formInfo.Id, entryKey, false);
                 // The head is kept even without a table definition because its ids are still
                 // needed as head ids for the secondary query; GetLinkIds skips entries whose
                 // TbDefine is null when storing filter results.
-                if (tpTbDefine != null || entity is HeadEntity)
+                if (tbDefine != null || entity is HeadEntity)
                 {
                     bool isHead = entity is HeadEntity;
                     // The head column is the form's primary key field; an entry column is named
                     // "<entity key>_<entry pk field>", e.g. "FEntity_FEntryID".
                     string columnAlias = isHead ? formInfo.PkFieldName : $"{entity.Key}_{entity.EntryPkFieldName}";
-                    bool filterEntity = isHead;
+                    bool isFilterEntity = isHead;
                     if (entity is EntryEntity && !(entity is SubEntryEntity))
                     {
-                        filterEntity = filterModel.FilterParameter.SelectedEntities.Any(x => StringUtils.EqualsIgnoreCase(x.Key, entity.Key));
-                        if (filterEntity)
+                        isFilterEntity = filterModel.FilterParameter.SelectedEntities.Any(x => StringUtils.EqualsIgnoreCase(x.Key, entity.Key));
+                        if (isFilterEntity)
                         {
                             // For entries selected in the filter, the list may expose the column
                             // under a different key, so the name is looked up in FieldKeyMap to
@@ -426,10 +425,10 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Tracker
 
                     FEntityInfo enInfo = new FEntityInfo()
                     {
-                        TbDefine = tpTbDefine,
+                        TbDefine = tbDefine,
                         ColumnAlias = columnAlias,
                         IsHead = isHead,
-                        IsFilterEntity = filterEntity
+                        IsFilterEntity = isFilterEntity
                     };
                     resultEnInfos.Add(enInfo);
                 }
@@ -439,16 +438,16 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Tracker
 
         private DynamicObjectCollection GetDynamicObjects(List<FEntityInfo> lstEntity, List<long> lstBillId)
         {
-            List<string> lstColums = new List<string>();
+            List<string> lstColumns = new List<string>();
             var formInfo = View.ParentFormView.BillBusinessInfo.GetForm();
             // The bill primary key is always selected along with the entity columns so the query
             // can filter by bill id.
-            lstColums.Add(formInfo.PkFieldName);
+            lstColumns.Add(formInfo.PkFieldName);
             foreach (var item in lstEntity)
             {
-                lstColums.Add(item.ColumnAlias);
+                lstColumns.Add(item.ColumnAlias);
             }
-            QueryBuilderParemeter para = QueryUtil.BuilderQueryParam(formInfo.PkFieldName, lstBillId, lstColums);
+            QueryBuilderParemeter para = QueryUtil.BuilderQueryParam(formInfo.PkFieldName, lstBillId, lstColumns);
             para.FormId = formInfo.Id;
             return QueryServiceHelper.GetDynamicObjectCollection(this.Context, para);
         }
@@ -471,23 +470,23 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Tracker
             if (this._isTrackDown)
             {
                 //下查
-                LocaleValue txtLeValue2 = new LocaleValue(ResManager.LoadKDString("下查", "002546030019387", SubSystemType.BOS), this.Context.UserLocale.LCID);
-                title.Merger(txtLeValue2, "");
+                LocaleValue directionLeValue = new LocaleValue(ResManager.LoadKDString("下查", "002546030019387", SubSystemType.BOS), this.Context.UserLocale.LCID);
+                title.Merger(directionLeValue, "");
             }
             else
             {
                 //上查
-                LocaleValue txtLeValue2 = new LocaleValue(ResManager.LoadKDString("上查", "002546030019390", SubSystemType.BOS), this.Context.UserLocale.LCID);
-                title.Merger(txtLeValue2, "");
+                LocaleValue directionLeValue = new LocaleValue(ResManager.LoadKDString("上查", "002546030019390", SubSystemType.BOS), this.Context.UserLocale.LCID);
+                title.Merger(directionLeValue, "");
             }
             //标题栏设置
             this.View.SetFormTitle(title);
         }
 
-        private void Initizlize()
+        private void Initialize()
         {
             // 追溯数据来源过滤方案
-            var filterModelService = ((IDynamicFormView)this.View.ParentFormView).Session["FTrack_FilterModel"] as IListFilterModelService;
+            var filterModelService = this.View.ParentFormView.Session["FTrack_FilterModel"] as IListFilterModelService;
             //获取当前页面所有过滤方案（个人方案，方案或预设过滤列表）
             var currentSchemeList = filterModelService.GetSchemeList();
             currentSchemeList = FilterSchemeUtil.GetSchemeList(this.View.ParentFormView,
@@ -510,7 +509,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Tracker
             this._filterEditor = this.View.GetControl<ComboFieldEditor>(_filterKey);
             this._filterEditor.SetComboItems(comboItems);
 
-            string opCode = ((IDynamicFormView)this.View.ParentFormView).Session["FTrack_OperationNumber"] as string;
+            string opCode = this.View.ParentFormView.Session["FTrack_OperationNumber"] as string;
             // Any other operation code, including none, leaves the mode as trace up.
             if (StringUtils.EqualsIgnoreCase(opCode, "FilterTrackDown"))
             {
@@ -525,7 +524,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Tracker
         private void InitTrackService()
         {
             IDynamicFormView pView = this.View.ParentFormView;
-            this._trackService = ((IDynamicFormView)pView).Session["FTrack_FilterService"] as IListFilterTrackWebService;
+            this._trackService = pView.Session["FTrack_FilterService"] as IListFilterTrackWebService;
             ListOpenParameter listpara = this.BuilderOpenParameter(pView);
 
             var resourceProvider = this.RegisterServiceProvider();
@@ -555,7 +554,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Tracker
             listpara.SetCustomParameter("filterschemeid", this._currSchemeId);
             listpara.SetCustomParameter("listfilterparameter", new ListRegularFilterParameter());
 
-            object sessionMgr = ((IDynamicFormView)pView).Session["FTrack_SessionMgr"];
+            object sessionMgr = pView.Session["FTrack_SessionMgr"];
             listpara.SetCustomParameter("SessionManager", sessionMgr);
 
             return listpara;
@@ -590,8 +589,7 @@ namespace Kingdee.BOS.Business.BusinessFlowPlugIn.Tracker
         private BusinessInfo LoadBusinessInfo(string formId)
         {
             FormMetadata formMetaData = FormMetaDataCache.GetCachedFormMetaData(this.Context, formId);
-            BusinessInfo retBus = formMetaData.BusinessInfo;
-            return retBus;
+            return formMetaData.BusinessInfo;
         }
 
         /// <summary>
